@@ -1,0 +1,19 @@
+using SelmeNex.Domain.Interfaces;
+using SelmeNex.Domain.Services.Application;
+using System;
+using System.Reactive;
+using System.Reactive.Linq;
+
+namespace SelmeNex.App.Remote
+{
+    public class NoBatteryStatus : IBatteryStatusProvider
+    {
+        public IObservable<BatteryStatus> GetStatus()
+        {
+            // Always reports charging and full, so no low-battery path can trigger.
+            return new BatteryStatus(charging: true,
+                               chargeFull: 1F,
+                               chargeNow: null).ToObservable();
+        }
+    }
+}

@@ -1,0 +1,181 @@
+using System;
+using System.Diagnostics.CodeAnalysis;
+using System.IO;
+using System.Net.Http;
+using System.Reactive;
+using System.Reactive.Disposables;
+using System.Reactive.Linq;
+using System.Reactive.Subjects;
+using System.Threading;
+using SelmeNex.App;
+using SelmeNex.Common.Settings;
+using SelmeNex.Domain.Interfaces;
+using SelmeNex.Domain.Services.Application;
+using SelmeNex.Domain.Services.Win10;
+using Rxns;
+
+namespace SelmeNex.AppForms
+{
+    /// <summary>
+    /// A UI for import a profile
+    /// </summary>
+    [SuppressMessage("ReSharper", "UnusedAutoPropertyAccessor.Global", Justification = "Used from js")]
+    public class ImportFormWorkflow : IImportWorkflow
+    {
+
+        #region import profile
+
+        private readonly IProfileManager _profileManager;
+
+        private readonly IReplayUIDialogFactory _uiFactory;
+        private readonly IReplayAppConsts _consts;
+
+        public ImportFormWorkflow(
+            IProfileManager profileManager,
+            IReplayUIDialogFactory uiFactory,
+            IReplayAppConsts consts
+            )
+        {
+            _profileManager = profileManager;
+            _uiFactory = uiFactory;
+            _consts = consts;
+        }
+
+
+        public bool IsBusy { get; private set; }
+
+        public AppDialogResult Result { get; set; }
+
+        private CancellationTokenSource _importCts;
+
+        /// <summary>
+        /// Returns null instead of a value when already busy, when path is empty, or when the
+        /// import throws; the password is not used.
+        /// </summary>
+        public IObservable<string> StartImport(string path, string password, Action<int> progress)
+        {
+            return Rxn.Create<string>(() =>
+                           {
+                               // Re-entrant calls while an import runs are dropped, not queued.
+                               if (IsBusy) return null;
+                               try
+                               {
+                                   IsBusy = true;
+                                   if (String.IsNullOrEmpty(path))
+                                   {
+                                       ShowAlert(_consts.MsgText_ImportPathIsNotSet,
+                                           _consts.MsgTitle_Import);
+                                       return null;
+                                   }
+
+                                   progress(0);
+
+                                   // This token is what CancelImport cancels, but Import below
+                                   // runs with CancellationToken.None.
+                                   _importCts = new CancellationTokenSource();
+
+                                   try
+                                   {
+                                       Import(path);
+                                   }
+                                   catch (Exception ex)
+                                   {
+                                       ShowAlert(string.Format(_consts.MsgText_ImportFailed, ex.GetBaseException().Message),
+                                           _consts.MsgTitle_ImportFailed);
+                                       return null;
+                                   }
+
+                                   ShowInfo(_consts.MsgText_ImportCompleted,
+                                       _consts.MsgTitle_ImportCompleted);
+                                   return path;
+
+                               }
+                               finally
+                               {
+                                   // Always clears the busy flag, including on the early null
+                                   // returns.
+                                   IsBusy = false;
+
+                               }
+                           });
+        }
+
+        /// <summary>
+        /// The device record is read before the import and written back after, so the imported
+        /// profile does not replace it.
+        /// </summary>
+        private void Import(string path)
+        {
+            DeviceRecord deviceRecord;
+
+            try
+            {
+                deviceRecord = _profileManager.GetProfileDeviceRecord();
+            }
+            catch (Exception e)
+            {
+                ShowAlert(String.Format(_consts.MsgTextFmt_UnableToReadDeviceRecord, e.Message),
+                _consts.MsgTitle_Import);
+                // Without a device record the import is not attempted at all, and the caller still
+                // reports completion.
+                return;
+            }
+
+            try
+            {
+                // A failed import is only shown as an alert; the device record is still restored
+                // and no exception reaches StartImport.
+                _profileManager.Import(path, CancellationToken.None);
+            }
+            catch (Exception ex)
+            {
+                ShowAlert(String.Format(_consts.MsgTitle_ExportFailed,ex.Message),
+                    _consts.MsgTitle_Import);
+            }
+
+            try
+            {
+                _profileManager.SetProfileDeviceRecord(deviceRecord);
+            }
+            catch (Exception e)
+            {
+                ShowAlert(String.Format(_consts.MsgTextFmt_UnableToWriteDeviceRecord, e.Message),
+                    _consts.MsgTitle_Import);
+            }
+        }
+
+        public void CancelImport()
+        {
+            // Only a Yes answer cancels and clears the busy flag; dialog errors are logged and
+            // treated as Cancel.
+            ShowQuestion(_consts.MsgText_CancelImport, _consts.MsgTitle_Import)
+            .IIf(r => r == AppDialogResult.Yes,
+                _=>
+                {
+                    _importCts?.Cancel();
+                    IsBusy = false;
+                })
+            .Catch((Exception e) =>
+            {
+                Logger.LogError("while canceling import",e);
+                return AppDialogResult.Cancel.ToObservable();
+            })
+            .CatchAndLogErrors();
+        }
+
+        private IObservable<AppDialogResult> ShowQuestion(string title, string message)
+        {
+            return _uiFactory.ShowQuestion(title, message);
+        }
+
+        public void ShowInfo(string title, string message)
+        {
+            _uiFactory.ShowInfo(title, message);
+        }
+        public void ShowAlert(string title, string message)
+        {
+            _uiFactory.ShowAlert(title,message);
+        }
+        #endregion
+    }
+}

@@ -5,11 +5,8 @@ using SelmeNex.Domain.Interfaces;
 using SelmeNex.AppForms;
 using SelmeNex.Domain.Services;
 using System;
-using Rxns.Health;
 using Rxns;
-using Rxns.Reactive;
 using System.Reactive.Concurrency;
-using Rxns.Logging;
 using SelmeNex.Domain.Services.Application;
 using SelmeNex.Domain.Interfaces.Remote;
 
@@ -28,7 +25,7 @@ namespace SelmeNex.AppForms.Eto
             InitializeComponent();
             this.Topmost = true;
             // Result defaults to Ok, so closing through Exit reports Ok.
-            this.Result = AppDialogResult.Ok;
+            this.Result = AppDialogResult.OK;
         }
                 
         private void btnExit_Click(object sender, EventArgs e)

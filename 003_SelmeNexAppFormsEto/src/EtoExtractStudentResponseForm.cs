@@ -364,7 +364,7 @@ namespace SelmeNex.AppForms.Eto
                         else if (errorType == ExtractError.ZipCreationFailed || errorType == ExtractError.ZipCreationWarning)
                         {
                             Logger.LogInfo(_consts.MsgText_ExtractFailed);
-                            Result = AppDialogResult.Ok;
+                            Result = AppDialogResult.OK;
                             this.Close();
                         }
                         else if (errorType == ExtractError.None)
@@ -380,7 +380,7 @@ namespace SelmeNex.AppForms.Eto
                             {
                                 Logger.LogInfo("Student Response Extract completed");
                             }
-                            Result = AppDialogResult.Ok;
+                            Result = AppDialogResult.OK;
                             this.Close();
                         }
 

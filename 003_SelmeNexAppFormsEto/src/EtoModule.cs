@@ -5,7 +5,6 @@ namespace SelmeNex.AppForms.Eto
     using SelmeNex.Domain.Services.Application;
     using SelmeNex.Domain.Services.Application.App;
 
-    using Rxns.DDD.Commanding;
 
     using System;
     using System.Reactive.Disposables;

@@ -91,7 +91,7 @@ namespace SelmeNex.AppForms.Eto
                 // never reach the caller. WaitR blocks the UI thread until the encryption
                 // finishes.
                 Password = _passwordService.EncryptAes(passwordTextbox.Text.Trim()).WaitR();
-                    Result = AppDialogResult.Ok;
+                    Result = AppDialogResult.OK;
                     this.Close();
             };
 

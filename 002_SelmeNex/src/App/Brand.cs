@@ -1,12 +1,9 @@
 using System;
-using SelmeNex.App.JSAPI;
 using SelmeNex.Domain.Interfaces;
-using SelmeNex.Domain.Interfaces.Configuration;
 using SelmeNex.Domain.Interfaces.Remote;
 using SelmeNex.Domain.Services.Application;
 using SelmeNex.Domain.Services.Application.App;
 using SelmeNex.Domain.Services.Application.Remote;
-using SelmeNex.Domain.Services.Configuration.Manager3;
 
 
 namespace SelmeNex.App

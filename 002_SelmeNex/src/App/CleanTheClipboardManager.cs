@@ -5,12 +5,10 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Threading.Tasks;
 using SelmeNex.App;
-using SelmeNex.Common.Settings;
 using SelmeNex.Domain.Interfaces;
 using SelmeNex.Domain.Services.Application;
 using SelmeNex.Domain.Services.Application.App;
 using SelmeNex.Domain.Services.Application.Remote;
-using SelmeNex.Domain.Services.Win10;
 using RenbeNex.Contracts;
 using Rxns;
 

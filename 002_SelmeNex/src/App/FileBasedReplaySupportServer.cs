@@ -6,7 +6,6 @@ using SelmeNex.Domain.Services.Application.Remote;
 using SelmeNex.Domain.Interfaces.Remote;
 using Newtonsoft.Json;
 using Rxns;
-using Rxns.Logging;
 
 namespace SelmeNex.App
 {

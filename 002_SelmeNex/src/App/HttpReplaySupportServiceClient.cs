@@ -11,10 +11,7 @@ using SelmeNex.Domain.Services.Application;
 using SelmeNex.Domain.Services.Application.Remote;
 using Newtonsoft.Json;
 using Rxns;
-using Rxns.DataPersistence;
-using Rxns.DateAndTime;
 using Rxns.Hosting;
-using Rxns.Logging;
 using Rxns.Playback;
 
 namespace SelmeNex.App

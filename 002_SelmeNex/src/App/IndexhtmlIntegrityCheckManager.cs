@@ -5,8 +5,6 @@ using SelmeNex.Domain.Interfaces;
 using SelmeNex.Domain.Interfaces.Remote;
 using SelmeNex.Domain.Services.Application.Remote;
 using Rxns;
-using Rxns.Logging;
-using Rxns.Reactive.State;
 
 namespace SelmeNex.App
 {

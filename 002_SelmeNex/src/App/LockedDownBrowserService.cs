@@ -3,9 +3,9 @@ using System.Reactive.Concurrency;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using SelmeNex.Domain.Interfaces;
+using SelmeNex.Domain.Services.Application;
 using SelmeNex.Domain.Services.Application.Remote;
 using Rxns;
-using Rxns.Logging;
 
 namespace SelmeNex.App
 {

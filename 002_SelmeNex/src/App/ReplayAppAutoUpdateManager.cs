@@ -9,9 +9,7 @@ using SelmeNex.Domain.Services.Application;
 using SelmeNex.Domain.Services.Application.Remote;
 using SelmeNex.Domain.Services.Browser;
 using Rxns;
-using Rxns.Health;
 using Rxns.Playback;
-using Rxns.Reactive;
 
 namespace SelmeNex.App
 {

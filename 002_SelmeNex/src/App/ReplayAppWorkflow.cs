@@ -13,7 +13,6 @@ using Autofac;
 using Newtonsoft.Json;
 using Rxns;
 using SelmeNex.Domain.Services.Application;
-using SelmeNex.Domain.Interfaces.Device;
 
 namespace SelmeNex.App 
 {
@@ -591,7 +590,7 @@ namespace SelmeNex.App
                       .LastOrDefaultAsync()
                       .Do(_ =>
                           sw.ShowInitStep("Initialization completed.",
-                                          validity: TimeSpan.FromSeconds(.5)
+                                          delay: TimeSpan.FromSeconds(.5)
                                          )
                       );
             });

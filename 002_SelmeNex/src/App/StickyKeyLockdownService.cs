@@ -4,7 +4,6 @@ using SelmeNex.Domain.Interfaces;
 using SelmeNex.Domain.Services.Application;
 using SelmeNex.Domain.Services.Application.Remote;
 using Rxns;
-using Rxns.Health;
 using Rxns.Hosting;
 using Rxns.Interfaces;
 

@@ -8,10 +8,8 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Threading;
 using SelmeNex.App;
-using SelmeNex.Common.Settings;
 using SelmeNex.Domain.Interfaces;
 using SelmeNex.Domain.Services.Application;
-using SelmeNex.Domain.Services.Win10;
 using Rxns;
 
 namespace SelmeNex.AppForms

@@ -11,7 +11,6 @@ using SelmeNex.Domain.Services.Browser;
 using SelmeNex.Domain.Services.Application.Remote;
 using Rxns;
 using Rxns.Interfaces;
-using Rxns.Scheduling;
 using Autofac;
 
 namespace SelmeNex.Maui.App;

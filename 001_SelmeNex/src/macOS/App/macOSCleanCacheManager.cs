@@ -1,6 +1,5 @@
 using SelmeNex.Domain.Interfaces;
 using Rxns;
-using Rxns.Logging;
 using WebKit;
 
 namespace SelmeNex.macOS.App

@@ -1,8 +1,6 @@
 using SelmeNex.Domain.Extensions;
 using SelmeNex.Domain.Interfaces;
-using SelmeNex.Domain.Interfaces.Browser;
 using SelmeNex.Domain.Interfaces.Remote;
-using SelmeNex.Domain.Interfaces.RestrictedModes;
 using SelmeNex.Domain.Services.Application;
 using SelmeNex.Domain.Services.Application.Remote;
 using SelmeNex.Domain.Services.Browser;
@@ -11,7 +9,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Reactive;
 using System.Reactive.Linq;
-using static SelmeNex.Domain.Services.Browser.ConstsProvider;
 
 namespace SelmeNex.App.Helpers
 {

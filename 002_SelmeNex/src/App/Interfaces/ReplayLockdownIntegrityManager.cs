@@ -1,12 +1,6 @@
 using SelmeNex.App.App;
 using SelmeNex.App.App.Browser;
-using SelmeNex.App.App.Contexts;
-using SelmeNex.App.Interfaces.Monitors;
-using SelmeNex.App.Services;
-using SelmeNex.App.Services.Browser;
-using SelmeNex.Domain.Extensions;
 using SelmeNex.Domain.Interfaces;
-using SelmeNex.Domain.Interfaces.Browser;
 using SelmeNex.Domain.Interfaces.Remote;
 using SelmeNex.Domain.Services.Application;
 using SelmeNex.Domain.Services.Application.Remote;

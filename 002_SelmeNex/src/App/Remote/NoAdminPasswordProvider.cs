@@ -1,4 +1,3 @@
-using SelmeNex.App.Extensions;
 using SelmeNex.Domain.Interfaces;
 using System.Reactive;
 using System.Reactive.Linq;

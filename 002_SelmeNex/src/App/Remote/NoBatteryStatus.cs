@@ -11,9 +11,9 @@ namespace SelmeNex.App.Remote
         public IObservable<BatteryStatus> GetStatus()
         {
             // Always reports charging and full, so no low-battery path can trigger.
-            return new BatteryStatus(charging: true,
-                               chargeFull: 1F,
-                               chargeNow: null).ToObservable();
+            return new BatteryStatus(isCharging: true,
+                               level: 1F,
+                               timeLeft: null).ToObservable();
         }
     }
 }

@@ -21,7 +21,7 @@ namespace SelmeNex.App.Remote
 
         public IObservable<Unit> Clean()
         {
-            return Rxn.Create(() => Logger.LogDebug("No clipboard manager implemented"));
+            return Rxn.Create(() => { Logger.LogDebug("No clipboard manager implemented"); });
         }
     }
 }

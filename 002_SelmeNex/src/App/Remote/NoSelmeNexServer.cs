@@ -7,7 +7,6 @@ using System.Reactive.Linq;
 using System.Reactive.Threading.Tasks;
 using System.Threading;
 using System.Threading.Tasks;
-using SelmeNex.Domain.Extensions;
 using SelmeNex.Domain.Interfaces.Remote;
 
 namespace SelmeNex.App.Remote

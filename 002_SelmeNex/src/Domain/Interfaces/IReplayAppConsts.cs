@@ -1,9 +1,6 @@
 using SelmeNex.Domain.Interfaces;
-using Microsoft.AppCenter.Crashes;
-using Microsoft.AppCenter.Crashes.Model;
 using Newtonsoft.Json;
 using Rxns;
-using Rxns.DSLs;
 using Rxns.Interfaces;
 using System;
 

@@ -1,5 +1,4 @@
 using Newtonsoft.Json;
-using Rxns.DSLs;
 using System;
 using System.Reactive;
 using System.Reactive.Linq;

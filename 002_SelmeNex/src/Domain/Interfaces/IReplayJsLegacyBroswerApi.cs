@@ -1,4 +1,3 @@
-using Rxns.DSLs;
 using System;
 using System.Reactive;
 using System.Reactive.Linq;

@@ -1,7 +1,4 @@
 using System;
-using Rxns.DSLs;
-using Rxns.Logging;
-using Rxns.Health;
 using System.Reactive;
 
 namespace SelmeNex.Domain.Interfaces

@@ -1,8 +1,6 @@
 using System;
-using Rxns.Logging;
 using System.Reactive;
 using System.Reactive.Subjects;
-using Rxns.DSLs;
 using System.Reactive.Linq;
 
 namespace SelmeNex.Domain.Interfaces

@@ -6,6 +6,8 @@ namespace SelmeNex.Domain.Interfaces
     public enum ReplayComponentType
     {
         UsesBrowser,
-        IsTheBrowser
+        IsTheBrowser,
+        AppUI,
+        None
     }
 }

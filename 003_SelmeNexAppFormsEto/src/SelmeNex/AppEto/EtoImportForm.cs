@@ -178,7 +178,7 @@ namespace SelmeNex.AppEto
 
                                 // Result is set before the dialog closes so callers reading it
                                 // after Close see Ok.
-                                _workflow.Result = AppDialogResult.Ok;
+                                _workflow.Result = AppDialogResult.OK;
                                 
                                 _uiThread.InvokeOnUiThread("ImportFinish", () =>
                                 {

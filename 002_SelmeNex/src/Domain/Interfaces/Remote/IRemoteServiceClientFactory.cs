@@ -1,6 +1,4 @@
 using SelmeNex.Domain.Services.Application.Remote;
-using Rxns.DSLs;
-using Rxns.Hosting.Updates;
 using System;
 using System.Reactive;
 

@@ -1,10 +1,5 @@
 using System;
-using Rxns.Hosting.Communication;
-using Rxns.DSLs;
-using Rxns.Health;
-using Rxns.Logging;
 using Rxns;
-using Rxns.Collections;
 
 namespace SelmeNex.Domain.Interfaces.Remote
 {

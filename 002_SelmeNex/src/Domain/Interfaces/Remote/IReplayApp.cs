@@ -1,5 +1,3 @@
-using Microsoft.AppCenter.Crashes.Model;
-using Rxns.Hosting.Updates;
 using System;
 using System.Reactive;
 using System.Threading;

@@ -39,6 +39,14 @@ namespace SelmeNex.Domain.Interfaces.Remote
         /// <summary>
         /// State is synced with the server again.
         /// </summary>
-        Reconciled
+        Reconciled,
+        /// <summary>
+        /// Connected to a remote but not paired with it yet.
+        /// </summary>
+        Connected = UnPaired,
+        /// <summary>
+        /// Paired, so the connection's own status applies from here on.
+        /// </summary>
+        Internet = Paired
     }
 }

@@ -12,6 +12,8 @@ namespace SelmeNex.Domain.Interfaces.Remote
         iOS,
         iPadOS,
         ChromeOS,
-        PWA
+        PWA,
+        windows = Windows,
+        Desktop = MacOS
     }
 }

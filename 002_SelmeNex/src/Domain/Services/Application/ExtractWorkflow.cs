@@ -2,9 +2,6 @@ using SelmeNex.Domain.Interfaces;
 using SelmeNex.Domain.Interfaces.Remote;
 using Newtonsoft.Json;
 using Rxns;
-using Rxns.DSLs;
-using Rxns.DSLs.ProgressiveValidation;
-using Rxns.Health;
 using Rxns.Interfaces;
 using System;
 using System.IO.Compression;
@@ -24,7 +21,12 @@ namespace SelmeNex.Domain.Services.Application
         NoStudentData,
         TokenNotMatch,
         NoDirectory,
-        NoSavedFile
+        NoSavedFile,
+        None = NotError,
+        EchoFail = HasConnectedRemote,
+        NoStudentDataFound = NoStudentData,
+        ZipCreationWarning = NoDirectory,
+        ZipCreationFailed = NoSavedFile
     }
 
     public interface IExtractWorkflow

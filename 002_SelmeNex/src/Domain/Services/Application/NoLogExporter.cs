@@ -5,11 +5,8 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using SelmeNex.App.Interfaces;
 using SelmeNex.Domain.Interfaces;
-using SelmeNex.Domain.Services.Startup;
 using Rxns;
-using Rxns.Health;
 using Rxns.Interfaces;
-using Rxns.Logging;
 
 namespace SelmeNex.Domain.Services.Application
 {
@@ -26,7 +23,7 @@ namespace SelmeNex.Domain.Services.Application
         private readonly IStatusForm _status;
         public NoFormFactory()
         {
-            _status = new App.App.Browser.HeadlessSplashScreen(this, (s, s1) => Logger.LogDebug(s, "Status"), s => Logger.LogDebug(s,"Version"));
+            _status = new SelmeNex.App.App.Browser.HeadlessSplashScreen(this, (s, s1) => Logger.LogDebug(s, "Status"), s => Logger.LogDebug(s,"Version"));
         }
 
         public IObservable<string> ShowOpenFile(string filterName, string[] filterExtentsions, object parent)

@@ -14,7 +14,6 @@ using SelmeNex.Domain.Interfaces;
 using SelmeNex.Domain.Interfaces.Remote;
 using SelmeNex.Domain.Services.Application.Remote;
 using Rxns;
-using Rxns.DateTimeExtensions;
 using Rxns.Interfaces;
 
 namespace SelmeNex.Domain.Services.Application

@@ -6,15 +6,11 @@ using System.Runtime.InteropServices;
 using Autofac;
 using SelmeNex.Domain.Interfaces;
 using SelmeNex.Domain.Interfaces.Remote;
-using SelmeNex.Domain.Services.Api;
 using SelmeNex.Domain.Services.Application.Remote;
 using SelmeNex.Domain.Services.Browser;
-using SelmeNex.Domain.Services.Services.Local;
-using SelmeNex.Domain.Services.Services.Local.ApiTools;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;
 using Rxns;
-using Rxns.Cloud;
 using Rxns.Interfaces;
 
 namespace SelmeNex.Domain.Services.Application

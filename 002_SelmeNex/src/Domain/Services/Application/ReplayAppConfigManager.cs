@@ -3,7 +3,6 @@ using SelmeNex.Domain.Interfaces;
 using SelmeNex.Domain.Interfaces.Remote;
 using SelmeNex.Domain.Services.Application.App;
 using SelmeNex.Domain.Services.Application.Remote;
-using Rxns.NewtonSoft;
 
 namespace SelmeNex.Domain.Services.Application
 {

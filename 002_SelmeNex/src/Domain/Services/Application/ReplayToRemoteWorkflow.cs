@@ -2,7 +2,6 @@ using SelmeNex.Domain.Interfaces;
 using SelmeNex.Domain.Interfaces.Remote;
 using SelmeNex.Domain.Services.Application.Remote;
 using Rxns;
-using Rxns.Logging;
 using System;
 using System.Collections.Generic;
 using System.Linq;

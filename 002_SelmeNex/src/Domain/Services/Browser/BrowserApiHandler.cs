@@ -224,4 +224,22 @@ namespace SelmeNex.Domain.Services.Browser.BrowserApiHandlers.Common.MethodHandl
         /// </summary>
         static Func<TArgs,Task<TResult>> ToAsyncHandler(Func<TArgs, TResult> handler) => (TArgs args) => Task.FromResult(handler(args));
     }
+
+    /// <summary>
+    /// A method whose argument is handed over as the raw JSON text and whose result is serialised
+    /// back to JSON.
+    /// </summary>
+    internal class GenericResBrowserApiHandler<TResult> : GenericArgsResBrowserApiHandler<string, TResult>
+    {
+        public GenericResBrowserApiHandler(Func<TResult> handler, Func<TResult, string> resultSerializer = null)
+            : base(_ => handler(), RawArgs, resultSerializer) { }
+
+        public GenericResBrowserApiHandler(Func<string, TResult> handler, Func<TResult, string> resultSerializer = null)
+            : base(handler, RawArgs, resultSerializer) { }
+
+        public GenericResBrowserApiHandler(Func<string, Task<TResult>> asyncHandler, Func<TResult, string> resultSerializer = null)
+            : base(asyncHandler, RawArgs, resultSerializer) { }
+
+        static string RawArgs(string argsJson) => argsJson;
+    }
 }

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using Rxns.Hosting.Updates;
 using System.Reactive;
 
 namespace SelmeNex.Domain.Services.Browser

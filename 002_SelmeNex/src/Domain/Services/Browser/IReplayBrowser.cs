@@ -1,6 +1,4 @@
 using SelmeNex.Domain.Interfaces;
-using Rxns.DSLs;
-using Rxns.Hosting.Updates;
 using System;
 using System.Reactive;
 

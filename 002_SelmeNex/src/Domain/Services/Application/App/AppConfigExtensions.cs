@@ -30,7 +30,7 @@ namespace SelmeNex.Domain.Services.Application.App
             // Not a copy: clearing Sign here clears it on the caller's object too.
             var objectToSignJson = obj;
             objectToSignJson.Sign = null;
-            var resolver = new IgnoresPropertyResolver<T>(nameof(objectToSignJson.DeviceName));
+            var resolver = new IgnoresPropertyResolver<T>(nameof(AppConfig.DeviceName));
             var forSigning = JsonConvert.SerializeObject(objectToSignJson, Formatting.Indented,
                 new JsonSerializerSettings() {ContractResolver = resolver});
 

@@ -1,5 +1,4 @@
 using SelmeNex.Domain.Interfaces.Remote;
-using Rxns.Hosting.Updates;
 using System.Net.Http;
 
 namespace SelmeNex.Domain.Services.Application.Remote

@@ -1,9 +1,3 @@
-using Rxns.DSLs;
-using Rxns.Health;
-using Rxns.Hosting.Commands;
-using Rxns.Hosting.Communication;
-using Rxns.Hosting.Security;
-using Rxns.Hosting.Updates;
 using Rxns.Interfaces;
 using System;
 using System.Reactive;

@@ -1,5 +1,3 @@
-using Rxns.DSLs;
-using Rxns.Hosting.Updates;
 using System;
 using System.Reactive;
 

@@ -1,5 +1,4 @@
 using SelmeNex.App;
-using SelmeNex.Domain.Infrastructure.Application;
 using SelmeNex.Domain.Interfaces;
 using SelmeNex.Domain.Interfaces.Remote;
 using Rxns;

@@ -6,7 +6,6 @@ using SelmeNex.Domain.Services.Browser;
 using SelmeNex.Resources.Scripts.Services.Application.Remote;
 using Rxns;
 using Rxns.Hosting;
-using Rxns.Hosting.Updates;
 using Rxns.NewtonsoftJson;
 using Rxns.Playback;
 using System;

@@ -17,7 +17,6 @@ using System.Reactive;
 using SelmeNex.Domain.Services.Application.Helpers;
 using SelmeNex.Domain.Services.Browser;
 using Rxns;
-using Rxns.DelayLoop;
 using Autofac;
 
 namespace SelmeNex.Domain.Services.Application.Remote

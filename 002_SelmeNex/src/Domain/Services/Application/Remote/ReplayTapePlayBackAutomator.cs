@@ -2,8 +2,6 @@ using SelmeNex.Domain.Interfaces.Remote;
 using Newtonsoft.Json.Linq;
 using Rxns;
 using Rxns.Playback;
-using Rxns.Playback.Extensions;
-using Rxns.Playback.Transcoding;
 using System;
 using System.Linq;
 using System.Reactive;

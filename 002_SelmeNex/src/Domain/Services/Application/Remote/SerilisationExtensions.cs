@@ -1,7 +1,6 @@
 using SelmeNex.Domain.Interfaces;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using Rxns.DDD;
 using System;
 using System.Linq;
 using System.Text;

@@ -12,10 +12,8 @@ namespace SelmeNex.Domain.Services.Application.Remote
 			{
 				return;
 			}
-			SocketIOClient.Logger.EnableWebsocketLogging = true;
-			SocketIOClient.Logger.OnError = (e, ex) => Logger.LogError(e, "SOCKETIO", ex);
-			SocketIOClient.Logger.OnInformation = i => Logger.LogInfo(i, "SOCKETIO");
-			SocketIOClient.Logger.OnDebug = i => Logger.LogDebug(i, "SOCKTETIO");
+			// SocketIOClient 3.0.6 has no logger hooks to attach to.
+			Logger.LogDebug("Network logging is not available with this SocketIO client", "SOCKETIO");
 		}
 
 		public ISocketIO Create(string url, SocketIOClient.SocketIOOptions options)

@@ -67,7 +67,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
                 _askRepo = tapeRepo.GetOrCreate(Path.Combine(consts.UserWorkingDirectory, DateTime.Now.ToString("yyyy-dd-M") + "-Ask.tape").LogDebug("DEBUG TAPE CREATED"), null, true.ToObservable()).Source.StartRecording();
             }
 
-            new ReplayTapePlayBackAutomator(this);
+            new ReplayTapePlayBackAutomator(this, tapeRepo);
         }
 
         /// <summary>

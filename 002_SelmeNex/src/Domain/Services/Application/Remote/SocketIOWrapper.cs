@@ -82,7 +82,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
                     .RefCount();
             OnReconnecting
                 = Observable
-                    .FromEventPattern<int>(h => _socket.OnReconnecting += h, h => _socket.OnReconnecting -= h)
+                    .FromEventPattern<int>(h => _socket.OnReconnectAttempt += h, h => _socket.OnReconnectAttempt -= h)
                     .Publish()
                     .RefCount();
             OnDisconnected

@@ -10,7 +10,7 @@ namespace SelmeNex.Domain.Services.CEF.BrowserApiHandlers
     /// Browser handler named "ExtractData"; the page calls its "sendToExtractor" method to hand
     /// back extracted data.
     /// </summary>
-    public class DataExtractApiHandler : BrowserApiHandler
+    public class DataExtractApiHandler : Browser.BrowserApiHandlers.Common.BrowserApiHandler
     {
         readonly IDataExtractorManager _extractManager;
 

@@ -1,4 +1,3 @@
-using Microsoft.AppCenter.Crashes;
 using Newtonsoft.Json;
 using System;
 using System.Reactive;

@@ -1,0 +1,9 @@
+namespace SelmeNex.Domain.Interfaces
+{
+    /// <summary>
+    /// Features a BIOS reports; no detector reads them yet.
+    /// </summary>
+    public enum BiosCharacteristics
+    {
+    }
+}

@@ -1,0 +1,8 @@
+namespace SelmeNex.Domain.Interfaces
+{
+    public interface IAppInfoProvider
+    {
+        string VersionNumber { get; }
+        string VersionName { get; }
+    }
+}

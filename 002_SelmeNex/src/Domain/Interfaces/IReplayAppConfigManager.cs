@@ -1,0 +1,6 @@
+namespace SelmeNex.Domain.Interfaces
+{
+    public interface IReplayAppConfigManager : IAppConfigManager<AppConfig, IReadOnlyAppConfig>
+    {
+    }
+}

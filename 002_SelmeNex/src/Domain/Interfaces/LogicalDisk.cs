@@ -1,0 +1,10 @@
+namespace SelmeNex.Domain.Interfaces
+{
+    /// <summary>
+    /// A mounted volume; strings start empty rather than null.
+    /// </summary>
+    public class LogicalDisk
+    {
+        public string VolumeName { get; set; } = string.Empty;
+    }
+}

@@ -1,0 +1,6 @@
+namespace SelmeNex.Domain.Interfaces.Remote
+{
+    public interface IRemoteClientConfigManager : IAppConfigManager<RemoteClientConfig, IRemoteConfig>
+    {
+    }
+}

@@ -1,0 +1,469 @@
+// Stand-in for macOS AppKit (no macOS here): NSApplication, its delegate and main-thread loop, as this project calls them.
+using System;
+using System.Collections.Generic;
+using Foundation;
+
+namespace AppKit
+{
+    public enum NSApplicationTerminateReply : ulong
+    {
+        Cancel = 0,
+        Now = 1,
+        Later = 2
+    }
+
+    [Flags]
+    public enum NSApplicationPresentationOptions : ulong
+    {
+        Default = 0,
+        AutoHideDock = 1 << 0,
+        HideDock = 1 << 1,
+        AutoHideMenuBar = 1 << 2,
+        HideMenuBar = 1 << 3,
+        DisableAppleMenu = 1 << 4,
+        DisableProcessSwitching = 1 << 5,
+        DisableForceQuit = 1 << 6,
+        DisableSessionTermination = 1 << 7,
+        DisableHideApplication = 1 << 8,
+        DisableMenuBarTransparency = 1 << 9,
+        FullScreen = 1 << 10,
+        AutoHideToolbar = 1 << 11
+    }
+
+    [Flags]
+    public enum NSApplicationActivationOptions : ulong
+    {
+        ActivateAllWindows = 1,
+        ActivateIgnoringOtherWindows = 2
+    }
+
+    public enum NSModalResponse : long
+    {
+        OK = 1,
+        Cancel = 0,
+        Stop = -1000,
+        Abort = -1001,
+        Continue = -1002
+    }
+
+    public class NSResponder : NSObject
+    {
+        public virtual NSMenu Menu { get; set; }
+
+        public virtual void KeyDown(NSEvent theEvent)
+        {
+        }
+
+        public virtual void KeyUp(NSEvent theEvent)
+        {
+        }
+    }
+
+    /// <summary>
+    /// The application delegate: every method does nothing (or answers the AppKit default) unless
+    /// overridden.
+    /// </summary>
+    public class NSApplicationDelegate : NSObject
+    {
+        public virtual void DidFinishLaunching(NSNotification notification)
+        {
+        }
+
+        public virtual void DidBecomeActive(NSNotification notification)
+        {
+        }
+
+        public virtual void DidResignActive(NSNotification notification)
+        {
+        }
+
+        public virtual void DidHide(NSNotification notification)
+        {
+        }
+
+        public virtual void DidUnhide(NSNotification notification)
+        {
+        }
+
+        public virtual NSApplicationTerminateReply ApplicationShouldTerminate(NSApplication sender)
+        {
+            return NSApplicationTerminateReply.Now;
+        }
+
+        public virtual bool ApplicationShouldTerminateAfterLastWindowClosed(NSApplication sender)
+        {
+            return false;
+        }
+
+        public virtual void WillTerminate(NSNotification notification)
+        {
+        }
+
+        public virtual void OpenUrls(NSApplication application, NSUrl[] urls)
+        {
+        }
+    }
+
+    /// <summary>
+    /// The application. Main runs the main-thread queue until Terminate; windows register themselves
+    /// here; SendEvent passes events through the local monitors to the key window.
+    /// </summary>
+    public class NSApplication : NSResponder
+    {
+        static readonly object _sharedGate = new object();
+        static NSApplication _sharedApplication;
+
+        readonly List<NSWindow> _windows = new List<NSWindow>();
+        readonly List<ModalSession> _modalSessions = new List<ModalSession>();
+        volatile bool _terminated;
+
+        NSApplication()
+        {
+            CheckForEventAndDelegateMismatches = true;
+        }
+
+        public static bool CheckForEventAndDelegateMismatches { get; set; }
+
+        public static NSApplication SharedApplication
+        {
+            get
+            {
+                lock (_sharedGate)
+                {
+                    if (_sharedApplication == null)
+                    {
+                        _sharedApplication = new NSApplication();
+                    }
+
+                    return _sharedApplication;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Marks the calling thread as the main thread.
+        /// </summary>
+        public static void Init()
+        {
+            MainQueue.MarkMainThread();
+            var app = SharedApplication;
+        }
+
+        /// <summary>
+        /// Makes the calling thread the main thread, tells the delegate the app finished launching,
+        /// activates the app, then runs the main-thread queue until Terminate. On return no thread is
+        /// main any more and work still queued has run.
+        /// </summary>
+        public static void Main(string[] args)
+        {
+            var app = SharedApplication;
+            MainQueue.MarkMainThread();
+            app._terminated = false;
+            app.Running = true;
+
+            try
+            {
+                var appDelegate = app.Delegate;
+                if (appDelegate != null)
+                {
+                    appDelegate.DidFinishLaunching(NSNotification.FromName("NSApplicationDidFinishLaunchingNotification", app));
+                }
+
+                app.ActivateIgnoringOtherApps(true);
+                MainQueue.RunUntil(() => app._terminated);
+            }
+            finally
+            {
+                app.Running = false;
+                MainQueue.Release();
+            }
+        }
+
+        public NSApplicationDelegate Delegate { get; set; }
+        public bool Running { get; private set; }
+        public bool Active { get; private set; }
+        public bool Hidden { get; private set; }
+        public NSApplicationPresentationOptions PresentationOptions { get; set; }
+        public NSWindow KeyWindow { get; internal set; }
+
+        public NSWindow[] Windows
+        {
+            get
+            {
+                lock (_windows)
+                {
+                    return _windows.ToArray();
+                }
+            }
+        }
+
+        public NSWindow[] DangerousWindows
+        {
+            get { return Windows; }
+        }
+
+        public NSWindow ModalWindow
+        {
+            get
+            {
+                lock (_modalSessions)
+                {
+                    return _modalSessions.Count == 0 ? null : _modalSessions[_modalSessions.Count - 1].Window;
+                }
+            }
+        }
+
+        /// <summary>
+        /// Asks the delegate; when it answers Now, calls WillTerminate and ends Main. Cancel (and Later,
+        /// which nothing here answers) leave the app running. Off the main thread, the request is posted.
+        /// </summary>
+        public void Terminate(NSObject sender)
+        {
+            if (MainQueue.HasMainThread && !MainQueue.IsMainThread)
+            {
+                MainQueue.Post(() => Terminate(sender));
+                return;
+            }
+
+            var appDelegate = Delegate;
+            var reply = appDelegate == null ? NSApplicationTerminateReply.Now : appDelegate.ApplicationShouldTerminate(this);
+            if (reply != NSApplicationTerminateReply.Now)
+            {
+                return;
+            }
+
+            if (appDelegate != null)
+            {
+                appDelegate.WillTerminate(NSNotification.FromName("NSApplicationWillTerminateNotification", this));
+            }
+
+            _terminated = true;
+            MainQueue.Wake();
+        }
+
+        public void ActivateIgnoringOtherApps(bool flag)
+        {
+            MainQueue.Invoke(() =>
+            {
+                if (Active)
+                {
+                    return;
+                }
+
+                Active = true;
+                Hidden = false;
+                var appDelegate = Delegate;
+                if (appDelegate != null)
+                {
+                    appDelegate.DidBecomeActive(NSNotification.FromName("NSApplicationDidBecomeActiveNotification", this));
+                }
+
+                var key = KeyWindow;
+                if (key != null)
+                {
+                    key.RaiseDidBecomeKey();
+                }
+            });
+        }
+
+        public void Deactivate()
+        {
+            MainQueue.Invoke(() =>
+            {
+                if (!Active)
+                {
+                    return;
+                }
+
+                Active = false;
+                var key = KeyWindow;
+                if (key != null)
+                {
+                    key.RaiseDidResignKey();
+                }
+
+                var appDelegate = Delegate;
+                if (appDelegate != null)
+                {
+                    appDelegate.DidResignActive(NSNotification.FromName("NSApplicationDidResignActiveNotification", this));
+                }
+            });
+        }
+
+        public void Hide(NSObject sender)
+        {
+            MainQueue.Invoke(() =>
+            {
+                if (Hidden)
+                {
+                    return;
+                }
+
+                Deactivate();
+                Hidden = true;
+                var appDelegate = Delegate;
+                if (appDelegate != null)
+                {
+                    appDelegate.DidHide(NSNotification.FromName("NSApplicationDidHideNotification", this));
+                }
+            });
+        }
+
+        public void Unhide(NSObject sender)
+        {
+            MainQueue.Invoke(() =>
+            {
+                if (!Hidden)
+                {
+                    return;
+                }
+
+                Hidden = false;
+                var appDelegate = Delegate;
+                if (appDelegate != null)
+                {
+                    appDelegate.DidUnhide(NSNotification.FromName("NSApplicationDidUnhideNotification", this));
+                }
+            });
+        }
+
+        /// <summary>
+        /// Dispatches an event on the main thread: the local monitors see it first (a monitor answering
+        /// null swallows it), then the key window gets what is left.
+        /// </summary>
+        public virtual void SendEvent(NSEvent theEvent)
+        {
+            MainQueue.Invoke(() =>
+            {
+                var remaining = NSEvent.RunLocalMonitors(theEvent);
+                var key = KeyWindow;
+                if (remaining != null && key != null)
+                {
+                    key.SendEvent(remaining);
+                }
+            });
+        }
+
+        /// <summary>
+        /// Shows the window and runs the main-thread queue until StopModal / AbortModal, the window
+        /// closes or the app terminates.
+        /// </summary>
+        public nint RunModalForWindow(NSWindow theWindow)
+        {
+            if (MainQueue.HasMainThread && !MainQueue.IsMainThread)
+            {
+                nint result = 0;
+                MainQueue.Invoke(() => result = RunModalForWindow(theWindow));
+                return result;
+            }
+
+            var session = new ModalSession(theWindow);
+            lock (_modalSessions)
+            {
+                _modalSessions.Add(session);
+            }
+
+            try
+            {
+                theWindow.MakeKeyAndOrderFront(this);
+                MainQueue.RunUntil(() => session.Done || _terminated);
+            }
+            finally
+            {
+                lock (_modalSessions)
+                {
+                    _modalSessions.Remove(session);
+                }
+            }
+
+            return session.Response;
+        }
+
+        public void StopModal()
+        {
+            StopModalWithCode((nint)(long)NSModalResponse.Stop);
+        }
+
+        public void StopModalWithCode(nint returnCode)
+        {
+            lock (_modalSessions)
+            {
+                if (_modalSessions.Count > 0)
+                {
+                    _modalSessions[_modalSessions.Count - 1].End(returnCode);
+                }
+            }
+
+            MainQueue.Wake();
+        }
+
+        public void AbortModal()
+        {
+            StopModalWithCode((nint)(long)NSModalResponse.Abort);
+        }
+
+        internal void AddWindow(NSWindow window)
+        {
+            lock (_windows)
+            {
+                _windows.Add(window);
+            }
+        }
+
+        /// <summary>
+        /// A closed window leaves the window list and ends its modal session. When it was the last
+        /// open window of a running app, the delegate may ask for termination.
+        /// </summary>
+        internal void WindowClosed(NSWindow window)
+        {
+            int remaining;
+            lock (_windows)
+            {
+                _windows.Remove(window);
+                remaining = _windows.Count;
+            }
+
+            lock (_modalSessions)
+            {
+                foreach (var session in _modalSessions)
+                {
+                    if (session.Window == window)
+                    {
+                        session.End((nint)(long)NSModalResponse.Abort);
+                    }
+                }
+            }
+
+            MainQueue.Wake();
+
+            var appDelegate = Delegate;
+            if (remaining == 0 && Running && appDelegate != null && appDelegate.ApplicationShouldTerminateAfterLastWindowClosed(this))
+            {
+                Terminate(this);
+            }
+        }
+
+        class ModalSession
+        {
+            public ModalSession(NSWindow window)
+            {
+                Window = window;
+            }
+
+            public NSWindow Window { get; private set; }
+            public volatile bool Done;
+            public nint Response;
+
+            public void End(nint response)
+            {
+                if (Done)
+                {
+                    return;
+                }
+
+                Response = response;
+                Done = true;
+            }
+        }
+    }
+}

@@ -238,6 +238,7 @@ namespace AppKit
             }
 
             _terminated = true;
+            Running = false;
             MainQueue.Wake();
         }
 

@@ -10,7 +10,6 @@ using SelmeNex.Domain.Interfaces;
 using SelmeNex.Domain.Services.Application;
 using SelmeNex.Domain.Services.Application.App;
 using SelmeNex.Domain.Services.Browser;
-using SelmeNex.Domain.Services.Injection;
 using Rxns;
 
 namespace SelmeNex.Maui.App;

@@ -6,7 +6,6 @@ using SelmeNex.App;
 using SelmeNex.Domain.Services.Application;
 using SelmeNex.Domain.Services.Application.App;
 using SelmeNex.Domain.Services.Application.Remote;
-using SelmeNex.Domain.Services.Injection;
 using System;
 using System.Reactive;
 using System.Reactive.Linq;

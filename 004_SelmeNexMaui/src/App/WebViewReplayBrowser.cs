@@ -50,6 +50,7 @@ namespace SelmeNex.Maui.App
         public IObservable<ExitType> OnClosed => _onClosed;
         public IObservable<bool> IsLoading => _isLoading;
         public IObservable<string> Address => _address;
+        public IObservable<string> OnNetworkError => _errors.Select(e => e.Message);
 
         public WebViewReplayBrowser(WebView webView, ICleanCacheManager cleanCache, IProfileManager profile,
             IReplayUIThread uiThread, IReplayAppConsts replayAppConsts, JSFixZoomHack jSFixZoomHack)
@@ -146,6 +147,12 @@ namespace SelmeNex.Maui.App
         {
             Logger.LogDebug("zooming not implemented yet for Xamarin");
             return default(Unit).ToObservable();
+        }
+
+        public IDisposable SetNetworkThrottling(bool offline = false, int latency = 0, int download = 0, int upload = 0)
+        {
+            Logger.LogDebug("network throttling not implemented yet for Xamarin");
+            return Disposable.Empty;
         }
 
         public void Init(string[] args)

@@ -72,7 +72,7 @@ namespace SelmeNex.AppForms.Eto
                     // The extract check runs only when the browser is on the start page and the
                     // typed text is exactly "extract". Elsewhere, or with any other text, the
                     // entered password is accepted without looking for a package.
-                    if (((IReplayBrowser)browser).Address.Value() == consts.IndexHtml &&
+                    if (browser.Address.Value() == consts.IndexHtml &&
                         passwordTextbox.Text == "extract")
                     {
                         result = CheckPackageExist();

@@ -57,7 +57,7 @@ namespace SelmeNex.macOS
     {
       var cancel = new CancellationTokenSource();
 
-      var cancelSub = CatchAndLogErrors(Rxn.MakeReliable(
+      var cancelSub = Logger.CatchAndLogErrors(Rxn.MakeReliable(
         () => processes.GetNewProcesses().Do(p => 
         {
           Logger.LogDebug("Saw proc: " + p.Name);
@@ -82,7 +82,7 @@ namespace SelmeNex.macOS
         }
       });
 
-      var spawnNew = CatchAndLogErrors(Rxn.Then(TimeSpan.FromMilliseconds(500), true, spawnLoop).Do(_ =>
+      var spawnNew = Logger.CatchAndLogErrors(Rxn.Then(TimeSpan.FromMilliseconds(500), true, spawnLoop).Do(_ =>
       {
         Logger.LogDebug("Spawning");
 
@@ -91,7 +91,7 @@ namespace SelmeNex.macOS
 
       // After five seconds, spawning stops. The watcher is disposed one second later, so it can
       // still catch the last spawns.
-      CatchAndLogErrors(Rxn.Then(TimeSpan.FromSeconds(5), false).Do(_ =>
+      Logger.CatchAndLogErrors(Rxn.Then(TimeSpan.FromSeconds(5), false).Do(_ =>
       {
         Logger.LogDebug("Canceling");
 

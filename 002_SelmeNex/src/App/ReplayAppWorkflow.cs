@@ -310,7 +310,7 @@ namespace SelmeNex.App
             // contributes the StartWith config.
             if (ReplayApp.DEBUG_EnableAutoUpdate == false) return Rxn.Empty<string>();
             return updateMgr.CheckForFailedUpdate()
-                            .Where(failedPath => failedPath.IsNullOrWhiteSpace())
+                            .Where(failedPath => !failedPath.IsNullOrWhiteSpace())
                             .SelectMany(failedPath => browser.NavigateTo("http://localhost:8886/update.html")
                                                              .Do(p =>
                                                              {

@@ -168,11 +168,11 @@ namespace SelmeNex.AppForms
 
         public void ShowInfo(string title, string message)
         {
-            _uiFactory.ShowInfo(title, message);
+            _uiFactory.ShowInfo(title, message).CatchAndLogErrors();
         }
         public void ShowAlert(string title, string message)
         {
-            _uiFactory.ShowAlert(title,message);
+            _uiFactory.ShowAlert(title,message).CatchAndLogErrors();
         }
         #endregion
     }

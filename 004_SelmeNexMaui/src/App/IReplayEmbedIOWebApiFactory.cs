@@ -9,5 +9,4 @@ namespace SelmeNex.Maui.App;
 public interface IReplayEmbedIOWebApiFactory
 {
     IObservable<WebServer> Create(string url, params IWebModule[] api);
-    IObservable<WebServer> CreateWith(string url, params IWebModule[] api);
 }

@@ -2,6 +2,7 @@ using System;
 using System.Reactive.Disposables;
 using Autofac;
 using SelmeNex.App.App.Browser;
+using SelmeNex.App.Remote;
 using SelmeNex.Domain.Interfaces;
 using SelmeNex.Domain.Services.Application;
 using SelmeNex.Domain.Services.Application.App;
@@ -28,7 +29,7 @@ public class MobileBrowserModule : AppModule
         cb.RegisterType<WebViewBrowserFactory>()
             .AsImplementedInterfaces()
             .SingleInstance();
-        cb.RegisterType<ImmediateThread>()
+        cb.RegisterType<NoUIThread>()
             .AsImplementedInterfaces()
             .SingleInstance();
         cb.RegisterType<HeadlessSplashScreen>()

@@ -17,9 +17,14 @@ namespace Foundation
         static readonly Queue<Action> _items = new Queue<Action>();
         static Thread _mainThread;
 
+        /// <summary>
+        /// As NSApplication.Init does under Xamarin.Mac, the main thread also gets a
+        /// SynchronizationContext that posts to this queue.
+        /// </summary>
         public static void MarkMainThread()
         {
             _mainThread = Thread.CurrentThread;
+            SynchronizationContext.SetSynchronizationContext(new MainQueueSynchronizationContext());
         }
 
         public static bool HasMainThread
@@ -152,6 +157,27 @@ namespace Foundation
             {
                 Monitor.PulseAll(_gate);
             }
+        }
+    }
+
+    /// <summary>
+    /// The main thread's SynchronizationContext: Post queues on the main thread, Send runs there and waits.
+    /// </summary>
+    internal class MainQueueSynchronizationContext : SynchronizationContext
+    {
+        public override void Post(SendOrPostCallback d, object state)
+        {
+            MainQueue.Post(() => d(state));
+        }
+
+        public override void Send(SendOrPostCallback d, object state)
+        {
+            MainQueue.Invoke(() => d(state));
+        }
+
+        public override SynchronizationContext CreateCopy()
+        {
+            return this;
         }
     }
 }

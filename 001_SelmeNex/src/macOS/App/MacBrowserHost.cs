@@ -188,7 +188,7 @@ public class MacBrowserHost : Xamarin.Forms.Platform.iOS.WkWebViewReplayBrowser,
         // not the raw signal.
         return _foregroundDetector.BufferFirstLast(TimeSpan.FromSeconds(0.1))
             .Do(change=>Logger.LogDebug($"{change}",$"FOREGROUND")).If(c=> !c && !ReplayLockdownIntegrityManager.TemporaryByPass, 
-            c=>Logger.CatchAndLogErrors(_uiThread.InvokeOnUiThread("LSS",()=>MakeMainWindowFullScreen(true)))).Select(i=>IsForegroundWindow);
+            c=>Logger.CatchAndLogErrors(_ui.InvokeOnUiThread("LSS",()=>MakeMainWindowFullScreen(true)))).Select(i=>IsForegroundWindow);
     }
 
     private void RecaptureFullScreenRegardlessIfEnabled(NSWindow window)
@@ -218,8 +218,10 @@ public class MacBrowserHost : Xamarin.Forms.Platform.iOS.WkWebViewReplayBrowser,
         return Rxn.Create(o =>
         {
             IDisposable actionTimeout = null;
+            Action success = null;
+            Action<Exception> fail = null;
 
-            var success = new Action(() =>
+            success = new Action(() =>
             {
                 actionTimeout.Dispose();
                 MainWindow.DidFailToEnterFullScreen -= ManualFullScreenDidFail;
@@ -229,7 +231,7 @@ public class MacBrowserHost : Xamarin.Forms.Platform.iOS.WkWebViewReplayBrowser,
                 o.OnCompleted();
             });
             
-            Action<Exception> fail = e =>
+            fail = e =>
             {
                 actionTimeout.Dispose();
                 MainWindow.DidFailToEnterFullScreen -= ManualFullScreenDidFail;
@@ -337,7 +339,9 @@ public class MacBrowserHost : Xamarin.Forms.Platform.iOS.WkWebViewReplayBrowser,
         return Rxn.Create(o =>
         {
             IDisposable actionTimeout = null;
-            var success = new Action(() =>
+            Action success = null;
+            Action<Exception> fail = null;
+            success = new Action(() =>
             {
                 actionTimeout.Dispose();
                 MainWindow.DidFailToExitFullScreen += ManualNormalScreenDidFail;
@@ -346,7 +350,7 @@ public class MacBrowserHost : Xamarin.Forms.Platform.iOS.WkWebViewReplayBrowser,
                 o.OnCompleted();
             });
 
-            Action<Exception> fail = e =>
+            fail = e =>
             {
                 actionTimeout.Dispose();
                 MainWindow.DidFailToExitFullScreen -= ManualNormalScreenDidFail;

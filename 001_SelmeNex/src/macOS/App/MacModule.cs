@@ -21,7 +21,7 @@ namespace SelmeNex.macOS.App
 {
     public class MacModule : AppModule
     {
-        public override string Name => nameof(MacReplay);
+        public override string Name => nameof(MacReplayApp);
 
         public override IDisposable Start(IContainer container, bool wasRestartedToCompleteOperation, bool shouldCleanCurrent, string[] args)
         {
@@ -87,16 +87,6 @@ namespace SelmeNex.macOS.App
                 var c = r.Resolve<IComponentContext>();
                 var ui = c.Resolve<IReplayUIThread>();
                 return FixFullscreenLockdownHidingModal(new EtoUnlockForm(c.Resolve<IReplayAppConsts>(), c.Resolve<IReplayApp>(), c.Resolve<IBrowserApiHost>(), c.Resolve<IPasswordService>()), ui);
-            }).AsSelf().InstancePerDependency();
-
-            cb.Register((r) =>
-            {
-                var c = r.Resolve<IComponentContext>();
-                return FixFullscreenLockdownHidingModal(new EtoImportForm(
-                    c.Resolve<IImportWorkflow>(),
-                    c.Resolve<IReplayAppConsts>(),
-                    c.Resolve<IReplayUIDialogFactory>(),
-                    c.Resolve<IReplayUIThread>()), c.Resolve<IReplayUIThread>());
             }).AsSelf().InstancePerDependency();
 
             cb.Register((r) =>

@@ -11,7 +11,7 @@ public class MacProhibitedProcesses : IProhibitedProcesses
         )
     {
         Exclusions = macSpecificProcesses
-                        .Concat(new ReplayProhibitedProcesses().Exclusions)
+                        .Concat(new NoProhbitedProcess().Exclusions)
                         .Concat(@"com.atomi.activepresenter
             com.apowersoft.ScreenRecorder
             com.apowersoft.MacApowerREC

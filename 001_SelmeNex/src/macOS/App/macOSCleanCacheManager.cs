@@ -1,4 +1,5 @@
 using SelmeNex.Domain.Interfaces;
+using SelmeNex.Domain.Services.Application;
 using Rxns;
 using WebKit;
 

@@ -74,7 +74,7 @@ namespace Xamarin.Forms.Platform.iOS
       
       // The reported URL is whatever the web view currently shows, not one taken from the failed
       // navigation.
-      _renderer.SendNavigated(new WebNavigatedEventArgs(_lastEvent, new UrlWebViewSource {Url = url}, url, WebNavigationResult.Failure));
+      SendNavigated(new WebNavigatedEventArgs(_lastEvent, new UrlWebViewSource {Url = url}, url, WebNavigationResult.Failure));
     }
 
     public override void DidFailProvisionalNavigation(
@@ -84,7 +84,7 @@ namespace Xamarin.Forms.Platform.iOS
     {
       var url = GetCurrentUrl();
       
-      _renderer.SendNavigated(new WebNavigatedEventArgs(_lastEvent, new UrlWebViewSource {Url = url}, url, WebNavigationResult.Failure));
+      SendNavigated(new WebNavigatedEventArgs(_lastEvent, new UrlWebViewSource {Url = url}, url, WebNavigationResult.Failure));
     }
 
     public override void DidFinishNavigation(WKWebView webView, WKNavigation navigation)
@@ -100,7 +100,7 @@ namespace Xamarin.Forms.Platform.iOS
         return;
 
       var args = new WebNavigatedEventArgs(_lastEvent, url, url, WebNavigationResult.Success);
-      _renderer.SendNavigated(args);
+      SendNavigated(args);
     }
 
     public override void DidStartProvisionalNavigation(WKWebView webView, WKNavigation navigation)
@@ -192,7 +192,7 @@ namespace Xamarin.Forms.Platform.iOS
             {
               // A non-empty result means the page has to be reopened at another address for the
               // zoom fix. The current navigation is cancelled and replaced with that one.
-              var newUrl = _renderer._zoomHack.ShouldRedirectForZoomFix(lastUrl, webView.Url.AbsoluteString);
+              var newUrl = _renderer._zoomHack.ShouldRedirectForZoomFix(lastUrl, webView.Url?.AbsoluteString);
 
               if (newUrl.IsNullOrWhitespace())
               {

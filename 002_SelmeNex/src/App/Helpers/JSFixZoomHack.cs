@@ -126,7 +126,7 @@ namespace SelmeNex.App.Helpers
 
             var zoomSyntax = GetZoomSyntax (lastUrl);
 
-            if (ReplayApp.Platform == ReplayPlatform.windows && lastUrl.BasicallyContains("zoom=Infinity") && lastUrl.Contains("#"))
+            if (ReplayApp.Platform == ReplayPlatform.Windows && lastUrl.BasicallyContains("zoom=Infinity") && lastUrl.Contains("#"))
             {
                 lastUrl = lastUrl.Substring(0, lastUrl.LastIndexOf("#"));
             }

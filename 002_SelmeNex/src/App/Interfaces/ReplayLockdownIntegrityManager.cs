@@ -170,7 +170,7 @@ namespace SelmeNex.App.Interfaces
                         blackOutScreen = () => _host.BlackoutScreen()
                            .Select(blackedOutMainScreen =>
                            {
-                               if (ReplayApp.Platform == ReplayPlatform.windows)
+                               if (ReplayApp.Platform == ReplayPlatform.Windows)
                                {
                                    // On Windows, the blacked-out window becomes the owner of
                                    // dialogs, so the alert appears above it.

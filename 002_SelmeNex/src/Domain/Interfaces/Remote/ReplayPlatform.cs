@@ -13,7 +13,6 @@ namespace SelmeNex.Domain.Interfaces.Remote
         iPadOS,
         ChromeOS,
         PWA,
-        windows = Windows,
         Desktop = MacOS
     }
 }

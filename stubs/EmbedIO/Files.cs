@@ -35,8 +35,6 @@ namespace EmbedIO.Files
 
         public bool IsDirectory { get; private set; }
 
-        public bool IsFile => !IsDirectory;
-
         public string Path { get; private set; }
 
         public string Name { get; private set; }

@@ -21,8 +21,6 @@ namespace EmbedIO
         /// </summary>
         string RequestedPath { get; }
 
-        bool IsHandled { get; }
-
         void SetHandled();
     }
 

@@ -28,13 +28,6 @@ namespace Rssdp
         public string Address { get; set; }
         public int Port { get; set; }
 
-        public async Task<IEnumerable<DiscoveredSsdpDevice>> SearchAsync(string searchTarget, TimeSpan searchWaitTime)
-        {
-            var found = new List<DiscoveredSsdpDevice>();
-            await SearchAsync(searchTarget, searchWaitTime, found.Add, CancellationToken.None);
-            return found;
-        }
-
         /// <summary>
         /// Calls onDevice for each response as it arrives, until the wait time ends or the token is
         /// cancelled.

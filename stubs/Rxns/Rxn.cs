@@ -109,11 +109,6 @@ namespace Rxns
             return Create(func);
         }
 
-        public static IObservable<Unit> DfrCreate(Action action)
-        {
-            return Create(action);
-        }
-
         public static IObservable<T> DfrCreate<T>(Func<IObserver<T>, IDisposable> subscribe)
         {
             return Create(subscribe);

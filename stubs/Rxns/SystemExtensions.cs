@@ -67,15 +67,6 @@ namespace System
             return TaskObservableExtensions.ToObservable(task);
         }
 
-        /// <summary>
-        /// Emits the task's result when it finishes, or its error. See the Task overload about the
-        /// last parameter.
-        /// </summary>
-        public static IObservable<T> ToObservable<T>(this Task<T> task, bool rankAfterReactive = true)
-        {
-            return TaskObservableExtensions.ToObservable(task);
-        }
-
         public static bool BasicallyEquals(this string str, string other)
         {
             return string.Equals(str, other, StringComparison.OrdinalIgnoreCase);

@@ -8,8 +8,6 @@ namespace CoreFoundation
 {
     public enum CFRunLoopExitReason
     {
-        Finished = 1,
-        Stopped = 2,
         TimedOut = 3,
         HandledSource = 4
     }

@@ -6,16 +6,10 @@ namespace CoreGraphics
 {
     public struct CGPoint
     {
-        public static readonly CGPoint Empty = new CGPoint(0, 0);
-
         public CGPoint(NFloat x, NFloat y)
         {
             X = x;
             Y = y;
-        }
-
-        public CGPoint(double x, double y) : this((NFloat)x, (NFloat)y)
-        {
         }
 
         public NFloat X { get; set; }
@@ -29,16 +23,10 @@ namespace CoreGraphics
 
     public struct CGSize
     {
-        public static readonly CGSize Empty = new CGSize(0, 0);
-
         public CGSize(NFloat width, NFloat height)
         {
             Width = width;
             Height = height;
-        }
-
-        public CGSize(double width, double height) : this((NFloat)width, (NFloat)height)
-        {
         }
 
         public NFloat Width { get; set; }
@@ -66,19 +54,10 @@ namespace CoreGraphics
         {
         }
 
-        public CGRect(CGPoint location, CGSize size) : this(location.X, location.Y, size.Width, size.Height)
-        {
-        }
-
         public NFloat X { get; set; }
         public NFloat Y { get; set; }
         public NFloat Width { get; set; }
         public NFloat Height { get; set; }
-
-        public CGPoint Location
-        {
-            get { return new CGPoint(X, Y); }
-        }
 
         public CGSize Size
         {

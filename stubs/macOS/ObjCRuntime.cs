@@ -17,11 +17,6 @@ namespace ObjCRuntime
             _handle = handle;
         }
 
-        public IntPtr Handle
-        {
-            get { return _handle; }
-        }
-
         public static implicit operator IntPtr(NativeHandle value)
         {
             return value._handle;

@@ -69,11 +69,6 @@ namespace Eto.Mac.Forms
 
         public DialogResult Result { get; private set; }
 
-        public bool IsAnswered
-        {
-            get { return _answered.IsSet; }
-        }
-
         /// <summary>
         /// The oldest unanswered prompt, waiting up to the timeout for one to open; null if none did.
         /// </summary>

@@ -8,55 +8,37 @@ namespace AppKit
     public enum NSApplicationTerminateReply : ulong
     {
         Cancel = 0,
-        Now = 1,
-        Later = 2
+        Now = 1
     }
 
     [Flags]
     public enum NSApplicationPresentationOptions : ulong
     {
         Default = 0,
-        AutoHideDock = 1 << 0,
         HideDock = 1 << 1,
-        AutoHideMenuBar = 1 << 2,
         HideMenuBar = 1 << 3,
         DisableAppleMenu = 1 << 4,
         DisableProcessSwitching = 1 << 5,
         DisableForceQuit = 1 << 6,
-        DisableSessionTermination = 1 << 7,
         DisableHideApplication = 1 << 8,
-        DisableMenuBarTransparency = 1 << 9,
-        FullScreen = 1 << 10,
         AutoHideToolbar = 1 << 11
     }
 
     [Flags]
     public enum NSApplicationActivationOptions : ulong
     {
-        ActivateAllWindows = 1,
-        ActivateIgnoringOtherWindows = 2
+        ActivateAllWindows = 1
     }
 
     public enum NSModalResponse : long
     {
-        OK = 1,
         Cancel = 0,
-        Stop = -1000,
-        Abort = -1001,
-        Continue = -1002
+        Abort = -1001
     }
 
     public class NSResponder : NSObject
     {
         public virtual NSMenu Menu { get; set; }
-
-        public virtual void KeyDown(NSEvent theEvent)
-        {
-        }
-
-        public virtual void KeyUp(NSEvent theEvent)
-        {
-        }
     }
 
     /// <summary>
@@ -106,7 +88,7 @@ namespace AppKit
 
     /// <summary>
     /// The application. Main runs the main-thread queue until Terminate; windows register themselves
-    /// here; SendEvent passes events through the local monitors to the key window.
+    /// here; SendEvent passes events to the local monitors.
     /// </summary>
     public class NSApplication : NSResponder
     {
@@ -202,17 +184,6 @@ namespace AppKit
             get { return Windows; }
         }
 
-        public NSWindow ModalWindow
-        {
-            get
-            {
-                lock (_modalSessions)
-                {
-                    return _modalSessions.Count == 0 ? null : _modalSessions[_modalSessions.Count - 1].Window;
-                }
-            }
-        }
-
         /// <summary>
         /// Asks the delegate; when it answers Now, calls WillTerminate and ends Main. Cancel (and Later,
         /// which nothing here answers) leave the app running. Off the main thread, the request is posted.
@@ -267,87 +238,21 @@ namespace AppKit
             });
         }
 
-        public void Deactivate()
-        {
-            MainQueue.Invoke(() =>
-            {
-                if (!Active)
-                {
-                    return;
-                }
-
-                Active = false;
-                var key = KeyWindow;
-                if (key != null)
-                {
-                    key.RaiseDidResignKey();
-                }
-
-                var appDelegate = Delegate;
-                if (appDelegate != null)
-                {
-                    appDelegate.DidResignActive(NSNotification.FromName("NSApplicationDidResignActiveNotification", this));
-                }
-            });
-        }
-
-        public void Hide(NSObject sender)
-        {
-            MainQueue.Invoke(() =>
-            {
-                if (Hidden)
-                {
-                    return;
-                }
-
-                Deactivate();
-                Hidden = true;
-                var appDelegate = Delegate;
-                if (appDelegate != null)
-                {
-                    appDelegate.DidHide(NSNotification.FromName("NSApplicationDidHideNotification", this));
-                }
-            });
-        }
-
-        public void Unhide(NSObject sender)
-        {
-            MainQueue.Invoke(() =>
-            {
-                if (!Hidden)
-                {
-                    return;
-                }
-
-                Hidden = false;
-                var appDelegate = Delegate;
-                if (appDelegate != null)
-                {
-                    appDelegate.DidUnhide(NSNotification.FromName("NSApplicationDidUnhideNotification", this));
-                }
-            });
-        }
-
         /// <summary>
-        /// Dispatches an event on the main thread: the local monitors see it first (a monitor answering
-        /// null swallows it), then the key window gets what is left.
+        /// Dispatches an event on the main thread to the local monitors (a monitor answering null
+        /// swallows it).
         /// </summary>
         public virtual void SendEvent(NSEvent theEvent)
         {
             MainQueue.Invoke(() =>
             {
-                var remaining = NSEvent.RunLocalMonitors(theEvent);
-                var key = KeyWindow;
-                if (remaining != null && key != null)
-                {
-                    key.SendEvent(remaining);
-                }
+                NSEvent.RunLocalMonitors(theEvent);
             });
         }
 
         /// <summary>
-        /// Shows the window and runs the main-thread queue until StopModal / AbortModal, the window
-        /// closes or the app terminates.
+        /// Shows the window and runs the main-thread queue until the window closes or the app
+        /// terminates.
         /// </summary>
         public nint RunModalForWindow(NSWindow theWindow)
         {
@@ -378,29 +283,6 @@ namespace AppKit
             }
 
             return session.Response;
-        }
-
-        public void StopModal()
-        {
-            StopModalWithCode((nint)(long)NSModalResponse.Stop);
-        }
-
-        public void StopModalWithCode(nint returnCode)
-        {
-            lock (_modalSessions)
-            {
-                if (_modalSessions.Count > 0)
-                {
-                    _modalSessions[_modalSessions.Count - 1].End(returnCode);
-                }
-            }
-
-            MainQueue.Wake();
-        }
-
-        public void AbortModal()
-        {
-            StopModalWithCode((nint)(long)NSModalResponse.Abort);
         }
 
         internal void AddWindow(NSWindow window)

@@ -8,34 +8,23 @@ namespace AppKit
 {
     public enum NSEventType : ulong
     {
-        KeyDown = 10,
-        KeyUp = 11,
-        FlagsChanged = 12,
-        Pressure = 34
+        KeyDown = 10
     }
 
     [Flags]
     public enum NSEventMask : ulong
     {
         KeyDown = 1UL << 10,
-        KeyUp = 1UL << 11,
-        FlagsChanged = 1UL << 12,
-        PressureMask = 1UL << 34,
-        AnyEvent = ulong.MaxValue
+        PressureMask = 1UL << 34
     }
 
     [Flags]
     public enum NSEventModifierMask : ulong
     {
-        AlphaShiftKeyMask = 1 << 16,
         ShiftKeyMask = 1 << 17,
         ControlKeyMask = 1 << 18,
         AlternateKeyMask = 1 << 19,
-        CommandKeyMask = 1 << 20,
-        NumericPadKeyMask = 1 << 21,
-        HelpKeyMask = 1 << 22,
-        FunctionKeyMask = 1 << 23,
-        DeviceIndependentModifierFlagsMask = 0xffff0000
+        CommandKeyMask = 1 << 20
     }
 
     public delegate NSEvent LocalEventHandler(NSEvent theEvent);
@@ -53,13 +42,7 @@ namespace AppKit
         }
 
         public NSEventType Type { get; private set; }
-        public CGPoint LocationInWindow { get; private set; }
         public NSEventModifierMask ModifierFlags { get; private set; }
-        public double Timestamp { get; private set; }
-        public nint WindowNumber { get; private set; }
-        public string Characters { get; private set; }
-        public string CharactersIgnoringModifiers { get; private set; }
-        public bool IsARepeat { get; private set; }
         public ushort KeyCode { get; private set; }
 
         /// <summary>
@@ -69,13 +52,7 @@ namespace AppKit
         {
             var result = new NSEvent();
             result.Type = type;
-            result.LocationInWindow = location;
             result.ModifierFlags = flags;
-            result.Timestamp = time;
-            result.WindowNumber = wunum;
-            result.Characters = keys;
-            result.CharactersIgnoringModifiers = ukeys;
-            result.IsARepeat = isARepeat;
             result.KeyCode = code;
             return result;
         }
@@ -93,14 +70,6 @@ namespace AppKit
             }
 
             return monitor;
-        }
-
-        public static void RemoveMonitor(NSObject eventMonitor)
-        {
-            lock (_monitors)
-            {
-                _monitors.Remove(eventMonitor as Monitor);
-            }
         }
 
         /// <summary>

@@ -15,11 +15,6 @@ namespace AppKit
         Closable = 1 << 1,
         Miniaturizable = 1 << 2,
         Resizable = 1 << 3,
-        Utility = 1 << 4,
-        DocModal = 1 << 6,
-        NonactivatingPanel = 1 << 7,
-        UnifiedTitleAndToolbar = 1 << 12,
-        Hud = 1 << 13,
         FullScreenWindow = 1 << 14,
         FullSizeContentView = 1 << 15
     }
@@ -27,44 +22,25 @@ namespace AppKit
     public enum NSWindowLevel : long
     {
         Normal = 0,
-        Floating = 3,
-        ModalPanel = 8,
-        MainMenu = 24,
-        Status = 25,
-        PopUpMenu = 101,
         ScreenSaver = 1000
     }
 
     [Flags]
     public enum NSWindowCollectionBehavior : ulong
     {
-        Default = 0,
         CanJoinAllSpaces = 1 << 0,
-        MoveToActiveSpace = 1 << 1,
-        Managed = 1 << 2,
-        Transient = 1 << 3,
-        Stationary = 1 << 4,
-        ParticipatesInCycle = 1 << 5,
-        IgnoresCycle = 1 << 6,
         FullScreenPrimary = 1 << 7,
         FullScreenAuxiliary = 1 << 8,
-        FullScreenNone = 1 << 9,
-        FullScreenAllowsTiling = 1 << 11,
         FullScreenDisallowsTiling = 1 << 12
     }
 
     public enum NSWindowAnimationBehavior : long
     {
-        Default = 0,
-        None = 2,
-        DocumentWindow = 3,
-        UtilityWindow = 4,
-        AlertPanel = 5
+        None = 2
     }
 
     public enum NSWindowTitleVisibility : long
     {
-        Visible = 0,
         Hidden = 1
     }
 
@@ -77,20 +53,16 @@ namespace AppKit
 
     public enum NSWindowSharingType : ulong
     {
-        None = 0,
-        ReadOnly = 1,
-        ReadWrite = 2
+        None = 0
     }
 
     public enum NSBackingStore : ulong
     {
-        Retained = 0,
-        Nonretained = 1,
         Buffered = 2
     }
 
     /// <summary>
-    /// The displays. There is one 1440x900 screen unless a caller sets others with SetScreens.
+    /// The displays. There is one 1440x900 screen.
     /// </summary>
     public class NSScreen : NSObject
     {
@@ -121,28 +93,6 @@ namespace AppKit
                 {
                     return _screens[0];
                 }
-            }
-        }
-
-        /// <summary>
-        /// Stand-in only: replaces the displays with one screen per frame (the first is the main one).
-        /// </summary>
-        public static void SetScreens(params CGRect[] frames)
-        {
-            if (frames == null || frames.Length == 0)
-            {
-                throw new ArgumentException("At least one screen is needed", nameof(frames));
-            }
-
-            var screens = new NSScreen[frames.Length];
-            for (var i = 0; i < frames.Length; i++)
-            {
-                screens[i] = new NSScreen(frames[i]);
-            }
-
-            lock (_gate)
-            {
-                _screens = screens;
             }
         }
 
@@ -272,11 +222,6 @@ namespace AppKit
             Frame = frameRect;
         }
 
-        public virtual void SetFrame(CGRect frameRect, bool display, bool animate)
-        {
-            Frame = frameRect;
-        }
-
         /// <summary>
         /// Centres the window on its screen.
         /// </summary>
@@ -329,20 +274,9 @@ namespace AppKit
             }
         }
 
-        public virtual void OrderFront(NSObject sender)
-        {
-            IsVisible = true;
-        }
-
         public virtual void OrderFrontRegardless()
         {
             IsVisible = true;
-        }
-
-        public virtual void OrderOut(NSObject sender)
-        {
-            IsVisible = false;
-            ResignKeyIfKey();
         }
 
         public virtual void Close()
@@ -384,30 +318,6 @@ namespace AppKit
                 StyleMask &= ~NSWindowStyle.FullScreenWindow;
                 Frame = _frameBeforeFullScreen;
                 MainQueue.Post(() => Raise(DidExitFullScreen));
-            }
-        }
-
-        /// <summary>
-        /// Ends a sheet attached to this window, raising DidEndSheet.
-        /// </summary>
-        public virtual void EndSheet(NSWindow sheet)
-        {
-            sheet.OrderOut(this);
-            Raise(DidEndSheet);
-        }
-
-        /// <summary>
-        /// Passes key events to KeyDown / KeyUp.
-        /// </summary>
-        public virtual void SendEvent(NSEvent theEvent)
-        {
-            if (theEvent.Type == NSEventType.KeyDown)
-            {
-                KeyDown(theEvent);
-            }
-            else if (theEvent.Type == NSEventType.KeyUp)
-            {
-                KeyUp(theEvent);
             }
         }
 

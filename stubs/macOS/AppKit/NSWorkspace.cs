@@ -217,7 +217,6 @@ namespace AppKit
     public class NSPasteboard : NSObject
     {
         static readonly NSPasteboard _generalPasteboard = new NSPasteboard();
-        static readonly NSString _typeString = new NSString("public.utf8-plain-text");
 
         readonly Dictionary<string, string> _contents = new Dictionary<string, string>();
         nint _changeCount;
@@ -231,33 +230,6 @@ namespace AppKit
             get { return _generalPasteboard; }
         }
 
-        public static NSString NSPasteboardTypeString
-        {
-            get { return _typeString; }
-        }
-
-        public nint ChangeCount
-        {
-            get
-            {
-                lock (_contents)
-                {
-                    return _changeCount;
-                }
-            }
-        }
-
-        public string[] Types
-        {
-            get
-            {
-                lock (_contents)
-                {
-                    return new List<string>(_contents.Keys).ToArray();
-                }
-            }
-        }
-
         public nint ClearContents()
         {
             lock (_contents)
@@ -265,24 +237,6 @@ namespace AppKit
                 _contents.Clear();
                 _changeCount++;
                 return _changeCount;
-            }
-        }
-
-        public bool SetStringForType(string str, string type)
-        {
-            lock (_contents)
-            {
-                _contents[type] = str;
-                return true;
-            }
-        }
-
-        public string GetStringForType(string type)
-        {
-            lock (_contents)
-            {
-                string value;
-                return _contents.TryGetValue(type, out value) ? value : null;
             }
         }
     }
@@ -296,11 +250,6 @@ namespace AppKit
         public uint TypeCodeValue
         {
             get { return 0; }
-        }
-
-        public string StringValue
-        {
-            get { return null; }
         }
     }
 

@@ -11,10 +11,7 @@ namespace AppKit
 {
     public enum NSImageScale : ulong
     {
-        ProportionallyDown = 0,
-        AxesIndependently = 1,
-        None = 2,
-        ProportionallyUpOrDown = 3
+        ProportionallyDown = 0
     }
 
     public enum NSBezelStyle : ulong
@@ -41,17 +38,6 @@ namespace AppKit
         public virtual CALayer Layer { get; set; }
         public virtual NSShadow Shadow { get; set; }
         public virtual NSView Superview { get; private set; }
-
-        public virtual NSView[] Subviews
-        {
-            get
-            {
-                lock (_subviews)
-                {
-                    return _subviews.ToArray();
-                }
-            }
-        }
 
         public virtual void AddSubview(NSView aView)
         {
@@ -104,28 +90,11 @@ namespace AppKit
         public virtual void SizeToFit()
         {
         }
-
-        /// <summary>
-        /// Plays a user's click: raises Activated when the control is enabled.
-        /// </summary>
-        public virtual void PerformClick(NSObject sender)
-        {
-            var activated = Activated;
-            if (Enabled && activated != null)
-            {
-                activated(this, EventArgs.Empty);
-            }
-        }
     }
 
     public class NSButton : NSControl
     {
         public NSButton()
-        {
-            Title = "";
-        }
-
-        public NSButton(CGRect frameRect) : base(frameRect)
         {
             Title = "";
         }
@@ -238,11 +207,6 @@ namespace AppKit
         public virtual NSMenuItem[] Items
         {
             get { return _items.ToArray(); }
-        }
-
-        public virtual void AddItem(NSMenuItem newItem)
-        {
-            _items.Add(newItem);
         }
 
         public virtual NSMenuItem ItemWithTitle(string title)

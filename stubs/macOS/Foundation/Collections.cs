@@ -64,21 +64,9 @@ namespace Foundation
             _items = new HashSet<TKey>(objs);
         }
 
-        public nuint Count
-        {
-            get { return (nuint)_items.Count; }
-        }
-
         public bool Contains(TKey obj)
         {
             return _items.Contains(obj);
-        }
-
-        public TKey[] ToArray()
-        {
-            var result = new TKey[_items.Count];
-            _items.CopyTo(result);
-            return result;
         }
     }
 
@@ -90,44 +78,6 @@ namespace Foundation
         {
         }
 
-        public static NSDictionary FromObjectAndKey(NSObject obj, NSObject key)
-        {
-            var result = new NSDictionary();
-            result.Items[key] = obj;
-            return result;
-        }
-
-        public static NSDictionary FromObjectsAndKeys(NSObject[] objects, NSObject[] keys)
-        {
-            var result = new NSDictionary();
-            for (var i = 0; i < keys.Length; i++)
-            {
-                result.Items[keys[i]] = objects[i];
-            }
-
-            return result;
-        }
-
-        public nuint Count
-        {
-            get { return (nuint)Items.Count; }
-        }
-
-        public NSObject[] Keys
-        {
-            get { return new List<NSObject>(Items.Keys).ToArray(); }
-        }
-
-        public NSObject[] Values
-        {
-            get { return new List<NSObject>(Items.Values).ToArray(); }
-        }
-
-        public NSObject this[NSObject key]
-        {
-            get { return ObjectForKey(key); }
-        }
-
         public NSObject this[string key]
         {
             get { return ObjectForKey(new NSString(key)); }
@@ -137,11 +87,6 @@ namespace Foundation
         {
             NSObject value;
             return key != null && Items.TryGetValue(key, out value) ? value : null;
-        }
-
-        public bool ContainsKey(NSObject key)
-        {
-            return key != null && Items.ContainsKey(key);
         }
 
         public IEnumerator<KeyValuePair<NSObject, NSObject>> GetEnumerator()
@@ -172,31 +117,10 @@ namespace Foundation
         {
         }
 
-        public new NSObject this[NSObject key]
-        {
-            get { return ObjectForKey(key); }
-            set { Items[key] = value; }
-        }
-
         public new NSObject this[string key]
         {
             get { return ObjectForKey(new NSString(key)); }
             set { Items[new NSString(key)] = value; }
-        }
-
-        public void Add(NSObject key, NSObject value)
-        {
-            Items[key] = value;
-        }
-
-        public void SetValueForKey(NSObject value, NSString key)
-        {
-            Items[key] = value;
-        }
-
-        public bool Remove(NSObject key)
-        {
-            return Items.Remove(key);
         }
     }
 }

@@ -40,9 +40,7 @@ namespace Foundation
     public enum NSKeyValueObservingOptions : ulong
     {
         New = 1,
-        Old = 2,
-        Initial = 4,
-        Prior = 8
+        Initial = 4
     }
 
     public class NSObservedChange
@@ -67,14 +65,6 @@ namespace Foundation
         public static NSString ChangeNewKey
         {
             get { return _changeNewKey; }
-        }
-
-        /// <summary>
-        /// There are no native objects here, so the handle is Zero.
-        /// </summary>
-        public virtual NativeHandle Handle
-        {
-            get { return NativeHandle.Zero; }
         }
 
         /// <summary>

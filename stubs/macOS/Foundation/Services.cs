@@ -118,95 +118,19 @@ namespace Foundation
             return new NSNotification(name, obj, null);
         }
 
-        public static NSNotification FromName(string name, NSObject obj, NSDictionary userInfo)
-        {
-            return new NSNotification(name, obj, userInfo);
-        }
-
         public string Name { get; private set; }
         public NSObject Object { get; private set; }
         public NSDictionary UserInfo { get; private set; }
     }
 
     /// <summary>
-    /// Delivers posted notifications synchronously, on the posting thread, to matching observers.
+    /// Takes observers; nothing here posts notifications.
     /// </summary>
     public class NSNotificationCenter : NSObject
     {
-        static readonly NSNotificationCenter _defaultCenter = new NSNotificationCenter();
-
-        readonly List<Registration> _observers = new List<Registration>();
-
-        public static NSNotificationCenter DefaultCenter
-        {
-            get { return _defaultCenter; }
-        }
-
         public NSObject AddObserver(NSString aName, Action<NSNotification> notify)
         {
-            return AddObserver(aName, notify, null);
-        }
-
-        public NSObject AddObserver(NSString aName, Action<NSNotification> notify, NSObject fromObject)
-        {
-            var registration = new Registration(aName, notify, fromObject);
-            lock (_observers)
-            {
-                _observers.Add(registration);
-            }
-
-            return registration;
-        }
-
-        public void RemoveObserver(NSObject observer)
-        {
-            lock (_observers)
-            {
-                _observers.Remove(observer as Registration);
-            }
-        }
-
-        public void PostNotificationName(string aName, NSObject anObject)
-        {
-            PostNotification(NSNotification.FromName(aName, anObject));
-        }
-
-        public void PostNotificationName(string aName, NSObject anObject, NSDictionary aUserInfo)
-        {
-            PostNotification(NSNotification.FromName(aName, anObject, aUserInfo));
-        }
-
-        public void PostNotification(NSNotification notification)
-        {
-            List<Registration> targets;
-            lock (_observers)
-            {
-                targets = new List<Registration>(_observers);
-            }
-
-            foreach (var target in targets)
-            {
-                var nameMatches = target.Name == null || target.Name == notification.Name;
-                var objectMatches = target.FromObject == null || target.FromObject == notification.Object;
-                if (nameMatches && objectMatches)
-                {
-                    target.Notify(notification);
-                }
-            }
-        }
-
-        class Registration : NSObject
-        {
-            public Registration(NSString name, Action<NSNotification> notify, NSObject fromObject)
-            {
-                Name = name == null ? null : name.ToString();
-                Notify = notify;
-                FromObject = fromObject;
-            }
-
-            public string Name { get; private set; }
-            public Action<NSNotification> Notify { get; private set; }
-            public NSObject FromObject { get; private set; }
+            return new NSObject();
         }
     }
 

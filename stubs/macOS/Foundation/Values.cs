@@ -6,8 +6,6 @@ namespace Foundation
 {
     public class NSString : NSObject
     {
-        public static readonly NSString Empty = new NSString("");
-
         readonly string _value;
 
         public NSString(string str)
@@ -18,11 +16,6 @@ namespace Foundation
             }
 
             _value = str;
-        }
-
-        public nint Length
-        {
-            get { return _value.Length; }
         }
 
         public override string ToString()
@@ -45,26 +38,11 @@ namespace Foundation
         {
             return str == null ? null : str._value;
         }
-
-        public static explicit operator NSString(string str)
-        {
-            return str == null ? null : new NSString(str);
-        }
     }
 
     public class NSNumber : NSObject
     {
         readonly double _value;
-
-        public NSNumber(int value)
-        {
-            _value = value;
-        }
-
-        public NSNumber(long value)
-        {
-            _value = value;
-        }
 
         public NSNumber(double value)
         {
@@ -74,41 +52,6 @@ namespace Foundation
         public NSNumber(bool value)
         {
             _value = value ? 1 : 0;
-        }
-
-        public static NSNumber FromInt32(int value)
-        {
-            return new NSNumber(value);
-        }
-
-        public static NSNumber FromDouble(double value)
-        {
-            return new NSNumber(value);
-        }
-
-        public static NSNumber FromBoolean(bool value)
-        {
-            return new NSNumber(value);
-        }
-
-        public int Int32Value
-        {
-            get { return (int)_value; }
-        }
-
-        public long Int64Value
-        {
-            get { return (long)_value; }
-        }
-
-        public double DoubleValue
-        {
-            get { return _value; }
-        }
-
-        public bool BoolValue
-        {
-            get { return _value != 0; }
         }
 
         public override string ToString()
@@ -142,19 +85,9 @@ namespace Foundation
             get { return new NSDate(DateTime.SpecifyKind(DateTime.MinValue, DateTimeKind.Utc)); }
         }
 
-        public static NSDate Now
-        {
-            get { return new NSDate(DateTime.UtcNow); }
-        }
-
         public static explicit operator DateTime(NSDate date)
         {
             return date._utc;
-        }
-
-        public static explicit operator NSDate(DateTime date)
-        {
-            return new NSDate(date.Kind == DateTimeKind.Unspecified ? DateTime.SpecifyKind(date, DateTimeKind.Utc) : date.ToUniversalTime());
         }
 
         public override string ToString()
@@ -165,27 +98,6 @@ namespace Foundation
 
     public class NSData : NSObject
     {
-        readonly byte[] _bytes;
-
-        NSData(byte[] bytes)
-        {
-            _bytes = bytes;
-        }
-
-        public static NSData FromArray(byte[] buffer)
-        {
-            return new NSData((byte[])buffer.Clone());
-        }
-
-        public nuint Length
-        {
-            get { return (nuint)_bytes.Length; }
-        }
-
-        public byte[] ToArray()
-        {
-            return (byte[])_bytes.Clone();
-        }
     }
 
     public class NSError : NSObject
@@ -193,20 +105,11 @@ namespace Foundation
         public static readonly NSString NSUrlErrorDomain = new NSString("NSURLErrorDomain");
         public static readonly NSString CocoaErrorDomain = new NSString("NSCocoaErrorDomain");
 
-        public NSError(NSString domain, nint code) : this(domain, code, null)
-        {
-        }
-
         public NSError(NSString domain, nint code, NSDictionary userInfo)
         {
             Domain = domain;
             Code = code;
             UserInfo = userInfo ?? new NSDictionary();
-        }
-
-        public static NSError FromDomain(NSString domain, nint code)
-        {
-            return new NSError(domain, code);
         }
 
         public string Domain { get; private set; }
@@ -242,11 +145,6 @@ namespace Foundation
             _absoluteString = urlString;
         }
 
-        public static NSUrl FromString(string s)
-        {
-            return s == null ? null : new NSUrl(s);
-        }
-
         public static NSUrl FromFilename(string url)
         {
             return new NSUrl(new Uri(System.IO.Path.GetFullPath(url)).AbsoluteUri);
@@ -260,15 +158,6 @@ namespace Foundation
         public NSUrl AbsoluteUrl
         {
             get { return this; }
-        }
-
-        public string Scheme
-        {
-            get
-            {
-                var uri = ToUri();
-                return uri == null ? null : uri.Scheme;
-            }
         }
 
         public string Host
@@ -292,20 +181,6 @@ namespace Foundation
 
                 return uri.IsFile ? uri.LocalPath : Uri.UnescapeDataString(uri.AbsolutePath);
             }
-        }
-
-        public string Query
-        {
-            get
-            {
-                var uri = ToUri();
-                return uri == null || uri.Query.Length == 0 ? null : uri.Query.Substring(1);
-            }
-        }
-
-        public bool IsFileUrl
-        {
-            get { return _absoluteString.StartsWith("file:", StringComparison.OrdinalIgnoreCase); }
         }
 
         internal Uri ToUri()
@@ -336,11 +211,6 @@ namespace Foundation
         public NSUrlRequest(NSUrl url)
         {
             Url = url;
-        }
-
-        public static NSUrlRequest FromUrl(NSUrl url)
-        {
-            return new NSUrlRequest(url);
         }
 
         public NSUrl Url { get; private set; }

@@ -7,8 +7,7 @@ namespace WebKit
 {
     public enum WKUserScriptInjectionTime : long
     {
-        AtDocumentStart = 0,
-        AtDocumentEnd = 1
+        AtDocumentStart = 0
     }
 
     public class WKWebViewConfiguration : NSObject
@@ -72,30 +71,11 @@ namespace WebKit
 
         internal WKWebView WebView { get; set; }
 
-        public WKUserScript[] UserScripts
-        {
-            get
-            {
-                lock (_userScripts)
-                {
-                    return _userScripts.ToArray();
-                }
-            }
-        }
-
         public void AddUserScript(WKUserScript userScript)
         {
             lock (_userScripts)
             {
                 _userScripts.Add(userScript);
-            }
-        }
-
-        public void RemoveAllUserScripts()
-        {
-            lock (_userScripts)
-            {
-                _userScripts.Clear();
             }
         }
 
@@ -109,14 +89,6 @@ namespace WebKit
                 }
 
                 _handlers[name] = scriptMessageHandler;
-            }
-        }
-
-        public void RemoveScriptMessageHandler(string name)
-        {
-            lock (_handlers)
-            {
-                _handlers.Remove(name);
             }
         }
 

@@ -59,14 +59,6 @@ namespace WebKit
 
     public class WKNavigationResponse : NSObject
     {
-        internal WKNavigationResponse(NSUrlResponse response, bool isForMainFrame)
-        {
-            Response = response;
-            IsForMainFrame = isForMainFrame;
-        }
-
-        public NSUrlResponse Response { get; private set; }
-        public bool IsForMainFrame { get; private set; }
     }
 
     public class WKWindowFeatures : NSObject

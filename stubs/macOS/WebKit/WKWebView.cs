@@ -12,7 +12,7 @@ namespace WebKit
     public delegate void WKJavascriptEvaluationResult(NSObject result, NSError error);
 
     /// <summary>
-    /// A web view without a page engine. A navigation (LoadRequest, Reload, GoBack, ClickLink) asks the
+    /// A web view without a page engine. A navigation (LoadRequest, Reload, ClickLink) asks the
     /// navigation delegate's DecidePolicy on the main-thread queue. When allowed it reports
     /// DidStartProvisionalNavigation, fetches the URL on a background thread and then, on the
     /// main-thread queue, sets Url and reports DidFinishNavigation, or reports
@@ -22,7 +22,6 @@ namespace WebKit
     {
         readonly object _gate = new object();
         readonly List<string> _evaluatedScripts = new List<string>();
-        readonly List<NSUrl> _backList = new List<NSUrl>();
         readonly WKFrameInfo _mainFrame = new WKFrameInfo(true);
         WKNavigation _loading;
 
@@ -42,17 +41,6 @@ namespace WebKit
         public WKUIDelegate UIDelegate { get; set; }
         public NSUrl Url { get; private set; }
         public bool IsLoading { get; private set; }
-
-        public bool CanGoBack
-        {
-            get
-            {
-                lock (_gate)
-                {
-                    return _backList.Count > 0;
-                }
-            }
-        }
 
         /// <summary>
         /// Stand-in only: every script passed to EvaluateJavaScript so far, oldest first.
@@ -79,22 +67,6 @@ namespace WebKit
             return url == null ? null : Navigate(new NSUrlRequest(url), WKNavigationType.Reload, false);
         }
 
-        public virtual WKNavigation GoBack()
-        {
-            NSUrl previous;
-            lock (_gate)
-            {
-                if (_backList.Count == 0)
-                {
-                    return null;
-                }
-
-                previous = _backList[_backList.Count - 1];
-            }
-
-            return Navigate(new NSUrlRequest(previous), WKNavigationType.BackForward, false);
-        }
-
         /// <summary>
         /// Stand-in only: plays a user's click on a link to the URL, in this frame or (for a link that
         /// asks for a new window) with no target frame.
@@ -111,17 +83,6 @@ namespace WebKit
             {
                 MainQueue.Post(() => completionHandler(null, null));
             }
-        }
-
-        public virtual void EvaluateJavaScript(NSString javascript, WKJavascriptEvaluationResult completionHandler)
-        {
-            EvaluateJavaScript(javascript == null ? null : javascript.ToString(), completionHandler);
-        }
-
-        public virtual Task<NSObject> EvaluateJavaScriptAsync(string javascript)
-        {
-            Record(javascript);
-            return Task.FromResult<NSObject>(null);
         }
 
         void Record(string javascript)
@@ -251,21 +212,6 @@ namespace WebKit
                 }
 
                 return;
-            }
-
-            lock (_gate)
-            {
-                if (action.NavigationType == WKNavigationType.BackForward)
-                {
-                    if (_backList.Count > 0)
-                    {
-                        _backList.RemoveAt(_backList.Count - 1);
-                    }
-                }
-                else if (action.NavigationType != WKNavigationType.Reload && Url != null)
-                {
-                    _backList.Add(Url);
-                }
             }
 
             Url = result.Url;

@@ -22,7 +22,7 @@ namespace SelmeNex.Tests
         private const string StartPage = "http://localhost:8886/index.html?pages=server&startUrl=testcenter.example&startPath=testplayer2/testplayer/home&isReplay";
 
         [Fact]
-        public async Task main_opens_the_start_page_from_the_local_server_and_exit_ends_it()
+        public async Task main_opens_the_start_page_from_the_local_server_answers_page_calls_and_exit_ends_it()
         {
             var program = new ProgramContext();
             var dir = Path.Combine(Path.GetTempPath(), "selmenex-start-" + Guid.NewGuid().ToString("N"));
@@ -52,9 +52,18 @@ namespace SelmeNex.Tests
             using (var http = new HttpClient())
                 Assert.True((await http.GetAsync("http://localhost:8886/index.html")).IsSuccessStatusCode);
             Assert.Contains((string[])webView.EvaluatedScripts, s => s.Contains("window.__rstatus('startup', 'status', 'Loading modules')"));
+            // A page call through the web view's "replayapi" handler is answered by replayApiResponse.
+            webView.Configuration.UserContentController.PostMessage("replayapi",
+                (dynamic)Activator.CreateInstance(program.Type("Foundation.NSString"), "{\"id\":\"7\",\"api\":\"hostApp.getAppVersionInfo\"}"));
+            Assert.True(SpinWait.SpinUntil(() => ((string[])webView.EvaluatedScripts).Any(s => s.Contains("window.replayApiResponse('7', false")), Timeout),
+                "the page call got no reply");
+            // A console line posted to the "logging" handler reaches the host's log.
+            webView.Configuration.UserContentController.PostMessage("logging",
+                (dynamic)Activator.CreateInstance(program.Type("Foundation.NSString"), "JS log: exam page ready"));
             var log = File.ReadAllText(Path.Combine((string)consts.AppWorkingDirectory, "replay.log"));
             Assert.Contains("Loading module: MacReplayApp", log);
             Assert.Contains("WKNavigated to: " + StartPage, log);
+            Assert.Contains("JS log: exam page ready", log);
 
             ((Action)replayApp.GetField("Exit").GetValue(null))();
             Assert.True(main.Join(Timeout), "Main did not return after ReplayApp.Exit");

@@ -54,6 +54,7 @@ namespace SelmeNex.Tests
             }
             ReplayApp.Platform = ReplayPlatform.MacOS;
 
+            NSApplication.ExitOnTerminate = false;
             _main = new Thread(() => NSApplication.Main(new string[0])) { IsBackground = true, Name = "main" };
             _main.Start();
             SpinWait.SpinUntil(() => NSApplication.SharedApplication.Running, DialogTests.Timeout);

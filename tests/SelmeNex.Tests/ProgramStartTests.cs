@@ -35,6 +35,8 @@ namespace SelmeNex.Tests
             File.WriteAllText(Path.Combine((string)consts.AppWorkingDirectory, "replay.json"), "{ \"DEBUG_EnforceOsLockdowns\": false }");
             var replayApp = program.Type("SelmeNex.Domain.Services.Application.Remote.ReplayApp");
 
+            // The test host is the process here, so the app's Terminate ends Main instead of the process.
+            program.Type("AppKit.NSApplication").GetProperty("ExitOnTerminate").SetValue(null, false);
             var run = program.Type("SelmeNex.macOS.MacReplayApp").GetMethod("Run", new[] { typeof(string[]), program.Type("SelmeNex.Domain.Interfaces.IReplayAppConsts") });
             var main = new Thread(() => run.Invoke(null, new object[] { new string[0], consts })) { IsBackground = true, Name = "main" };
             main.Start();

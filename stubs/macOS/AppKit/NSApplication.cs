@@ -133,9 +133,13 @@ namespace AppKit
 
         /// <summary>
         /// Makes the calling thread the main thread, tells the delegate the app finished launching,
-        /// activates the app, then runs the main-thread queue until Terminate. On return no thread is
-        /// main any more and work still queued has run.
+        /// activates the app, then runs the main-thread queue until Terminate. As AppKit does, a
+        /// terminated app then ends the process with exit code 0, unless ExitOnTerminate is off (a
+        /// host running the app in its own process); then Main returns, no thread is main any more
+        /// and work still queued has run.
         /// </summary>
+        public static bool ExitOnTerminate { get; set; } = true;
+
         public static void Main(string[] args)
         {
             var app = SharedApplication;
@@ -158,6 +162,11 @@ namespace AppKit
             {
                 app.Running = false;
                 MainQueue.Release();
+            }
+
+            if (ExitOnTerminate)
+            {
+                Environment.Exit(0);
             }
         }
 

@@ -144,10 +144,10 @@ namespace SelmeNex.AppForms
 
         public void CancelImport()
         {
-            // Only a Yes answer cancels and clears the busy flag; dialog errors are logged and
+            // Only an OK answer cancels and clears the busy flag; dialog errors are logged and
             // treated as Cancel.
             ShowQuestion(_consts.MsgText_CancelImport, _consts.MsgTitle_Import)
-            .IIf(r => r == AppDialogResult.Yes,
+            .IIf(r => r == AppDialogResult.OK,
                 _=>
                 {
                     _importCts?.Cancel();

@@ -7,7 +7,6 @@ namespace SelmeNex.Domain.Interfaces
     public enum AppDialogResult
     {
         OK = 1,
-        Cancel = 2,
-        Yes = 3
+        Cancel = 2
     }
 }

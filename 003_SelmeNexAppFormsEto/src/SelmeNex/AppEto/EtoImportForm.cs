@@ -67,7 +67,7 @@ namespace SelmeNex.AppEto
             this.ImportBtn.TabIndex = 17;
             this.ImportBtn.Text = "Import";
 
-            this.ImportBtn.Click += (object sender, EventArgs args) => StartStopImport();
+            this.ImportBtn.Click += (object sender, EventArgs args) => StartStopImport().CatchAndLogErrors();
 
             // 
             // ProgressBar
@@ -194,7 +194,7 @@ namespace SelmeNex.AppEto
                                 // On failure the controls are not re-enabled here, and the dialog
                                 // stays open with the alert shown.
                                 _uiThread.InvokeOnUiThread("ImportError", () =>
-                                        _dialogs.ShowAlert(_consts.MsgTitle_ImportFailed, _consts.MsgText_ImportFailed.FormatWith(ex))).WaitR();
+                                        _dialogs.ShowAlert(_consts.MsgTitle_ImportFailed, _consts.MsgText_ImportFailed.FormatWith(ex)).WaitR()).WaitR();
                             }
                         }, NewThreadScheduler.Default
                         );

@@ -362,6 +362,10 @@ namespace SelmeNex.App
             ReplayApp.FEATURE_BlockProhibitedAppFailures = cfg.FEATURE_BlockProhibitedAppFailures;
             ReplayApp.FEATURE_EnableCtrlO = cfg.FEATURE_EnableCtrlO;
             ReplayApp.FEATURE_EnableExportStudentResponse = cfg.FEATURE_EnableExportStudentResponse;
+            ReplayApp.FEATURE_EnableImportProfile = cfg.FEATURE_EnableImportProfile;
+            ReplayApp.FEATURE_EnableExportProfile = cfg.FEATURE_EnableExportProfile;
+            ReplayApp.FEATURE_HardwareBackButtonProtection = cfg.FEATURE_HardwareBackButtonProtection;
+            ReplayApp.DEBUG_EnableAutoUpdate = cfg.DEBUG_EnableAutoUpdate;
 
             ReplayApp.FEATURE_ProcessReaper = cfg.FEATURE_ProcessReaper;
             ReplayApp.FEATURE_WindowsRecallLockdown = cfg.FEATURE_WindowsRecallLockdown;

@@ -38,6 +38,7 @@ namespace SelmeNex.Domain.Services.Application
             cb.RegisterType<BrowserFormWorkflow>().AsSelf().SingleInstance();
             cb.RegisterType<ReplayBrowserApiHostFactory>().AsImplementedInterfaces().SingleInstance();
             cb.RegisterType<ReplayBrowserJsPageApi>().AsImplementedInterfaces().SingleInstance();
+            cb.RegisterType<BrowserFormNotificationApi>().AsImplementedInterfaces().SingleInstance();
             cb.RegisterType<ExportDataManager>().AsImplementedInterfaces().SingleInstance();
             cb.RegisterType<BatteryService>().AsImplementedInterfaces().SingleInstance();
             cb.RegisterType<DotnetBekGenerator>().AsImplementedInterfaces().SingleInstance();

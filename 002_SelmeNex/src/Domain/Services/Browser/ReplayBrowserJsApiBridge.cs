@@ -100,8 +100,8 @@ else {
 
 		/// <summary>
 		/// Handles one JSON request from the page: it runs the handler, waits until the bridge is
-		/// attached again, then resolves the page promise by id. If the script fails, it rejects
-		/// the promise with the error message.
+		/// attached again, then resolves the page promise by id. If the handler or the script
+		/// fails, it rejects the promise with the error message.
 		/// </summary>
 		public static Func<string, IReplayJsBrowserApi, IBrowserApiHost, IDisposable> Run =
 			(msg, _replayApiHandler, _replayApi) =>
@@ -113,14 +113,14 @@ else {
 
 				return _replayApiHandler.HandleBrowserRequest(cmd.api, cmd.args)
 				                        .ToObservable()
-				                        .SelectMany(r => _replayApiHandler
+				                        .Select(r => $"window.replayApiResponse('{id}', false,'{r}');")
+				                        .Catch((Exception e) => Observable.Return($"window.replayApiResponse('{id}', true,'{e.GetBaseException().Message.ToJS()}');"))
+				                        .SelectMany(reply => _replayApiHandler
 				                                         .IsAttached
 				                                         .FirstAsync(a => a)
 				                                         .SelectMany(_ =>
 				                                                     _replayApi
-					 .ExecuteScript($"try {{ window.replayApiResponse('{id}', false,'{r}'); }} catch(error){{ console.error('Failed to process msg with '+error+': ['+handle+'] -> ('+data+') was there a page load?'); if(window.replayApiRespose) {{window.replayApiResponse('{id}', true, error);}}}}"))
-				                                             .Catch((Exception e) => _replayApi
-					                                                        .ExecuteScript($"try {{ window.replayApiResponse('{id}', true,'{ e.Message.ToJS()}'); }} catch(error){{ console.error('Failed to process msg !!!!'+ error);  window.replayApiResponse('{id}', true, error);}}")))
+					 .ExecuteScript($"try {{ {reply} }} catch(error){{ console.error('Failed to process msg with '+error+': [{id}] was there a page load?'); if(window.replayApiResponse) {{window.replayApiResponse('{id}', true, '' + error);}}}}")))
 				                        .CatchAndLogErrors();
 			};
 

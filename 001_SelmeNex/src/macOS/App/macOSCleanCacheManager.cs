@@ -1,5 +1,6 @@
 using SelmeNex.Domain.Interfaces;
 using SelmeNex.Domain.Services.Application;
+using SelmeNex.Domain.Services.Application.Remote;
 using Rxns;
 using WebKit;
 
@@ -8,11 +9,12 @@ namespace SelmeNex.macOS.App
     public class macOSCleanCacheManager : ICleanCacheManager
     {
         /// <summary>
-        /// Returns false, so no profile clean is requested before startup.
+        /// The pre-clean clears the web view's data unless clean cache is disabled, and always when
+        /// the config asks for it.
         /// </summary>
         public bool ShouldCleanCurrentProfileOnBeforeStartup()
         {
-            return false;
+            return !ReplayApp.FEATURE_DisableCleanCache || ReplayApp.FEATURE_AlwaysClearCache;
         }
 
         public void OnShutdownComplete()

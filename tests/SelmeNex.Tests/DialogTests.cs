@@ -5,6 +5,7 @@ using System.Net;
 using System.Reactive;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
+using System.Reactive.Threading.Tasks;
 using System.Threading;
 using System.Threading.Tasks;
 using AppKit;
@@ -12,6 +13,9 @@ using Autofac;
 using Eto.Forms;
 using Eto.Mac.Forms;
 using Rxns;
+using SelmeNex.App.App.Browser;
+using SelmeNex.App.Interfaces;
+using SelmeNex.App.Remote;
 using SelmeNex.AppEto;
 using SelmeNex.AppForms.Eto;
 using SelmeNex.Domain.Interface;
@@ -208,6 +212,35 @@ namespace SelmeNex.Tests
             Assert.Equal("proxy-pass", handedOn.Password);
         }
 
+        [Fact]
+        public void disconnection_banner_shows_on_disconnect_closes_on_connect_and_its_exit_ends_the_browser()
+        {
+            var client = new SwitchedClient();
+            ReplayApp.DEBUG_EnforceJrConnection = true;
+            using (var scope = ReplayAppBridge.ReplayContainer.BeginLifetimeScope(cb =>
+            {
+                cb.RegisterInstance(client).As<IRenbeNexClient>();
+                cb.RegisterType<StillHost>().As<IBrowserHost>();
+                cb.RegisterType<NoLogExporter>().As<IReplayLogExporter>();
+                cb.RegisterType<BrowserFormWorkflow>().AsSelf();
+            }))
+            {
+                var closed = scope.Resolve<BrowserFormWorkflow>().Start(scope.Resolve<IBrowserApiHost>()).FirstAsync().ToTask();
+
+                // The client raises its events on a thread of its own; showing the banner holds it.
+                Task.Run(() => client.Raise(false));
+                var banner = WaitForOpen<EtoDisconnectionBanner>(closed);
+                client.Raise(true);
+                Assert.True(SpinWait.SpinUntil(() => !banner.Visible, Timeout), "the banner stayed open after Connected");
+                Assert.False(closed.IsCompleted);
+
+                Task.Run(() => client.Raise(false));
+                banner = WaitForOpen<EtoDisconnectionBanner>(closed);
+                OnUi(() => banner.Children.OfType<Button>().First(b => b.Text == "Exit SelmeNex").PerformClick());
+                Assert.Equal(ExitType.Normal, Finish(closed));
+            }
+        }
+
         /// <summary>
         /// The dialog of this type that is showing: its native window is in NSApplication's list.
         /// </summary>
@@ -241,6 +274,35 @@ namespace SelmeNex.Tests
             Assert.True(dialog.Wait(Timeout), "the dialog did not answer");
             return dialog.Result;
         }
+    }
+
+    /// <summary>
+    /// The service client, connected until the test says otherwise; it raises its events from an
+    /// Rx pipeline (on the current-thread scheduler), as a socket client does.
+    /// </summary>
+    public class SwitchedClient : NoSelmeNexServer, IRenbeNexClient
+    {
+        public new event EventHandler Connected;
+        public new event EventHandler Disconnected;
+
+        public void Raise(bool connected) =>
+            Observable.Return(connected).Subscribe(c => (c ? Connected : Disconnected)?.Invoke(this, EventArgs.Empty));
+    }
+
+    /// <summary>
+    /// A browser host whose screen changes do nothing.
+    /// </summary>
+    public class StillHost : IBrowserHost
+    {
+        public IObservable<Unit> Init() => Observable.Return(Unit.Default);
+        public IObservable<bool> IsInForeground() => Observable.Return(true);
+        public IObservable<Unit> MakeFullScreen() => Observable.Return(Unit.Default);
+        public IObservable<Unit> MakeNormalScreen() => Observable.Return(Unit.Default);
+        public IObservable<Unit> BlackoutScreen() => Observable.Return(Unit.Default);
+        public IDisposable BlackoutOtherScreens() => null;
+        public IDisposable RestoreFromBlackout() => null;
+        public IDisposable SetTopMost(bool isTop) => null;
+        public IDisposable StopFromSleeping() => null;
     }
 
     public class RecordingProxyUser : IRequireProxyCredentials

@@ -171,6 +171,15 @@ namespace AppKit
         }
 
         public NSApplicationDelegate Delegate { get; set; }
+
+        /// <summary>
+        /// Stand-in only: the OS handing the running app URLs to open (a launch link clicked
+        /// elsewhere); the delegate's OpenUrls gets them on the main thread.
+        /// </summary>
+        public void OpenUrls(params NSUrl[] urls)
+        {
+            MainQueue.Post(() => Delegate?.OpenUrls(this, urls));
+        }
         public bool Running { get; private set; }
         public bool Active { get; private set; }
         public bool Hidden { get; private set; }

@@ -130,7 +130,8 @@ namespace WebKit
 
     /// <summary>
     /// A download fetches its request like a page load (so blob: and data: URLs, whose content only a
-    /// page engine has, fail) and writes the bytes where the delegate decides.
+    /// page engine has, fail unless the web view's Blobs hold it) and writes the bytes where the
+    /// delegate decides.
     /// </summary>
     public class WKDownload : NSObject
     {
@@ -146,6 +147,14 @@ namespace WebKit
 
         internal void Start()
         {
+            byte[] blob;
+            if (WebView.Blobs.TryGetValue(OriginalRequest.Url.AbsoluteString, out blob))
+            {
+                var result = new FetchResult { Url = OriginalRequest.Url, Body = blob, Response = new NSUrlResponse(OriginalRequest.Url, "application/octet-stream", blob.LongLength, null) };
+                MainQueue.Post(() => OnFetched(result));
+                return;
+            }
+
             WebFetcher.FetchThenPost(OriginalRequest, OnFetched);
         }
 

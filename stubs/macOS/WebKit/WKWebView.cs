@@ -23,6 +23,7 @@ namespace WebKit
         readonly object _gate = new object();
         readonly List<string> _evaluatedScripts = new List<string>();
         readonly WKFrameInfo _mainFrame = new WKFrameInfo(true);
+        readonly Stack<NSUrl> _backList = new Stack<NSUrl>();
         WKNavigation _loading;
 
         public WKWebView(CGRect frame, WKWebViewConfiguration configuration) : base(frame)
@@ -41,6 +42,12 @@ namespace WebKit
         public WKUIDelegate UIDelegate { get; set; }
         public NSUrl Url { get; private set; }
         public bool IsLoading { get; private set; }
+
+        /// <summary>
+        /// Stand-in only: the content of the blob: URLs the page made (a page engine keeps these),
+        /// by URL; a download of one of them gets its content from here.
+        /// </summary>
+        public Dictionary<string, byte[]> Blobs { get; } = new Dictionary<string, byte[]>();
 
         /// <summary>
         /// Stand-in only: every script passed to EvaluateJavaScript so far, oldest first.
@@ -65,6 +72,18 @@ namespace WebKit
         {
             var url = Url;
             return url == null ? null : Navigate(new NSUrlRequest(url), WKNavigationType.Reload, false);
+        }
+
+        /// <summary>
+        /// Goes to the previous page of the back list, as a back-forward navigation; null when there
+        /// is none.
+        /// </summary>
+        public virtual WKNavigation GoBack()
+        {
+            lock (_gate)
+            {
+                return _backList.Count == 0 ? null : Navigate(new NSUrlRequest(_backList.Peek()), WKNavigationType.BackForward, false);
+            }
         }
 
         /// <summary>
@@ -212,6 +231,19 @@ namespace WebKit
                 }
 
                 return;
+            }
+
+            lock (_gate)
+            {
+                // A page loaded after another goes on the back list; going back takes it off.
+                if (action.NavigationType == WKNavigationType.BackForward)
+                {
+                    _backList.Pop();
+                }
+                else if (Url != null && !Url.Equals(result.Url))
+                {
+                    _backList.Push(Url);
+                }
             }
 
             Url = result.Url;

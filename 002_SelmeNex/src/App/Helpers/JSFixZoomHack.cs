@@ -97,9 +97,8 @@ namespace SelmeNex.App.Helpers
             // "zoom=Infinity" is treated as no zoom setting.
             if (url.BasicallyContains ("zoom=") && !url.BasicallyContains ("zoom=Infinity"))
             {
-                // The search runs over a one-element list holding an empty string, so ZoomValue
-                // always ends up null here.
-                IEnumerable<string> zooms = new[] { "" };
+                // The zoom part ("zoom=1.5") of the URL's query or fragment is kept.
+                IEnumerable<string> zooms = url.Split('?', '&', '#');
                 _appConsts.ZoomValue = zooms.FirstOrDefault(x=> x.BasicallyContains("zoom="));
             }
             else

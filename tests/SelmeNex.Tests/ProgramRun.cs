@@ -113,7 +113,11 @@ namespace SelmeNex.Tests
         {
             if (_main.IsAlive)
                 ((Action)Static("SelmeNex.Domain.Services.Application.Remote.ReplayApp", "Exit"))?.Invoke();
-            return _main.Join(Timeout);
+            var ended = _main.Join(Timeout);
+            // A process of its own frees port 8886 when the app ends; in the test host the local
+            // server is stopped here, so the next run can listen again.
+            (Static("SelmeNex.Maui.App.WebViewBrowserFactory", "_webServer") as IDisposable)?.Dispose();
+            return ended;
         }
 
         public void Dispose() => Exit();

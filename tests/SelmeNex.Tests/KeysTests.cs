@@ -1,0 +1,118 @@
+using System;
+using System.Collections;
+using System.Linq;
+using System.Threading;
+using System.Threading.Tasks;
+using Xunit;
+
+namespace SelmeNex.Tests
+{
+    /// <summary>
+    /// Keys reach the program as the OS gives them (NSApplication.SendEvent to the local event
+    /// monitors); dialogs are answered through Eto's API and the stand-in's PendingPrompt.
+    /// </summary>
+    [Collection(MainThreadCollection.Name)]
+    public class KeysTests
+    {
+        const ushort Q = 12, I = 34, O = 31, F5 = 96, F9 = 101;
+        const ulong Control = 1 << 18, Alt = 1 << 19;
+
+        [Fact]
+        public void ctrl_q_opens_the_unlock_form_and_a_typed_password_is_refused()
+        {
+            using (var run = new ProgramRun())
+            {
+                run.WaitForPage();
+                Press(run, Q, Control);
+                var unlock = WaitForOpen(run, "SelmeNex.AppForms.Eto.EtoUnlockForm");
+                OnUi(run, () =>
+                {
+                    Child(unlock, "PasswordBox").Text = "admin";
+                    ((IEnumerable)unlock.Children).Cast<dynamic>().Single(c => c.GetType().Name == "Button" && c.Text == (string)run.Consts.UnlockOnBtn).PerformClick();
+                });
+                run.WaitForLog("No password matched");
+                Assert.Null(WaitForOpen(run, "SelmeNex.AppForms.Eto.EtoUnlockForm", TimeSpan.Zero, false));
+            }
+        }
+
+        [Fact]
+        public void requestTermination_asks_first_cancel_keeps_the_program_and_ok_ends_it()
+        {
+            using (var run = new ProgramRun())
+            {
+                run.WaitForPage();
+                // The question is modal: the page's call is answered once the question is.
+                var asked = Task.Run(() => run.Call("hostApp.requestTermination"));
+                Answer(run, "Are you sure you want to exit?", "Cancel");
+                Assert.True(asked.Wait(ProgramRun.Timeout));
+                Assert.False(run.Ended);
+                run.Post("replayapi", "{\"id\":\"2\",\"api\":\"hostApp.requestTermination\"}");
+                Answer(run, "Are you sure you want to exit?", "Ok");
+                Assert.True(SpinWait.SpinUntil(() => run.Ended, ProgramRun.Timeout), "OK did not end the program");
+                Assert.Contains("Normal Exit", run.Log);
+            }
+        }
+
+        [Fact]
+        public void f9_in_debug_mode_toggles_dark_mode_with_its_toast()
+        {
+            using (var run = new ProgramRun("{ \"DEBUG_EnforceOsLockdowns\": false, \"DEBUG_EnableDEBUGMODE\": true }"))
+            {
+                run.WaitForPage();
+                Press(run, F9, 0);
+                run.WaitForScript(s => s.Contains("showNotification('Dark mode activated')"));
+                Assert.True((bool)run.Static("SelmeNex.Domain.Services.Application.Remote.ReplayApp", "FEATURE_DarkMode"));
+            }
+        }
+
+        [Fact]
+        public void alt_i_is_refused_and_swallowed_while_not_unlocked()
+        {
+            using (var run = new ProgramRun("{ \"DEBUG_EnforceOsLockdowns\": false, \"FEATURE_EnableImportProfile\": true }"))
+            {
+                run.WaitForPage();
+                Press(run, I, Alt);
+                run.WaitForLog("Not unlocked yet");
+                Assert.Null(WaitForOpen(run, "SelmeNex.AppEto.EtoImportForm", TimeSpan.FromSeconds(1), false));
+            }
+        }
+
+        static void Answer(ProgramRun run, string text, string button)
+        {
+            dynamic prompt = run.Type("Eto.Mac.Forms.PendingPrompt").GetMethod("WaitForNext").Invoke(null, new object[] { ProgramRun.Timeout });
+            Assert.Equal(text, (string)prompt?.Text);
+            prompt.Answer((dynamic)Enum.Parse(run.Type("Eto.Forms.DialogResult"), button));
+        }
+
+        static void Press(ProgramRun run, ushort code, ulong flags)
+        {
+            var keyEvent = run.Type("AppKit.NSEvent").GetMethod("KeyEvent").Invoke(null, new object[]
+            {
+                Enum.ToObject(run.Type("AppKit.NSEventType"), 10UL), Activator.CreateInstance(run.Type("CoreGraphics.CGPoint")),
+                Enum.ToObject(run.Type("AppKit.NSEventModifierMask"), flags), 0d, (nint)0, null, "", "", false, code
+            });
+            run.App.SendEvent((dynamic)keyEvent);
+        }
+
+        static dynamic WaitForOpen(ProgramRun run, string type, TimeSpan? timeout = null, bool required = true)
+        {
+            dynamic open = null;
+            SpinWait.SpinUntil(() =>
+            {
+                foreach (var window in run.App.Windows)
+                    if (window.GetType().Name == "EtoWindow" && window.Handler.Widget.GetType().FullName == type && window.Handler.Widget.Visible)
+                        open = window.Handler.Widget;
+                return open != null;
+            }, timeout ?? ProgramRun.Timeout);
+            if (required)
+                Assert.True(open != null, type + " did not open");
+            return open;
+        }
+
+        static dynamic Child(dynamic parent, string typeName) =>
+            ((IEnumerable)parent.Children).Cast<dynamic>().Single(c => c.GetType().Name == typeName);
+
+        static void OnUi(ProgramRun run, Action user) =>
+            ((dynamic)run.Type("Eto.Forms.Application").GetProperty("Instance").GetValue(null)).Invoke(user);
+    }
+}

@@ -68,8 +68,11 @@ namespace SelmeNex.Tests
 
         public Type Type(string name) => _program.Type(name);
 
-        public object Static(string type, string member) =>
-            (object)Type(type).GetField(member)?.GetValue(null) ?? Type(type).GetProperty(member).GetValue(null);
+        public object Static(string type, string member)
+        {
+            var field = Type(type).GetField(member);
+            return field != null ? field.GetValue(null) : Type(type).GetProperty(member).GetValue(null);
+        }
 
         /// <summary>
         /// Waits until the web view has loaded the URL (the start page by default).

@@ -168,25 +168,6 @@ namespace SelmeNex.Tests
         }
 
         [Fact]
-        public void import_form_refuses_an_empty_path_with_its_message()
-        {
-            var result = Task.Run(() => _app.Factory.ShowImportProfileDialog().WaitR());
-            var import = WaitForOpen<EtoImportForm>(result);
-
-            Assert.Equal("", import.PathTextBox.Text);
-            OnUi(() => import.Children.OfType<Button>().Single(b => b.Text == _app.Consts.ImportBtnTitle).PerformClick());
-
-            var alert = PendingPrompt.WaitForNext(Timeout);
-            Assert.NotNull(alert);
-            Assert.Equal(_app.Consts.MsgText_ImportPathIsNotSet, alert.Text);
-            Assert.Equal(_app.Consts.MsgTitle_Import, alert.Caption);
-            alert.Answer(DialogResult.Ok);
-
-            Finish(result);
-            Assert.Equal(0, _app.Profile.Imports);
-        }
-
-        [Fact]
         public void proxy_form_hands_the_typed_credentials_on_after_a_407()
         {
             var retry = _app.Reliability.ShouldRetryHttp(HttpStatusCode.ProxyAuthenticationRequired);

@@ -123,11 +123,11 @@ namespace SelmeNex.AppForms
             {
                 // A failed import is only shown as an alert; the device record is still restored
                 // and no exception reaches StartImport.
-                _profileManager.Import(path, CancellationToken.None);
+                _profileManager.Import(path, CancellationToken.None).WaitR();
             }
             catch (Exception ex)
             {
-                ShowAlert(String.Format(_consts.MsgTitle_ExportFailed,ex.Message),
+                ShowAlert(String.Format(_consts.MsgText_ImportFailed,ex.Message),
                     _consts.MsgTitle_Import);
             }
 

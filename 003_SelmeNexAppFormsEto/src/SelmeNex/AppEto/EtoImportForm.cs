@@ -173,8 +173,13 @@ namespace SelmeNex.AppEto
                                 Action<int> ProgressUpdated = (p) =>
                                          _uiThread.InvokeOnUiThread("Progress", () => ProgressBar.Value = p).CatchAndLogErrors();
 
-                                _workflow.StartImport(importZip, pass, ProgressUpdated)
-                                           .WaitR();
+                                // A refused or failed import answers null: the form stays open.
+                                if (_workflow.StartImport(importZip, pass, ProgressUpdated)
+                                           .WaitR() == null)
+                                {
+                                    _uiThread.InvokeOnUiThread("ImportRefused", () => ToggleControls(true)).WaitR();
+                                    return;
+                                }
 
                                 // Result is set before the dialog closes so callers reading it
                                 // after Close see Ok.
@@ -194,7 +199,7 @@ namespace SelmeNex.AppEto
                                 // On failure the controls are not re-enabled here, and the dialog
                                 // stays open with the alert shown.
                                 _uiThread.InvokeOnUiThread("ImportError", () =>
-                                        _dialogs.ShowAlert(_consts.MsgTitle_ImportFailed, _consts.MsgText_ImportFailed.FormatWith(ex)).WaitR()).WaitR();
+                                        _dialogs.ShowAlert(_consts.MsgText_ImportFailed.FormatWith(ex), _consts.MsgTitle_ImportFailed).WaitR()).WaitR();
                             }
                         }, NewThreadScheduler.Default
                         );

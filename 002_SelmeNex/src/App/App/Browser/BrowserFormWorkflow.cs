@@ -280,7 +280,6 @@ namespace SelmeNex.App.App.Browser
                                 return true;
                             }
 
-                            Logger.LogInfo("Feature import is currently broken");
                             ImportProfile();
                         }
                         break;

@@ -1,0 +1,225 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using System.Net.Http;
+using System.Runtime.Loader;
+using System.Security.Cryptography;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using System.Threading.Tasks;
+using Autofac;
+using Newtonsoft.Json;
+using SelmeNex.Domain.Interfaces;
+using SelmeNex.Domain.Services.Application;
+using Xunit;
+
+namespace SelmeNex.Tests
+{
+    /// <summary>
+    /// Import (Alt+I) and extract from the program's start, behind the admin unlock (Ctrl+Q): the
+    /// test hands the program its own admin password table, where each action's password is its
+    /// name ("UnLock", "Extract"), and goes on through the program's forms and workflows.
+    /// </summary>
+    [Collection(MainThreadCollection.Name)]
+    public class ImportExtractTests
+    {
+        private const string ReplayApp = "SelmeNex.Domain.Services.Application.Remote.ReplayApp";
+        private const ulong Control = 1 << 18, Alt = 1 << 19;
+
+        [Fact]
+        public async Task alt_i_refuses_an_empty_path_then_imports_a_zip_whose_files_are_served_and_restarts()
+        {
+            var zip = Path.Combine(Path.GetTempPath(), "selmenex-import-" + Guid.NewGuid().ToString("N") + ".zip");
+            using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
+            using (var writer = new StreamWriter(archive.CreateEntry("testplayer2/imported.txt").Open()))
+                writer.Write("from the imported package");
+            var restarts = 0;
+
+            using (var run = Start("\"FEATURE_EnableImportProfile\": true", r =>
+                r.Type(ReplayApp).GetProperty("OnRestartAppOverride").SetValue(null, (Action<bool>)(reset => Interlocked.Increment(ref restarts)))))
+            {
+                Admin(run, "UnLock");
+                Assert.True(SpinWait.SpinUntil(() => (bool)Resolve(run, "SelmeNex.App.App.Browser.BrowserFormWorkflow").IsUnlocked, ProgramRun.Timeout), "not unlocked");
+                Key(run, 34, Alt);
+                var import = Open(run, "EtoImportForm");
+
+                // An empty path is refused with its message; the form stays and nothing restarts.
+                Click(run, import, (string)run.Consts.ImportBtnTitle);
+                var refused = Prompt(run);
+                Assert.Equal((string)run.Consts.MsgText_ImportPathIsNotSet, (string)refused.Text);
+                Ok(run, refused);
+                Assert.True(SpinWait.SpinUntil(() => Find(import, "Button", (string)run.Consts.ImportBtnTitle) != null, ProgramRun.Timeout));
+                Assert.True(import.Visible, "the import form closed after refusing an empty path");
+
+                Click(run, import, "…");
+                var open = Prompt(run);
+                open.Dialog.FileName = zip;
+                Ok(run, open);
+                Click(run, import, (string)run.Consts.ImportBtnTitle);
+                // Alerts on the way are answered: with no device record here, there is none to write back.
+                dynamic done;
+                while ((string)(done = Prompt(run)).Text != (string)run.Consts.MsgText_ImportCompleted)
+                    Ok(run, done);
+                using (var http = new HttpClient())
+                    Assert.Equal("from the imported package", await http.GetStringAsync("http://localhost:8886/testplayer2/imported.txt"));
+                Assert.Equal(0, restarts);
+                Ok(run, done);
+                Assert.True(SpinWait.SpinUntil(() => restarts == 1, ProgramRun.Timeout), "no restart was asked for");
+            }
+        }
+
+        [Fact]
+        public void extract_refuses_a_short_token_then_writes_the_pages_answer_to_a_dat_file_and_exits_as_save()
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "selmenex-extract-" + Guid.NewGuid().ToString("N"))).FullName;
+
+            using (var run = Start("\"FEATURE_EnableExportStudentResponse\": true"))
+            {
+                Admin(run, "Extract");
+                var extract = Open(run, "EtoExtractStudentResponseForm");
+                OnUi(run, () => Find(extract, "TextBox").Text = "SHORT-TOKEN");
+                Click(run, extract, (string)run.Consts.SelectBtnTitle);
+                var select = Prompt(run);
+                select.Dialog.Directory = folder;
+                Ok(run, select);
+                Assert.True(SpinWait.SpinUntil(() => Find(extract, "CheckBox").Visible, ProgramRun.Timeout), "no agreement box");
+                OnUi(run, () => Find(extract, "CheckBox").Checked = true);
+
+                // A token that is not 16 characters long is refused with its message.
+                Click(run, extract, (string)run.Consts.ExtractBtnTitle);
+                Assert.True(SpinWait.SpinUntil(() => Find(extract, "Label", (string)run.Consts.MsgText_SessionToken_NotLength) != null, ProgramRun.Timeout), "the short token was not refused");
+
+                OnUi(run, () => Find(extract, "TextBox").Text = "ABCDEFGHIJKLMNOP");
+                Click(run, extract, (string)run.Consts.ExtractBtnTitle);
+                var script = run.WaitForScript(s => s.Contains("ExtractData.sendToExtractor"), "the extract script did not run in the page");
+                string Value(string name) => Regex.Match(script, "let " + name + " = '([^']*)'").Groups[1].Value;
+                var answer = new { exportId = Value("exportId"), data = "{\"responses\":[\"B\"]}", deviceName = Value("deviceName"), timestamp = Value("timestamp") };
+                run.Call("ExtractData.sendToExtractor", JsonConvert.SerializeObject(answer));
+
+                var dat = Path.Combine(folder, answer.deviceName + "_" + answer.timestamp + ".dat");
+                Assert.True(SpinWait.SpinUntil(() => File.Exists(dat), ProgramRun.Timeout), "no .dat file");
+                Assert.Equal(answer.data, File.ReadAllText(dat));
+                run.WaitForLog("Safe Exiting");
+                Assert.True(SpinWait.SpinUntil(() => run.Ended, ProgramRun.Timeout), "the program did not end");
+            }
+        }
+
+        private static ProgramRun Start(string settings, Action<ProgramRun> beforeStart = null)
+        {
+            var run = new ProgramRun("{ \"DEBUG_EnforceOsLockdowns\": false, " + settings + " }", beforeStart: r =>
+            {
+                // This assembly loaded beside the program's, so AdminPasswords is the program's provider.
+                AssemblyLoadContext.GetLoadContext(r.Type(ReplayApp).Assembly).LoadFromAssemblyName(typeof(AdminPasswords).Assembly.GetName())
+                    .GetType(typeof(AdminPasswords).FullName).GetMethod(nameof(AdminPasswords.HandOn)).Invoke(null, null);
+                beforeStart?.Invoke(r);
+            });
+            run.WaitForPage();
+            return run;
+        }
+
+        /// <summary>
+        /// Ctrl+Q, then the admin password typed into the unlock form.
+        /// </summary>
+        private static void Admin(ProgramRun run, string password)
+        {
+            Key(run, 12, Control);
+            var unlock = Open(run, "EtoUnlockForm");
+            OnUi(run, () => Find(unlock, "PasswordBox").Text = password);
+            Click(run, unlock, (string)run.Consts.UnlockOnBtn);
+        }
+
+        private static dynamic Resolve(ProgramRun run, string type) =>
+            run.Type("Autofac.ResolutionExtensions").GetMethod("Resolve", new[] { run.Type("Autofac.IComponentContext"), typeof(Type) })
+                .Invoke(null, new[] { run.Static("SelmeNex.Domain.Services.Application.ReplayAppBridge", "ReplayContainer"), run.Type(type) });
+
+        /// <summary>
+        /// A key press as the OS gives it: NSApplication.SendEvent to the local event monitors.
+        /// </summary>
+        private static void Key(ProgramRun run, ushort code, ulong modifiers)
+        {
+            var key = run.Type("AppKit.NSEvent").GetMethod("KeyEvent").Invoke(null, new object[]
+            {
+                Enum.ToObject(run.Type("AppKit.NSEventType"), 10), Activator.CreateInstance(run.Type("CoreGraphics.CGPoint")),
+                Enum.ToObject(run.Type("AppKit.NSEventModifierMask"), modifiers), 0.0, (nint)0, null, "", "", false, code
+            });
+            run.App.SendEvent((dynamic)key);
+        }
+
+        /// <summary>
+        /// The dialog of this type that is showing.
+        /// </summary>
+        private static dynamic Open(ProgramRun run, string type)
+        {
+            dynamic open = null;
+            SpinWait.SpinUntil(() =>
+            {
+                foreach (var window in run.App.Windows)
+                    if (window.GetType().Name == "EtoWindow" && window.Handler.Widget.GetType().Name == type && window.Handler.Widget.Visible)
+                        open = window.Handler.Widget;
+                return open != null;
+            }, ProgramRun.Timeout);
+            Assert.True(open != null, type + " did not open");
+            return open;
+        }
+
+        private static dynamic Find(dynamic form, string type, string text = null)
+        {
+            foreach (var control in form.Children)
+                if (control.GetType().Name == type && (text == null || control.Text == text))
+                    return control;
+            return null;
+        }
+
+        /// <summary>
+        /// Plays the user on the UI thread; a click arrives without waiting for what it starts.
+        /// </summary>
+        private static void OnUi(ProgramRun run, Action user) => ((dynamic)run.Static("Eto.Forms.Application", "Instance")).Invoke(user);
+
+        private static void Click(ProgramRun run, dynamic form, string button)
+        {
+            var found = Find(form, "Button", button);
+            Assert.True(found != null, "no button " + button);
+            ((dynamic)run.Static("Eto.Forms.Application", "Instance")).AsyncInvoke((Action)(() => found.PerformClick()));
+        }
+
+        /// <summary>
+        /// The next message box or file dialog that waits for an answer.
+        /// </summary>
+        private static dynamic Prompt(ProgramRun run)
+        {
+            dynamic prompt = run.Type("Eto.Mac.Forms.PendingPrompt").GetMethod("WaitForNext").Invoke(null, new object[] { ProgramRun.Timeout });
+            Assert.True(prompt != null, "no message box or dialog opened");
+            return prompt;
+        }
+
+        private static void Ok(ProgramRun run, dynamic prompt) => prompt.Answer((dynamic)Enum.Parse(run.Type("Eto.Forms.DialogResult"), "Ok"));
+    }
+
+    /// <summary>
+    /// The admin password table a test hands the program: each action's password is its name.
+    /// </summary>
+    public class AdminPasswords : IAdminPasswordProvider
+    {
+        public string Exit => Hash(nameof(Exit));
+        public string SafeExit => Hash(nameof(SafeExit));
+        public string Config => Hash(nameof(Config));
+        public string Lock => Hash(nameof(Lock));
+        public string UnLock => Hash(nameof(UnLock));
+        public string Extract => Hash(nameof(Extract));
+        public string DebugLogs => Hash(nameof(DebugLogs));
+        public string DebugTaps => Hash(nameof(DebugTaps));
+        public string SelectServer => Hash(nameof(SelectServer));
+        public string AppReview => Hash(nameof(AppReview));
+        public string BrowserKey => Hash(nameof(BrowserKey));
+        public string ResetBrowserData => Hash(nameof(ResetBrowserData));
+
+        /// <summary>
+        /// Called on the copy of this class in the program's load context, before the program starts.
+        /// </summary>
+        public static void HandOn() =>
+            ReplayAppBridge.ConfigureReplayContainer = cb => cb.RegisterInstance<IAdminPasswordProvider>(new AdminPasswords());
+
+        private static string Hash(string password) => Convert.ToBase64String(SHA256.HashData(Encoding.UTF8.GetBytes(password)));
+    }
+}

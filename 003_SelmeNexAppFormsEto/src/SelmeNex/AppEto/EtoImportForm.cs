@@ -173,7 +173,7 @@ namespace SelmeNex.AppEto
                                 Action<int> ProgressUpdated = (p) =>
                                          _uiThread.InvokeOnUiThread("Progress", () => ProgressBar.Value = p).CatchAndLogErrors();
 
-                                // A refused or failed import answers null: the form stays open.
+                                // A refused import (no path, or one already running) answers null: the form stays open.
                                 if (_workflow.StartImport(importZip, pass, ProgressUpdated)
                                            .WaitR() == null)
                                 {

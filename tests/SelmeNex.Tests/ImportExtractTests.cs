@@ -57,10 +57,8 @@ namespace SelmeNex.Tests
                 open.Dialog.FileName = zip;
                 Ok(run, open);
                 Click(run, import, (string)run.Consts.ImportBtnTitle);
-                // Alerts on the way are answered: with no device record here, there is none to write back.
-                dynamic done;
-                while ((string)(done = Prompt(run)).Text != (string)run.Consts.MsgText_ImportCompleted)
-                    Ok(run, done);
+                var done = Prompt(run);
+                Assert.Equal((string)run.Consts.MsgText_ImportCompleted, (string)done.Text);
                 using (var http = new HttpClient())
                     Assert.Equal("from the imported package", await http.GetStringAsync("http://localhost:8886/testplayer2/imported.txt"));
                 Assert.Equal(0, restarts);

@@ -133,7 +133,9 @@ namespace SelmeNex.AppForms
 
             try
             {
-                _profileManager.SetProfileDeviceRecord(deviceRecord);
+                // A device that had no record has none to restore.
+                if (deviceRecord != null)
+                    _profileManager.SetProfileDeviceRecord(deviceRecord);
             }
             catch (Exception e)
             {

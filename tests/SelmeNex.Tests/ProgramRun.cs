@@ -116,7 +116,15 @@ namespace SelmeNex.Tests
             return _main.Join(Timeout);
         }
 
-        public void Dispose() => Exit();
+        /// <summary>
+        /// Ends the program; its web server, which the ended process would release, is closed so
+        /// the next run can listen on 8886.
+        /// </summary>
+        public void Dispose()
+        {
+            Exit();
+            (Type("SelmeNex.Maui.App.WebViewBrowserFactory").GetField("_webServer").GetValue(null) as IDisposable)?.Dispose();
+        }
 
         private static string ReadShared(string path)
         {

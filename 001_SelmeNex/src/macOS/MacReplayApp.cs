@@ -27,6 +27,11 @@ namespace SelmeNex.macOS
       consts.args = args;
 
       NSApplication.Init();
+      // The app menu a storyboard would give; lockdown disables its quit item.
+      var appMenu = new NSMenuItem("Secure Exam Client") { Submenu = new NSMenu("Secure Exam Client") };
+      appMenu.Submenu.AddItem(new NSMenuItem("Quit Secure Exam Client"));
+      NSApplication.SharedApplication.Menu = new NSMenu();
+      NSApplication.SharedApplication.Menu.AddItem(appMenu);
       Eto.Platform.Initialize(new Eto.Mac.Platform());
       ReplayApp.Platform = ReplayPlatform.MacOS;
       // The app's own settings file; a missing one is written with the defaults.

@@ -171,14 +171,15 @@ namespace SelmeNex.App
                                           if (ReplayApp.Platform == ReplayPlatform.PWA)
                                               return runReplay;
 
-                                          // Every config emitted by the watcher, starting with the
-                                          // current one, invokes runReplay on the UI thread. The
-                                          // FirstAsync below ends the whole workflow after the
-                                          // first run completes.
+                                          // The first config emitted by the watcher, the current
+                                          // one, invokes runReplay on the UI thread; later ones
+                                          // are applied to the settings by the watcher while
+                                          // that run goes on. The FirstAsync below ends the whole
+                                          // workflow after the run completes.
                                           return WatchForCfgUpdates(updates: container.Resolve<IAppUpdateManager>(),
                                                                     client: container.Resolve<IReplaySupportServiceClient>(),
                                                                     browser: container.Resolve<IReplayBrowser>())
-                                              .SelectMany(cfg =>
+                                              .SelectMany((cfg, i) => i > 0 ? Observable.Empty<ExitType>() :
                                                container.Resolve<IReplayUIThread>()
                                                .InvokeOnUiThread(
                                                    "Init replay",

@@ -248,6 +248,45 @@ namespace AppKit
         }
 
         /// <summary>
+        /// Stand-in only: plays the OS taking focus away (another app comes to the front); the delegate
+        /// hears DidResignActive.
+        /// </summary>
+        public void Deactivate()
+        {
+            MainQueue.Invoke(() =>
+            {
+                if (!Active)
+                {
+                    return;
+                }
+
+                Active = false;
+                var appDelegate = Delegate;
+                if (appDelegate != null)
+                {
+                    appDelegate.DidResignActive(NSNotification.FromName("NSApplicationDidResignActiveNotification", this));
+                }
+            });
+        }
+
+        /// <summary>
+        /// Hides the app: it is deactivated, then the delegate hears DidHide.
+        /// </summary>
+        public void Hide(NSObject sender)
+        {
+            Deactivate();
+            MainQueue.Invoke(() =>
+            {
+                Hidden = true;
+                var appDelegate = Delegate;
+                if (appDelegate != null)
+                {
+                    appDelegate.DidHide(NSNotification.FromName("NSApplicationDidHideNotification", this));
+                }
+            });
+        }
+
+        /// <summary>
         /// Dispatches an event on the main thread to the local monitors (a monitor answering null
         /// swallows it).
         /// </summary>

@@ -62,12 +62,12 @@ namespace AppKit
     }
 
     /// <summary>
-    /// The displays. There is one 1440x900 screen.
+    /// The displays: two 1440x900 screens side by side, the main one first.
     /// </summary>
     public class NSScreen : NSObject
     {
         static readonly object _gate = new object();
-        static NSScreen[] _screens = new NSScreen[] { new NSScreen(new CGRect(0, 0, 1440, 900)) };
+        static NSScreen[] _screens = new NSScreen[] { new NSScreen(new CGRect(0, 0, 1440, 900)), new NSScreen(new CGRect(1440, 0, 1440, 900)) };
 
         NSScreen(CGRect frame)
         {

@@ -1,7 +1,8 @@
-// Stand-in for macOS AppKit (no macOS here): NSWorkspace over this machine's processes, an in-memory NSPasteboard and an NSAppleScript that runs nothing.
+// Stand-in for macOS AppKit (no macOS here): NSWorkspace over this process and the processes it started, an in-memory NSPasteboard and an NSAppleScript that runs nothing.
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
+using System.IO;
 using System.Threading;
 using Foundation;
 
@@ -37,8 +38,8 @@ namespace AppKit
     }
 
     /// <summary>
-    /// RunningApplications lists this machine's processes (this process under the main bundle's
-    /// identifier, the others under their process name). While "runningApplications" is observed,
+    /// RunningApplications lists this process (under the main bundle's identifier) and the processes
+    /// it started (under their process name), never the machine's other processes. While "runningApplications" is observed,
     /// the process list is polled and each new process is reported on the main-thread queue.
     /// </summary>
     public class NSWorkspace : NSObject
@@ -156,11 +157,18 @@ namespace AppKit
 
         /// <summary>
         /// Reads the process list, keeping one NSRunningApplication per live process id, in id order.
+        /// Only this process and the processes it started (its descendants) are listed, so nothing
+        /// else on the machine is ever seen (or closed) through the workspace.
         /// </summary>
         NSRunningApplication[] Refresh()
         {
             var processes = Process.GetProcesses();
             var alive = new SortedDictionary<int, NSRunningApplication>();
+            var parents = new Dictionary<int, int>();
+            foreach (var process in processes)
+            {
+                parents[process.Id] = ParentOf(process.Id);
+            }
 
             lock (_gate)
             {
@@ -169,6 +177,11 @@ namespace AppKit
                     using (process)
                     {
                         NSRunningApplication app;
+                        if (!StartedHere(process.Id, parents))
+                        {
+                            continue;
+                        }
+
                         if (!_known.TryGetValue(process.Id, out app))
                         {
                             app = Describe(process);
@@ -190,6 +203,41 @@ namespace AppKit
             }
 
             return new List<NSRunningApplication>(alive.Values).ToArray();
+        }
+
+        static bool StartedHere(int id, Dictionary<int, int> parents)
+        {
+            for (var depth = 0; depth < 64 && id > 0; depth++)
+            {
+                if (id == Environment.ProcessId)
+                {
+                    return true;
+                }
+
+                if (!parents.TryGetValue(id, out id))
+                {
+                    return false;
+                }
+            }
+
+            return false;
+        }
+
+        /// <summary>
+        /// The parent process id from /proc/ID/stat (the field after the state, which follows the
+        /// parenthesised name); 0 when it cannot be read.
+        /// </summary>
+        static int ParentOf(int id)
+        {
+            try
+            {
+                var stat = File.ReadAllText("/proc/" + id + "/stat");
+                return int.Parse(stat.Substring(stat.LastIndexOf(')') + 2).Split(' ')[1]);
+            }
+            catch (Exception)
+            {
+                return 0;
+            }
         }
 
         static NSRunningApplication Describe(Process process)
@@ -228,6 +276,25 @@ namespace AppKit
         public static NSPasteboard GeneralPasteboard
         {
             get { return _generalPasteboard; }
+        }
+
+        public bool SetStringForType(string str, string dataType)
+        {
+            lock (_contents)
+            {
+                _contents[dataType] = str;
+                _changeCount++;
+                return true;
+            }
+        }
+
+        public string GetStringForType(string dataType)
+        {
+            lock (_contents)
+            {
+                string str;
+                return _contents.TryGetValue(dataType, out str) ? str : null;
+            }
         }
 
         public nint ClearContents()

@@ -209,6 +209,11 @@ namespace AppKit
             get { return _items.ToArray(); }
         }
 
+        public virtual void AddItem(NSMenuItem newItem)
+        {
+            _items.Add(newItem);
+        }
+
         public virtual NSMenuItem ItemWithTitle(string title)
         {
             foreach (var item in _items)

@@ -344,8 +344,8 @@ public class MacBrowserHost : Xamarin.Forms.Platform.iOS.WkWebViewReplayBrowser,
             success = new Action(() =>
             {
                 actionTimeout.Dispose();
-                MainWindow.DidFailToExitFullScreen += ManualNormalScreenDidFail;
-                MainWindow.DidExitFullScreen += NormalScreenCompleted;
+                MainWindow.DidFailToExitFullScreen -= ManualNormalScreenDidFail;
+                MainWindow.DidExitFullScreen -= NormalScreenCompleted;
                 o.OnNext(Unit.Default);
                 o.OnCompleted();
             });
@@ -356,13 +356,6 @@ public class MacBrowserHost : Xamarin.Forms.Platform.iOS.WkWebViewReplayBrowser,
                 MainWindow.DidFailToExitFullScreen -= ManualNormalScreenDidFail;
                 MainWindow.DidExitFullScreen -= NormalScreenCompleted;
                 o.OnError(e);
-            };
-            
-            success = () =>
-            {
-                actionTimeout?.Dispose();
-                o.OnNext(Unit.Default);
-                o.OnCompleted();
             };
             
             try
@@ -376,6 +369,9 @@ public class MacBrowserHost : Xamarin.Forms.Platform.iOS.WkWebViewReplayBrowser,
                 {
                     try
                     {
+                        // Attached before the toggle so they see this toggle's events.
+                        MainWindow.DidFailToExitFullScreen += ManualNormalScreenDidFail;
+                        MainWindow.DidExitFullScreen += NormalScreenCompleted;
                         // True means the window was already not fullscreen, so the attempt
                         // completes at once.
                         if (MakeMainWindowNormalScreen())

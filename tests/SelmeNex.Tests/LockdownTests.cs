@@ -114,6 +114,7 @@ namespace SelmeNex.Tests
                     if (!prohibited.HasExited) prohibited.Kill();
                 }
             }
+            Directory.Delete(Path.GetDirectoryName(exe), true);
         }
 
         [Fact]

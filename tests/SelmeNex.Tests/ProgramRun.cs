@@ -123,15 +123,7 @@ namespace SelmeNex.Tests
             return ended;
         }
 
-        /// <summary>
-        /// Ends the program; its web server, which the ended process would release, is closed so
-        /// the next run can listen on 8886.
-        /// </summary>
-        public void Dispose()
-        {
-            Exit();
-            (Type("SelmeNex.Maui.App.WebViewBrowserFactory").GetField("_webServer").GetValue(null) as IDisposable)?.Dispose();
-        }
+        public void Dispose() => Exit();
 
         private static string ReadShared(string path)
         {

@@ -41,7 +41,7 @@ namespace SelmeNex.Tests
         }
 
         [Fact]
-        public void a_new_window_link_loads_in_place_back_is_refused_and_a_blob_link_is_saved()
+        public void a_new_window_link_loads_in_place_back_is_refused_zoom_is_kept_and_a_blob_link_is_saved()
         {
             var config = "{ \"DEBUG_EnforceOsLockdowns\": false, \"FEATURE_HardwareBackButtonProtection\": true }";
             // An argument that is no launch link leaves the start page.
@@ -57,6 +57,12 @@ namespace SelmeNex.Tests
                 web.GoBack();
                 run.WaitForLog("Blocked back button from page: " + ProgramRun.StartPage);
                 Assert.Equal(page, (string)web.Url.AbsoluteString);
+
+                // A zoom a page was opened with is carried on to the next page (the zoom redirect).
+                web.ClickLink(Url(run, "http://localhost:8886/index.html?pages=a&zoom=1.5"), false);
+                run.WaitForPage("http://localhost:8886/index.html?pages=a&zoom=1.5");
+                web.ClickLink(Url(run, "http://localhost:8886/index.html?pages=b"), false);
+                run.WaitForPage("http://localhost:8886/index.html?pages=b&zoom=1.5");
 
                 // The page's blob is saved under its suggested name where the dialog factory puts it.
                 var blob = "blob:http://localhost:8886/" + Guid.NewGuid().ToString("N");

@@ -43,7 +43,7 @@ namespace SelmeNex.Tests
         [Fact]
         public void a_new_window_link_loads_in_place_back_is_refused_zoom_is_kept_and_a_blob_link_is_saved()
         {
-            var config = "{ \"DEBUG_EnforceOsLockdowns\": false, \"FEATURE_HardwareBackButtonProtection\": true }";
+            var config = "{ \"DEBUG_EnforceOsLockdowns\": false, \"FEATURE_ProcessReaper\": false, \"FEATURE_HardwareBackButtonProtection\": true }";
             // An argument that is no launch link leaves the start page.
             using (var run = new ProgramRun(config, new[] { "--not-a-link" }))
             {
@@ -84,7 +84,7 @@ namespace SelmeNex.Tests
         [Fact]
         public void a_launch_link_argument_opens_its_start_url_and_one_handed_on_later_is_taken()
         {
-            using (var run = new ProgramRun("{ \"DEBUG_EnforceOsLockdowns\": false }", new[] { Link }))
+            using (var run = new ProgramRun("{ \"DEBUG_EnforceOsLockdowns\": false, \"FEATURE_ProcessReaper\": false }", new[] { Link }))
             {
                 run.WaitForLog("Starting browser at https://localhost:8886/index.html?otc=9911&session=s42&isReplay");
 

@@ -1,8 +1,16 @@
 using System;
 using System.Collections;
+using System.Diagnostics;
+using System.IO;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
+using Autofac;
+using SelmeNex.Domain.Interface;
+using SelmeNex.Domain.Interfaces;
+using SelmeNex.Domain.Interfaces.Remote;
+using SelmeNex.Domain.Services.Application.Remote;
+using SelmeNex.Domain.Services.Browser;
 using Xunit;
 
 namespace SelmeNex.Tests
@@ -75,6 +83,48 @@ namespace SelmeNex.Tests
                 run.WaitForLog("Not unlocked yet");
                 Assert.Null(WaitForOpen(run, "SelmeNex.AppEto.EtoImportForm", TimeSpan.FromSeconds(1), false));
             }
+        }
+
+        [Fact]
+        public void restart_starts_the_program_again_with_its_arguments_and_is_restart_or_is_reset()
+        {
+            foreach (var reset in new[] { false, true })
+            {
+                var dir = Path.Combine(Path.GetTempPath(), "selmenex-restart-" + Guid.NewGuid().ToString("N"));
+                var os = new RecordingOsServices { Args = new[] { "SelmeNex.Mac.dll", "--link", "selmenex://assessment?test=t1", "--is-reset" } };
+                using (var container = ReplayApp.Create(cb =>
+                {
+                    cb.RegisterInstance(new ReplayConsts { AppWorkingDirectory = Path.Combine(dir, "app"), UserWorkingDirectory = Path.Combine(dir, "user") }).AsImplementedInterfaces();
+                    cb.RegisterType<RemoteClientConfigManager>().AsImplementedInterfaces().SingleInstance();
+                    cb.Register(_ => new RecordingProfileManager()).As<IProfileManager>();
+                    cb.RegisterType<PageBrowser>().As<IReplayBrowser>();
+                    cb.Register(_ => new System.Net.Http.HttpClient());
+                    cb.RegisterInstance(os).As<IOsServices>();
+                }))
+                    container.Resolve<IReplayApp>().Restart(reset);
+                Directory.Delete(dir, true);
+
+                Assert.Equal(ReplayApp.OsPath, os.Started.FileName);
+                Assert.Equal("--link selmenex://assessment?test=t1 " + (reset ? "--is-reset" : "--is-restart"), os.Started.Arguments);
+            }
+        }
+
+        /// <summary>
+        /// Records the start of the new process instead of starting it.
+        /// </summary>
+        class RecordingOsServices : IOsServices
+        {
+            public string[] Args;
+            public ProcessStartInfo Started;
+
+            public Process GetCurerntProcess() => Process.GetCurrentProcess();
+            public Process Run(ProcessStartInfo startInfo)
+            {
+                Started = startInfo;
+                return null;
+            }
+
+            public string[] GetCurrentProcessCommandLineArgs() => Args;
         }
 
         static void Answer(ProgramRun run, string text, string button)

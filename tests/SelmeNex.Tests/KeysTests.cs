@@ -22,7 +22,7 @@ namespace SelmeNex.Tests
     [Collection(MainThreadCollection.Name)]
     public class KeysTests
     {
-        const ushort Q = 12, I = 34, O = 31, F5 = 96, F9 = 101;
+        const ushort Q = 12, I = 34, F9 = 101;
         const ulong Control = 1 << 18, Alt = 1 << 19;
 
         [Fact]
@@ -44,7 +44,7 @@ namespace SelmeNex.Tests
         }
 
         [Fact]
-        public void requestTermination_asks_first_cancel_keeps_the_program_and_ok_ends_it()
+        public async Task requestTermination_asks_first_cancel_keeps_the_program_and_ok_ends_it()
         {
             using (var run = new ProgramRun())
             {
@@ -52,7 +52,7 @@ namespace SelmeNex.Tests
                 // The question is modal: the page's call is answered once the question is.
                 var asked = Task.Run(() => run.Call("hostApp.requestTermination"));
                 Answer(run, "Are you sure you want to exit?", "Cancel");
-                Assert.True(asked.Wait(ProgramRun.Timeout));
+                await asked.WaitAsync(ProgramRun.Timeout);
                 Assert.False(run.Ended);
                 run.Post("replayapi", "{\"id\":\"2\",\"api\":\"hostApp.requestTermination\"}");
                 Answer(run, "Are you sure you want to exit?", "Ok");
@@ -74,7 +74,7 @@ namespace SelmeNex.Tests
         }
 
         [Fact]
-        public void alt_i_is_refused_and_swallowed_while_not_unlocked()
+        public void alt_i_is_refused_while_not_unlocked()
         {
             using (var run = new ProgramRun("{ \"DEBUG_EnforceOsLockdowns\": false, \"FEATURE_EnableImportProfile\": true }"))
             {

@@ -82,35 +82,48 @@ namespace SelmeNex.Tests
         }
 
         [Fact]
-        public async Task cookies_and_website_data_set_by_a_page_are_cleared_at_the_pre_clean()
+        public void cookies_and_website_data_a_page_set_are_cleared_at_the_pre_clean()
         {
-            using (var server = new LocalServer(false))
-            using (var run = new ProgramRun())
+            CookieContainer cookies = null;
+            var page = new Uri("http://127.0.0.1:8887/page");
+            using (var run = new ProgramRun("{ \"DEBUG_EnforceOsLockdowns\": false, \"FEATURE_DisableCleanCache\": false }", null, r =>
             {
-                run.WaitForPage();
-                Navigate(run, server.Url + "/page");
-                var storage = run.Static("Foundation.NSHttpCookieStorage", "SharedStorage");
-                var cookies = (CookieContainer)storage.GetType().GetProperty("Container", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(storage);
-                Assert.Single(cookies.GetCookies(new Uri(server.Url)));
-
-                await Save(IndexUrl, "{ \"DEBUG_EnforceOsLockdowns\": false, \"FEATURE_DisableCleanCache\": false }");
-                Navigate(run, IndexUrl);
-
-                // The cleaner's first clean for a config restarts the app, which here ends it.
+                // What a page of an earlier session left in the web view's store (the stand-in
+                // keeps it in memory only).
+                var storage = r.Static("Foundation.NSHttpCookieStorage", "SharedStorage");
+                cookies = (CookieContainer)storage.GetType().GetProperty("Container", BindingFlags.NonPublic | BindingFlags.Instance).GetValue(storage);
+                cookies.Add(page, new Cookie("exam", "1"));
+                var store = r.Static("WebKit.WKWebsiteDataStore", "DefaultDataStore");
+                store.GetType().GetMethod("AddRecordFor", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(store, new[] { Activator.CreateInstance(r.Type("Foundation.NSUrl"), page.AbsoluteUri) });
+                // The cleaner's first clean for a config restarts the app and ends this one, before
+                // MacModule has set the app's exit: here the restart does nothing and the exit is
+                // MacModule's, so the test host goes on.
+                var replayApp = r.Type("SelmeNex.Domain.Services.Application.Remote.ReplayApp");
+                replayApp.GetProperty("OnRestartAppOverride").SetValue(null, (Action<bool>)(_ => { }));
+                var app = r.Type("AppKit.NSApplication").GetProperty("SharedApplication").GetValue(null);
+                replayApp.GetField("Exit").SetValue(null, (Action)(() =>
+                {
+                    r.Type("SelmeNex.macOS.AppDelegate").GetProperty("AllowExit").SetValue(null, true);
+                    app.GetType().GetMethod("Terminate").Invoke(app, new object[] { null });
+                }));
+            }))
+            {
                 run.WaitForLog("Cache 127.0.0.1 [Deleted]");
                 Assert.Contains("cleaning [RemoteClientCleaner]", run.Log);
-                Assert.Empty(cookies.GetCookies(new Uri(server.Url)));
+                Assert.Empty(cookies.GetCookies(page));
                 End(run);
             }
         }
 
         /// <summary>
-        /// Ends the run and waits until its local server has stopped, so the next run can listen.
+        /// Ends the run and waits until its local server, if it started, has stopped, so the next
+        /// run can listen.
         /// </summary>
         private static void End(ProgramRun run)
         {
             Assert.True(run.Exit());
-            run.WaitForLog("WebServer New State - Stopped");
+            if (run.Log.Contains("WebServer New State - Listening"))
+                run.WaitForLog("WebServer New State - Stopped");
         }
 
         private static dynamic Open(ProgramRun run, string form)

@@ -41,28 +41,28 @@ namespace SelmeNex.Tests
             {
                 Admin(run, "UnLock");
                 Assert.True(SpinWait.SpinUntil(() => (bool)Resolve(run, "SelmeNex.App.App.Browser.BrowserFormWorkflow").IsUnlocked, ProgramRun.Timeout), "not unlocked");
-                Key(run, 34, Alt);
-                var import = Open(run, "EtoImportForm");
+                run.Key(34, Alt);
+                var import = run.Form("EtoImportForm");
 
                 // An empty path is refused with its message; the form stays and nothing restarts.
                 Click(run, import, (string)run.Consts.ImportBtnTitle);
-                var refused = Prompt(run);
+                var refused = run.Prompt();
                 Assert.Equal((string)run.Consts.MsgText_ImportPathIsNotSet, (string)refused.Text);
-                Ok(run, refused);
+                run.Answer(refused, "Ok");
                 Assert.True(SpinWait.SpinUntil(() => Find(import, "Button", (string)run.Consts.ImportBtnTitle) != null, ProgramRun.Timeout));
                 Assert.True(import.Visible, "the import form closed after refusing an empty path");
 
                 Click(run, import, "…");
-                var open = Prompt(run);
+                var open = run.Prompt();
                 open.Dialog.FileName = zip;
-                Ok(run, open);
+                run.Answer(open, "Ok");
                 Click(run, import, (string)run.Consts.ImportBtnTitle);
-                var done = Prompt(run);
+                var done = run.Prompt();
                 Assert.Equal((string)run.Consts.MsgText_ImportCompleted, (string)done.Text);
                 using (var http = new HttpClient())
                     Assert.Equal("from the imported package", await http.GetStringAsync("http://localhost:8886/testplayer2/imported.txt"));
                 Assert.Equal(0, restarts);
-                Ok(run, done);
+                run.Answer(done, "Ok");
                 Assert.True(SpinWait.SpinUntil(() => restarts == 1, ProgramRun.Timeout), "no restart was asked for");
             }
         }
@@ -75,20 +75,20 @@ namespace SelmeNex.Tests
             using (var run = Start("\"FEATURE_EnableExportStudentResponse\": true"))
             {
                 Admin(run, "Extract");
-                var extract = Open(run, "EtoExtractStudentResponseForm");
-                OnUi(run, () => Find(extract, "TextBox").Text = "SHORT-TOKEN");
+                var extract = run.Form("EtoExtractStudentResponseForm");
+                run.OnUi(() => Find(extract, "TextBox").Text = "SHORT-TOKEN");
                 Click(run, extract, (string)run.Consts.SelectBtnTitle);
-                var select = Prompt(run);
+                var select = run.Prompt();
                 select.Dialog.Directory = folder;
-                Ok(run, select);
+                run.Answer(select, "Ok");
                 Assert.True(SpinWait.SpinUntil(() => Find(extract, "CheckBox").Visible, ProgramRun.Timeout), "no agreement box");
-                OnUi(run, () => Find(extract, "CheckBox").Checked = true);
+                run.OnUi(() => Find(extract, "CheckBox").Checked = true);
 
                 // A token that is not 16 characters long is refused with its message.
                 Click(run, extract, (string)run.Consts.ExtractBtnTitle);
                 Assert.True(SpinWait.SpinUntil(() => Find(extract, "Label", (string)run.Consts.MsgText_SessionToken_NotLength) != null, ProgramRun.Timeout), "the short token was not refused");
 
-                OnUi(run, () => Find(extract, "TextBox").Text = "ABCDEFGHIJKLMNOP");
+                run.OnUi(() => Find(extract, "TextBox").Text = "ABCDEFGHIJKLMNOP");
                 Click(run, extract, (string)run.Consts.ExtractBtnTitle);
                 var script = run.WaitForScript(s => s.Contains("ExtractData.sendToExtractor"), "the extract script did not run in the page");
                 string Value(string name) => Regex.Match(script, "let " + name + " = '([^']*)'").Groups[1].Value;
@@ -121,45 +121,15 @@ namespace SelmeNex.Tests
         /// </summary>
         private static void Admin(ProgramRun run, string password)
         {
-            Key(run, 12, Control);
-            var unlock = Open(run, "EtoUnlockForm");
-            OnUi(run, () => Find(unlock, "PasswordBox").Text = password);
+            run.Key(12, Control);
+            var unlock = run.Form("EtoUnlockForm");
+            run.OnUi(() => Find(unlock, "PasswordBox").Text = password);
             Click(run, unlock, (string)run.Consts.UnlockOnBtn);
         }
 
         private static dynamic Resolve(ProgramRun run, string type) =>
             run.Type("Autofac.ResolutionExtensions").GetMethod("Resolve", new[] { run.Type("Autofac.IComponentContext"), typeof(Type) })
                 .Invoke(null, new[] { run.Static("SelmeNex.Domain.Services.Application.ReplayAppBridge", "ReplayContainer"), run.Type(type) });
-
-        /// <summary>
-        /// A key press as the OS gives it: NSApplication.SendEvent to the local event monitors.
-        /// </summary>
-        private static void Key(ProgramRun run, ushort code, ulong modifiers)
-        {
-            var key = run.Type("AppKit.NSEvent").GetMethod("KeyEvent").Invoke(null, new object[]
-            {
-                Enum.ToObject(run.Type("AppKit.NSEventType"), 10), Activator.CreateInstance(run.Type("CoreGraphics.CGPoint")),
-                Enum.ToObject(run.Type("AppKit.NSEventModifierMask"), modifiers), 0.0, (nint)0, null, "", "", false, code
-            });
-            run.App.SendEvent((dynamic)key);
-        }
-
-        /// <summary>
-        /// The dialog of this type that is showing.
-        /// </summary>
-        private static dynamic Open(ProgramRun run, string type)
-        {
-            dynamic open = null;
-            SpinWait.SpinUntil(() =>
-            {
-                foreach (var window in run.App.Windows)
-                    if (window.GetType().Name == "EtoWindow" && window.Handler.Widget.GetType().Name == type && window.Handler.Widget.Visible)
-                        open = window.Handler.Widget;
-                return open != null;
-            }, ProgramRun.Timeout);
-            Assert.True(open != null, type + " did not open");
-            return open;
-        }
 
         private static dynamic Find(dynamic form, string type, string text = null)
         {
@@ -169,29 +139,12 @@ namespace SelmeNex.Tests
             return null;
         }
 
-        /// <summary>
-        /// Plays the user on the UI thread; a click arrives without waiting for what it starts.
-        /// </summary>
-        private static void OnUi(ProgramRun run, Action user) => ((dynamic)run.Static("Eto.Forms.Application", "Instance")).Invoke(user);
-
         private static void Click(ProgramRun run, dynamic form, string button)
         {
             var found = Find(form, "Button", button);
             Assert.True(found != null, "no button " + button);
             ((dynamic)run.Static("Eto.Forms.Application", "Instance")).AsyncInvoke((Action)(() => found.PerformClick()));
         }
-
-        /// <summary>
-        /// The next message box or file dialog that waits for an answer.
-        /// </summary>
-        private static dynamic Prompt(ProgramRun run)
-        {
-            dynamic prompt = run.Type("Eto.Mac.Forms.PendingPrompt").GetMethod("WaitForNext").Invoke(null, new object[] { ProgramRun.Timeout });
-            Assert.True(prompt != null, "no message box or dialog opened");
-            return prompt;
-        }
-
-        private static void Ok(ProgramRun run, dynamic prompt) => prompt.Answer((dynamic)Enum.Parse(run.Type("Eto.Forms.DialogResult"), "Ok"));
     }
 
     /// <summary>

@@ -31,15 +31,15 @@ namespace SelmeNex.Tests
             using (var run = new ProgramRun())
             {
                 run.WaitForPage();
-                Press(run, Q, Control);
-                var unlock = WaitForOpen(run, "SelmeNex.AppForms.Eto.EtoUnlockForm");
-                OnUi(run, () =>
+                run.Key(Q, Control);
+                var unlock = run.Form("EtoUnlockForm");
+                run.OnUi(() =>
                 {
                     Child(unlock, "PasswordBox").Text = "admin";
                     ((IEnumerable)unlock.Children).Cast<dynamic>().Single(c => c.GetType().Name == "Button" && c.Text == (string)run.Consts.UnlockOnBtn).PerformClick();
                 });
                 run.WaitForLog("No password matched");
-                Assert.Null(WaitForOpen(run, "SelmeNex.AppForms.Eto.EtoUnlockForm", TimeSpan.Zero, false));
+                Assert.Null(run.Form("EtoUnlockForm", TimeSpan.Zero));
             }
         }
 
@@ -51,11 +51,15 @@ namespace SelmeNex.Tests
                 run.WaitForPage();
                 // The question is modal: the page's call is answered once the question is.
                 var asked = Task.Run(() => run.Call("hostApp.requestTermination"));
-                Answer(run, "Are you sure you want to exit?", "Cancel");
+                var prompt = run.Prompt();
+                Assert.Equal("Are you sure you want to exit?", (string)prompt.Text);
+                run.Answer(prompt, "Cancel");
                 await asked.WaitAsync(ProgramRun.Timeout);
                 Assert.False(run.Ended);
                 run.Post("replayapi", "{\"id\":\"2\",\"api\":\"hostApp.requestTermination\"}");
-                Answer(run, "Are you sure you want to exit?", "Ok");
+                prompt = run.Prompt();
+                Assert.Equal("Are you sure you want to exit?", (string)prompt.Text);
+                run.Answer(prompt, "Ok");
                 Assert.True(SpinWait.SpinUntil(() => run.Ended, ProgramRun.Timeout), "OK did not end the program");
                 Assert.Contains("Normal Exit", run.Log);
             }
@@ -67,7 +71,7 @@ namespace SelmeNex.Tests
             using (var run = new ProgramRun("{ \"DEBUG_EnforceOsLockdowns\": false, \"DEBUG_EnableDEBUGMODE\": true }"))
             {
                 run.WaitForPage();
-                Press(run, F9, 0);
+                run.Key(F9, 0);
                 run.WaitForScript(s => s.Contains("showNotification('Dark mode activated')"));
                 Assert.True((bool)run.Static("SelmeNex.Domain.Services.Application.Remote.ReplayApp", "FEATURE_DarkMode"));
             }
@@ -79,9 +83,9 @@ namespace SelmeNex.Tests
             using (var run = new ProgramRun("{ \"DEBUG_EnforceOsLockdowns\": false, \"FEATURE_EnableImportProfile\": true }"))
             {
                 run.WaitForPage();
-                Press(run, I, Alt);
+                run.Key(I, Alt);
                 run.WaitForLog("Not unlocked yet");
-                Assert.Null(WaitForOpen(run, "SelmeNex.AppEto.EtoImportForm", TimeSpan.FromSeconds(1), false));
+                Assert.Null(run.Form("EtoImportForm", TimeSpan.FromSeconds(1)));
             }
         }
 
@@ -127,42 +131,7 @@ namespace SelmeNex.Tests
             public string[] GetCurrentProcessCommandLineArgs() => Args;
         }
 
-        static void Answer(ProgramRun run, string text, string button)
-        {
-            dynamic prompt = run.Type("Eto.Mac.Forms.PendingPrompt").GetMethod("WaitForNext").Invoke(null, new object[] { ProgramRun.Timeout });
-            Assert.Equal(text, (string)prompt?.Text);
-            prompt.Answer((dynamic)Enum.Parse(run.Type("Eto.Forms.DialogResult"), button));
-        }
-
-        static void Press(ProgramRun run, ushort code, ulong flags)
-        {
-            var keyEvent = run.Type("AppKit.NSEvent").GetMethod("KeyEvent").Invoke(null, new object[]
-            {
-                Enum.ToObject(run.Type("AppKit.NSEventType"), 10UL), Activator.CreateInstance(run.Type("CoreGraphics.CGPoint")),
-                Enum.ToObject(run.Type("AppKit.NSEventModifierMask"), flags), 0d, (nint)0, null, "", "", false, code
-            });
-            run.App.SendEvent((dynamic)keyEvent);
-        }
-
-        static dynamic WaitForOpen(ProgramRun run, string type, TimeSpan? timeout = null, bool required = true)
-        {
-            dynamic open = null;
-            SpinWait.SpinUntil(() =>
-            {
-                foreach (var window in run.App.Windows)
-                    if (window.GetType().Name == "EtoWindow" && window.Handler.Widget.GetType().FullName == type && window.Handler.Widget.Visible)
-                        open = window.Handler.Widget;
-                return open != null;
-            }, timeout ?? ProgramRun.Timeout);
-            if (required)
-                Assert.True(open != null, type + " did not open");
-            return open;
-        }
-
         static dynamic Child(dynamic parent, string typeName) =>
             ((IEnumerable)parent.Children).Cast<dynamic>().Single(c => c.GetType().Name == typeName);
-
-        static void OnUi(ProgramRun run, Action user) =>
-            ((dynamic)run.Type("Eto.Forms.Application").GetProperty("Instance").GetValue(null)).Invoke(user);
     }
 }

@@ -110,6 +110,54 @@ namespace SelmeNex.Tests
             Assert.True(SpinWait.SpinUntil(() => Log.Contains(text), Timeout), $"the log never said: {text}");
 
         /// <summary>
+        /// A key press as the OS gives it: NSApplication.SendEvent to the local event monitors.
+        /// </summary>
+        public void Key(ushort code, ulong modifiers)
+        {
+            var key = Type("AppKit.NSEvent").GetMethod("KeyEvent").Invoke(null, new object[]
+            {
+                Enum.ToObject(Type("AppKit.NSEventType"), 10), Activator.CreateInstance(Type("CoreGraphics.CGPoint")),
+                Enum.ToObject(Type("AppKit.NSEventModifierMask"), modifiers), 0.0, (nint)0, null, "", "", false, code
+            });
+            App.SendEvent((dynamic)key);
+        }
+
+        /// <summary>
+        /// The Eto dialog of this class that is showing. Given a timeout, null if none shows by then;
+        /// without one, it must show within the run's timeout.
+        /// </summary>
+        public dynamic Form(string type, TimeSpan? timeout = null)
+        {
+            dynamic open = null;
+            SpinWait.SpinUntil(() =>
+            {
+                foreach (var window in App.Windows)
+                    if (window.GetType().Name == "EtoWindow" && window.Handler.Widget.GetType().Name == type && window.Handler.Widget.Visible)
+                        open = window.Handler.Widget;
+                return open != null;
+            }, timeout ?? Timeout);
+            Assert.True(timeout != null || open != null, type + " did not open");
+            return open;
+        }
+
+        /// <summary>
+        /// Plays the user on the UI thread.
+        /// </summary>
+        public void OnUi(Action user) => ((dynamic)Static("Eto.Forms.Application", "Instance")).Invoke(user);
+
+        /// <summary>
+        /// The next message box or file dialog that waits for an answer.
+        /// </summary>
+        public dynamic Prompt()
+        {
+            dynamic prompt = Type("Eto.Mac.Forms.PendingPrompt").GetMethod("WaitForNext").Invoke(null, new object[] { Timeout });
+            Assert.True(prompt != null, "no message box or dialog opened");
+            return prompt;
+        }
+
+        public void Answer(dynamic prompt, string button) => prompt.Answer((dynamic)Enum.Parse(Type("Eto.Forms.DialogResult"), button));
+
+        /// <summary>
         /// Ends the program the way its admin exit does (ReplayApp.Exit) and waits for Main to return.
         /// </summary>
         public bool Exit()

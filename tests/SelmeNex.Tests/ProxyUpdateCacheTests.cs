@@ -55,10 +55,8 @@ namespace SelmeNex.Tests
                         await Save(IndexUrl, "{ \"DEBUG_EnforceOsLockdowns\": false, " + Update(proxy) + " }");
                         Navigate(run, IndexUrl);
 
-                        dynamic form = null;
-                        Assert.True(SpinWait.SpinUntil(() => (form = Open(run, "EtoHttpProxyForm")) != null, ProgramRun.Timeout), "the proxy form did not open");
-                        var ui = (dynamic)run.Type("Eto.Forms.Application").GetProperty("Instance").GetValue(null);
-                        ui.Invoke((Action)(() =>
+                        var form = run.Form("EtoHttpProxyForm");
+                        run.OnUi(() =>
                         {
                             var children = ((System.Collections.IEnumerable)form.Children).Cast<dynamic>().ToArray();
                             var boxes = children.Where(c => c.GetType().Name == "TextBox").OrderBy(c => (int)c.TabIndex).ToArray();
@@ -66,7 +64,7 @@ namespace SelmeNex.Tests
                             boxes[1].Text = "student1";
                             boxes[2].Text = "proxy-pass";
                             children.Single(c => c.GetType().Name == "Button" && c.Text == "OK").PerformClick();
-                        }));
+                        });
 
                         run.WaitForScript(s => s.Contains("setProgressHint('Installing...')"));
                         Assert.Equal(LocalServer.Body.Length, new FileInfo(Installer).Length);
@@ -124,16 +122,6 @@ namespace SelmeNex.Tests
             Assert.True(run.Exit());
             if (run.Log.Contains("WebServer New State - Listening"))
                 run.WaitForLog("WebServer New State - Stopped");
-        }
-
-        private static dynamic Open(ProgramRun run, string form)
-        {
-            foreach (var window in run.App.Windows)
-            {
-                if (window.GetType().Name == "EtoWindow" && window.Handler.Widget.GetType().Name == form && window.Handler.Widget.Visible)
-                    return window.Handler.Widget;
-            }
-            return null;
         }
 
         private static string Update(LocalServer server) =>

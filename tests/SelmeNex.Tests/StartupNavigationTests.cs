@@ -27,12 +27,10 @@ namespace SelmeNex.Tests
                 }));
             }))
             {
-                var prompts = run.Type("Eto.Mac.Forms.PendingPrompt");
-                dynamic alert = prompts.GetMethod("WaitForNext").Invoke(null, new object[] { ProgramRun.Timeout });
-                Assert.NotNull(alert);
+                var alert = run.Prompt();
                 Assert.StartsWith("Indexhtml Distribution integrity check failed (", (string)alert.Text);
                 Assert.Equal("Error", (string)alert.Caption);
-                alert.Answer((dynamic)Enum.Parse(run.Type("Eto.Forms.DialogResult"), "Ok"));
+                run.Answer(alert, "Ok");
 
                 Assert.True(SpinWait.SpinUntil(() => run.Ended, ProgramRun.Timeout), "the start did not end");
                 Assert.Contains("Step 'Integrity check…' failed with: Indexhtml Distribution integrity check failed", run.Log);

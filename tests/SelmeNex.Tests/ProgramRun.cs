@@ -31,7 +31,10 @@ namespace SelmeNex.Tests
             Consts.UserWorkingDirectory = Path.Combine(Dir, "user");
             // The OS lockdown checks (bundle in /Applications, the shipped index.html's hash) cannot
             // pass on this machine, so by default the app's own settings file turns them off.
-            File.WriteAllText(Path.Combine(AppDir, "replay.json"), replayJson);
+            // The SSDP search for remotes stays on this machine in every run.
+            var replay = Newtonsoft.Json.Linq.JObject.Parse(replayJson);
+            replay["SsdpSearchAddress"] ??= "127.0.0.1";
+            File.WriteAllText(Path.Combine(AppDir, "replay.json"), replay.ToString());
             beforeStart?.Invoke(this);
 
             // The test host is the process here, so the app's Terminate ends Main instead of the process.

@@ -73,6 +73,7 @@ namespace SelmeNex.App
         public string StartupUrl { get; set; }
         public string LogoUrl { get; set; } = "logo.png";
         public string SupportUrl { get; set; } = "localhost:8886";
+        public string SsdpSearchAddress { get; set; } = Rssdp.SsdpDeviceLocator.DefaultAddress;
 
         public AppUpdateVersionInfo DownloadWindows { get; set; }
         public AppUpdateVersionInfo DownloadmacOS { get; set; }

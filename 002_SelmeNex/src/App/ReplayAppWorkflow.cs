@@ -377,6 +377,7 @@ namespace SelmeNex.App
 
             ReplayApp.FEATURE_EnablePwaKiosk = cfg.FEATURE_EnablePwaKiosk;
             ReplayApp.FEATURE_EnableAppVersionBek = cfg.FEATURE_EnableAppVersionBek;
+            SelmeNex.Resources.Scripts.Services.Application.Remote.RssdpFactory.SearchAddress = cfg.SsdpSearchAddress;
             ReplayApp.Config = cfg;
         }
 

@@ -16,7 +16,8 @@ namespace WebKit
     /// navigation delegate's DecidePolicy on the main-thread queue. When allowed it reports
     /// DidStartProvisionalNavigation, fetches the URL on a background thread and then, on the
     /// main-thread queue, sets Url and reports DidFinishNavigation, or reports
-    /// DidFailProvisionalNavigation. EvaluateJavaScript records the script and answers null.
+    /// DidFailProvisionalNavigation. EvaluateJavaScript records the script and answers null, or what
+    /// a caller playing the page gives through ScriptAnswer.
     /// </summary>
     public class WKWebView : NSView
     {
@@ -35,6 +36,11 @@ namespace WebKit
         /// Stand-in only: raised with each script passed to EvaluateJavaScript.
         /// </summary>
         public event EventHandler<string> ScriptEvaluated;
+
+        /// <summary>
+        /// Stand-in only: the page's answer to a script (null for none), played by a caller.
+        /// </summary>
+        public Func<string, string> ScriptAnswer { get; set; }
 
         public WKWebViewConfiguration Configuration { get; private set; }
         public WKNavigationDelegate NavigationDelegate { get; set; }
@@ -81,7 +87,8 @@ namespace WebKit
             Record(javascript);
             if (completionHandler != null)
             {
-                MainQueue.Post(() => completionHandler(null, null));
+                var answer = ScriptAnswer?.Invoke(javascript);
+                MainQueue.Post(() => completionHandler(answer == null ? null : new NSString(answer), null));
             }
         }
 

@@ -53,7 +53,7 @@ namespace SelmeNex.Domain.Services.Application
             return obj;
         }
 
-        public static IDisposable DisposedBy1(this IDisposable obj, IDisposable resource)
+        public static IDisposable DisposedBy1(this IDisposable obj, ref IDisposable resource)
         {
             resource = obj;
 

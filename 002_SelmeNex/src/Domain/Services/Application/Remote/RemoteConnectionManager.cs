@@ -37,7 +37,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
         /// Replays the last status to late subscribers.
         /// </summary>
         private readonly ISubject<RemoteConnectionStatus> _status = new ReplaySubject<RemoteConnectionStatus>(1);
-        private readonly IDisposable _connectionLostWatcher = Disposable.Empty;
+        private IDisposable _connectionLostWatcher = Disposable.Empty;
         private bool _shutDown;
 
         public ReplayComponentType ShutdownSequence => ReplayComponentType.UsesBrowser;
@@ -181,7 +181,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
                             })
                         )
                         .CatchAndLogErrors()
-                        .DisposedBy1(resource);
+                        .DisposedBy1(ref resource);
                 }
             };
 
@@ -258,7 +258,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
                         ReActivateAllAttemptsToSearch();
                     })
                     .CatchAndLogErrors()
-                    .DisposedBy1(_connectionLostWatcher);
+                    .DisposedBy1(ref _connectionLostWatcher);
 
 
                 // PairedHost is published on the current-thread scheduler while the lock is still

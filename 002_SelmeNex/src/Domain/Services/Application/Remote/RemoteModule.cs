@@ -33,7 +33,6 @@ public sealed class RemoteModule : AppModule, IDisposeOnCloseBrowser
         cb.RegisterType<SocketIORemoteServiceManager>().AsImplementedInterfaces().SingleInstance();
         cb.RegisterType<SocketIOClientFactory>().AsImplementedInterfaces().SingleInstance();
         cb.RegisterType<RemoteClientConfigManager>().AsImplementedInterfaces().SingleInstance();
-        cb.RegisterType<RemoteClientConfigManager>().AsImplementedInterfaces().SingleInstance();
 
         cb.Register((ctx) => ctx.Resolve<IRemoteClientConfigManager>().Get())
             .AsImplementedInterfaces().SingleInstance();

@@ -145,12 +145,12 @@ namespace SelmeNex.Domain.Services.Application.Remote
                         return Logger.CatchAndLogErrors(connectionAttempter);
                     }));
 
-                    socket.OnReconnecting.Do(
+                    resources.Add(socket.OnReconnecting.Do(
                         e =>
                         {
                             reconnectWatcher.Dispose();
-                            Logger.LogDebug($"Reconnecting socketIO session: Attempt #{e}", url);
-                        });
+                            Logger.LogDebug($"Reconnecting socketIO session: Attempt #{e.EventArgs}", url);
+                        }).CatchAndLogErrors());
                     
                     // The reason string decides the outcome. "io server disconnect" fails the
                     // stream, "io client disconnect" completes it, and anything else starts a

@@ -7,6 +7,7 @@ using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Reactive.Threading.Tasks;
 using SocketIOClient;
+using Newtonsoft.Json.Linq;
 
 namespace SelmeNex.Domain.Services.Application.Remote
 {
@@ -107,16 +108,17 @@ namespace SelmeNex.Domain.Services.Application.Remote
         public void On(string @event, Action<IAck, object> toRun)
         {
             // Each incoming event is handed to toRun together with an ack bound to that particular
-            // response, so a reply goes back to the emitter.
-            _socket.On(@event, r => { toRun(new SocketIOAck(r), r.GetValue<object>()); });
+            // response, so a reply goes back to the emitter. The payload is handed on as JSON the
+            // callers read with Newtonsoft.
+            _socket.On(@event, r => { toRun(new SocketIOAck(r), JToken.Parse(r.GetValue().GetRawText())); });
         }
 
         public IObservable<Unit> Emit(string eventString, IAck ack, params object[] args)
         {
             return _socket.EmitAsync(eventString, a => {
-                // Only the first value of the server's ack response reaches ack.Call.
-                ack.Call(a.GetValue());
-            }, args).ToObservable();
+                // Every value of the server's ack response reaches ack.Call, in order.
+                ack.Call(Enumerable.Range(0, a.Count).Select(i => (object)a.GetValue(i)).ToArray());
+            }, args.Select(a => a is JToken j ? (object)System.Text.Json.JsonDocument.Parse(j.ToString()).RootElement : a).ToArray()).ToObservable();
         }
 
         public IObservable<Unit> Disconnect()

@@ -6,8 +6,8 @@ using SelmeNex.Domain.Interfaces.Remote;
 namespace SelmeNex.Resources.Scripts.Services.Application.Remote
 {
     /// <summary>
-    /// Finds remotes with one SSDP M-SEARCH per subscription. SearchAddress is the multicast group
-    /// by default and can be pointed at a single host such as 127.0.0.1.
+    /// Finds remotes with one SSDP M-SEARCH per subscription. SearchAddress is the app setting
+    /// SsdpSearchAddress (the multicast group by default), e.g. a single host such as 127.0.0.1.
     /// </summary>
     public class RssdpFactory : ISSDPFactory
     {

@@ -1,0 +1,159 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Security.Cryptography.X509Certificates;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace SelmeNex.Tests
+{
+    /// <summary>
+    /// The stand-in remote (stubs/remote, node) on 127.0.0.1:8443, its certificate trusted by this
+    /// user's .NET store while it runs, commands written to its stdin and its output read back.
+    /// </summary>
+    public sealed class RemoteStandIn : IDisposable
+    {
+        private readonly Process _node;
+        private readonly StringBuilder _out = new StringBuilder();
+        private readonly X509Certificate2 _cert;
+
+        public RemoteStandIn()
+        {
+            var dir = AppContext.BaseDirectory;
+            while (!File.Exists(Path.Combine(dir, "stubs", "remote", "remote.js"))) dir = Path.GetDirectoryName(dir);
+            var certFile = Path.Combine(Path.GetTempPath(), "selmenex-remote-" + Guid.NewGuid().ToString("N") + ".pem");
+            var start = new ProcessStartInfo("node", "remote.js")
+            {
+                WorkingDirectory = Path.Combine(dir, "stubs", "remote"),
+                RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true,
+            };
+            start.Environment["REMOTE_CERT_FILE"] = certFile;
+            _node = Process.Start(start);
+            _node.OutputDataReceived += (_, e) => { lock (_out) _out.AppendLine(e.Data); };
+            _node.ErrorDataReceived += (_, e) => { lock (_out) _out.AppendLine(e.Data); };
+            _node.BeginOutputReadLine();
+            _node.BeginErrorReadLine();
+            WaitFor("remote listening on https://127.0.0.1:8443/");
+            _cert = X509Certificate2.CreateFromPem(File.ReadAllText(certFile));
+            File.Delete(certFile);
+            using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+            {
+                store.Open(OpenFlags.ReadWrite);
+                store.Add(_cert);
+            }
+        }
+
+        public string Output { get { lock (_out) return _out.ToString(); } }
+
+        public void Send(string line) => _node.StandardInput.WriteLine(line);
+
+        public void WaitFor(string text) =>
+            Assert.True(SpinWait.SpinUntil(() => Output.Contains(text), ProgramRun.Timeout), $"the remote never printed: {text}\n{Output}");
+
+        public void Dispose()
+        {
+            if (_cert != null)
+                using (var store = new X509Store(StoreName.Root, StoreLocation.CurrentUser))
+                {
+                    store.Open(OpenFlags.ReadWrite);
+                    store.Remove(_cert);
+                }
+            _node.Kill();
+            _node.WaitForExit();
+        }
+    }
+
+    [Collection(MainThreadCollection.Name)]
+    public class RemoteTests
+    {
+        private static JObject RemoteJson(ProgramRun run) =>
+            JObject.Parse(File.ReadAllText(Path.Combine(run.UserDir, "remote.json")));
+
+        private static void Pair(ProgramRun run, RemoteStandIn remote)
+        {
+            run.WaitForLog("Status with Remote: Paired");
+            remote.Send("replay.pairing.accepted");
+            remote.WaitFor("ack replay.pairing.accepted Paired. Ready for Provisioning");
+            Assert.True(SpinWait.SpinUntil(() => (string)RemoteJson(run)["remoteUrl"] == "https://127.0.0.1:8443/", ProgramRun.Timeout));
+        }
+
+        [Fact]
+        public void a_code_typed_in_the_page_pairs_and_a_preparation_serves_the_package_and_ends_prepared()
+        {
+            // The remote comes up after the start's one SSDP search, so only the code finds it.
+            using (var run = new ProgramRun())
+            {
+                run.WaitForPage();
+                run.WaitForLog("Status with Remote: Discovery");
+                Thread.Sleep(3500);
+                using (var remote = new RemoteStandIn())
+                {
+                    Assert.Contains("true", run.Call("remote.connect", "\"7F000001\""));
+                    Pair(run, remote);
+                    Assert.True((bool)RemoteJson(run)["isParied"]);
+
+                    // The page's side: its address, and the test player's ready line once it is opened.
+                    run.WebView.ScriptAnswer = (Func<string, string>)(s => s.Contains("document.location.href") ? (string)run.WebView.Url.AbsoluteString : null);
+                    remote.Send("replay.preparation.payload");
+                    run.WaitForLog("WKNavigated to: http://localhost:8886/testplayer2/testplayer/home?prepareReplay&isReplay");
+                    run.Post("logging", "TestPlayer is ready!");
+                    remote.WaitFor("ack replay.preparation.payload Prepared with testcenter.example");
+                    run.WaitForLog("Status with Remote: Prepared");
+                    // Prepared opens the package's start page.
+                    Assert.True(SpinWait.SpinUntil(() => Regex.Matches(run.Log, "WKNavigated to: http://localhost:8886/testplayer2/auth/onetimecode").Count > 1, ProgramRun.Timeout));
+                    Assert.Equal("pkg-1", (string)RemoteJson(run)["preparedWith"]);
+                    using (var http = new HttpClient())
+                        Assert.Contains("stand-in test player", http.GetStringAsync("http://localhost:8886/testplayer2/testplayer/home").Result);
+                    Assert.True(run.Exit(), "Main did not return after ReplayApp.Exit");
+                }
+            }
+        }
+
+        [Fact]
+        public void ssdp_finds_the_remote_whose_commands_lock_relay_add_a_backup_and_unpair_and_a_payload_without_url_is_acked_with_its_error()
+        {
+            using (var remote = new RemoteStandIn())
+            using (var run = new ProgramRun())
+            {
+                run.WaitForPage();
+                remote.WaitFor("ssdp search urn:schemas-upnp-org:device:RemoteServer:1");
+                Pair(run, remote);
+
+                remote.Send("replay.preparation.payload {\"id\":\"pkg-2\",\"password\":\"pw\",\"startUrl\":\"x\"}");
+                remote.WaitFor("ack replay.preparation.payload Object reference not set");
+                run.WaitForLog("Invalid testpackage received from remote");
+
+                remote.Send("replay.control.lockdown {\"data\":{\"Unlock\":false}}");
+                remote.WaitFor("ack replay.control.lockdown Lock Down: success (unlock: False)");
+                run.WaitForLog("Lockdown status: True");
+                remote.Send("replay.control.lockdown {\"data\":{\"Unlock\":true}}");
+                remote.WaitFor("ack replay.control.lockdown Lock Down: success (unlock: True)");
+                Assert.True(SpinWait.SpinUntil(() => run.Log.LastIndexOf("Lockdown status: False") > run.Log.LastIndexOf("Lockdown status: True"), ProgramRun.Timeout));
+
+                remote.Send("secondary.remote.info {\"IpAddress\":\"127.0.0.2\",\"IsPromoted\":false}");
+                remote.WaitFor("ack secondary.remote.info Secondary Remote info received (ip: 127.0.0.2)");
+                run.WaitForLog("Possibly found remote @ https://127.0.0.2:8443/");
+                Assert.Equal("127.0.0.2", (string)RemoteJson(run)["secondaryRemoteUrl"]);
+
+                // A testplayer message reaches the page as an event; the page's ack goes back to the remote.
+                remote.Send("testplayer {\"data\":{\"action\":\"hello\"}}");
+                var published = run.WaitForScript(s => s.Contains("'testplayer'") && s.Contains("hello"));
+                var id = Regex.Match(published, "id\\W+([0-9a-f-]{36})").Groups[1].Value;
+                Assert.Contains("true", run.Call("remote.ackRemoteMessage", new JObject { ["id"] = id, ["args"] = "seen" }.ToString()));
+                remote.WaitFor("ack testplayer seen");
+
+                remote.Send("replay.pairing.unpair");
+                remote.WaitFor("ack replay.pairing.unpair Unpaired");
+                Assert.True(SpinWait.SpinUntil(() => Regex.IsMatch(run.Log, @"WKNavigated to: http://localhost:8886/index\.html$", RegexOptions.Multiline), ProgramRun.Timeout));
+                Assert.False((bool)RemoteJson(run)["isParied"]);
+                Assert.Null((string)RemoteJson(run)["remoteUrl"]);
+                Assert.True(run.Exit(), "Main did not return after ReplayApp.Exit");
+            }
+        }
+    }
+}

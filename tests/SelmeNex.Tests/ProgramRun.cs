@@ -71,8 +71,11 @@ namespace SelmeNex.Tests
 
         public Type Type(string name) => _program.Type(name);
 
-        public object Static(string type, string member) =>
-            (object)Type(type).GetField(member)?.GetValue(null) ?? Type(type).GetProperty(member).GetValue(null);
+        public object Static(string type, string member)
+        {
+            var field = Type(type).GetField(member);
+            return field != null ? field.GetValue(null) : Type(type).GetProperty(member).GetValue(null);
+        }
 
         /// <summary>
         /// Waits until the web view has loaded the URL (the start page by default).
@@ -116,7 +119,11 @@ namespace SelmeNex.Tests
         {
             if (_main.IsAlive)
                 ((Action)Static("SelmeNex.Domain.Services.Application.Remote.ReplayApp", "Exit"))?.Invoke();
-            return _main.Join(Timeout);
+            var ended = _main.Join(Timeout);
+            // A process of its own frees port 8886 when the app ends; in the test host the local
+            // server is stopped here, so the next run can listen again.
+            (Static("SelmeNex.Maui.App.WebViewBrowserFactory", "_webServer") as IDisposable)?.Dispose();
+            return ended;
         }
 
         public void Dispose() => Exit();

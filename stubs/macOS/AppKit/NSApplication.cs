@@ -171,6 +171,15 @@ namespace AppKit
         }
 
         public NSApplicationDelegate Delegate { get; set; }
+
+        /// <summary>
+        /// Stand-in only: the OS handing the running app URLs to open (a launch link clicked
+        /// elsewhere); the delegate's OpenUrls gets them on the main thread.
+        /// </summary>
+        public void OpenUrls(params NSUrl[] urls)
+        {
+            MainQueue.Post(() => Delegate?.OpenUrls(this, urls));
+        }
         public bool Running { get; private set; }
         public bool Active { get; private set; }
         public bool Hidden { get; private set; }
@@ -243,6 +252,45 @@ namespace AppKit
                 if (key != null)
                 {
                     key.RaiseDidBecomeKey();
+                }
+            });
+        }
+
+        /// <summary>
+        /// Stand-in only: plays the OS taking focus away (another app comes to the front); the delegate
+        /// hears DidResignActive.
+        /// </summary>
+        public void Deactivate()
+        {
+            MainQueue.Invoke(() =>
+            {
+                if (!Active)
+                {
+                    return;
+                }
+
+                Active = false;
+                var appDelegate = Delegate;
+                if (appDelegate != null)
+                {
+                    appDelegate.DidResignActive(NSNotification.FromName("NSApplicationDidResignActiveNotification", this));
+                }
+            });
+        }
+
+        /// <summary>
+        /// Hides the app: it is deactivated, then the delegate hears DidHide.
+        /// </summary>
+        public void Hide(NSObject sender)
+        {
+            Deactivate();
+            MainQueue.Invoke(() =>
+            {
+                Hidden = true;
+                var appDelegate = Delegate;
+                if (appDelegate != null)
+                {
+                    appDelegate.DidHide(NSNotification.FromName("NSApplicationDidHideNotification", this));
                 }
             });
         }

@@ -99,7 +99,7 @@ namespace SelmeNex.Tests
 
         public string Dir { get; }
         public ReplayConsts Consts { get; }
-        public RecordingProfileManager Profile { get; } = new RecordingProfileManager();
+        public StandInProfileManager Profile { get; } = new StandInProfileManager();
         public RecordingProxyUser Proxy { get; } = new RecordingProxyUser();
         public IAppReliabilityManager Reliability => _container.Resolve<IAppReliabilityManager>();
         public EtoReplayDialogFactory Factory { get; }
@@ -296,20 +296,14 @@ namespace SelmeNex.Tests
         }
     }
 
-    public class RecordingProfileManager : IProfileManager
+    public class StandInProfileManager : IProfileManager
     {
-        public int Imports;
-
         public string GetOrCreateProfileDirectory() => throw new NotSupportedException();
         public bool Clean() => throw new NotSupportedException();
         public void SetProfileDeviceRecord(DeviceRecord deviceRecord) => throw new NotSupportedException();
         public DeviceRecord GetProfileDeviceRecord() => throw new NotSupportedException();
 
-        public IObservable<string> Import(string srcPath, CancellationToken cancel)
-        {
-            Interlocked.Increment(ref Imports);
-            return Observable.Return(srcPath);
-        }
+        public IObservable<string> Import(string srcPath, CancellationToken cancel) => throw new NotSupportedException();
     }
 
     /// <summary>

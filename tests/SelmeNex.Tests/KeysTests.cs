@@ -100,7 +100,7 @@ namespace SelmeNex.Tests
                 {
                     cb.RegisterInstance(new ReplayConsts { AppWorkingDirectory = Path.Combine(dir, "app"), UserWorkingDirectory = Path.Combine(dir, "user") }).AsImplementedInterfaces();
                     cb.RegisterType<RemoteClientConfigManager>().AsImplementedInterfaces().SingleInstance();
-                    cb.Register(_ => new RecordingProfileManager()).As<IProfileManager>();
+                    cb.Register(_ => new StandInProfileManager()).As<IProfileManager>();
                     cb.RegisterType<PageBrowser>().As<IReplayBrowser>();
                     cb.Register(_ => new System.Net.Http.HttpClient());
                     cb.RegisterInstance(os).As<IOsServices>();

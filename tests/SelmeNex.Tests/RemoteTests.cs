@@ -71,8 +71,14 @@ namespace SelmeNex.Tests
     [Collection(MainThreadCollection.Name)]
     public class RemoteTests
     {
-        private static JObject RemoteJson(ProgramRun run) =>
-            JObject.Parse(File.ReadAllText(Path.Combine(run.UserDir, "remote.json")));
+        // The program rewrites remote.json holding it exclusively: a read that meets its write is tried again.
+        private static JObject RemoteJson(ProgramRun run)
+        {
+            var until = DateTime.UtcNow + ProgramRun.Timeout;
+            while (true)
+                try { return JObject.Parse(File.ReadAllText(Path.Combine(run.UserDir, "remote.json"))); }
+                catch (IOException) when (DateTime.UtcNow < until) { Thread.Sleep(50); }
+        }
 
         private static void Pair(ProgramRun run, RemoteStandIn remote)
         {

@@ -58,7 +58,7 @@ namespace SelmeNex.Tests
                 run.Answer(open, "Ok");
                 Click(run, import, (string)run.Consts.ImportBtnTitle);
                 var done = run.Prompt();
-                Assert.Equal((string)run.Consts.MsgText_ImportCompleted, (string)done.Text);
+                Assert.Equal($"Import of '{zip}' successful", (string)done.Text);
                 using (var http = new HttpClient())
                     Assert.Equal("from the imported package", await http.GetStringAsync("http://localhost:8886/testplayer2/imported.txt"));
                 Assert.Equal(0, restarts);

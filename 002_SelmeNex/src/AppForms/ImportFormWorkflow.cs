@@ -83,7 +83,7 @@ namespace SelmeNex.AppForms
                                        return null;
                                    }
 
-                                   ShowInfo(_consts.MsgText_ImportCompleted,
+                                   ShowInfo(string.Format(_consts.MsgText_ImportCompleted, path),
                                        _consts.MsgTitle_ImportCompleted);
                                    return path;
 

@@ -103,6 +103,27 @@ namespace SelmeNex.Tests
             }
         }
 
+        [Fact]
+        public void debug_taps_zips_the_user_folder_into_the_cache_shares_it_and_exits_as_save()
+        {
+            var cache = Environment.GetEnvironmentVariable("XDG_CACHE_HOME");
+            using (var run = Start(""))
+                try
+                {
+                    Environment.SetEnvironmentVariable("XDG_CACHE_HOME", run.Dir);
+                    File.WriteAllText(Path.Combine(run.UserDir, "answers.txt"), "kept");
+                    Admin(run, "DebugTaps");
+                    var alert = run.Prompt();
+                    Assert.Equal("After extracting debug logs you must now Safe Exit the application.", (string)alert.Text);
+                    var zip = Assert.Single(Directory.GetFiles(Path.Combine(run.Dir, "SelmeNex", "Export"), "SelmeNex*.zip"));
+                    using (var archive = ZipFile.OpenRead(zip))
+                        Assert.Contains(archive.Entries, e => e.FullName == "user/answers.txt");
+                    run.Answer(alert, "Ok");
+                    Assert.True(SpinWait.SpinUntil(() => run.Ended, ProgramRun.Timeout), "the program did not end");
+                }
+                finally { Environment.SetEnvironmentVariable("XDG_CACHE_HOME", cache); }
+        }
+
         private static ProgramRun Start(string settings, Action<ProgramRun> beforeStart = null)
         {
             var run = new ProgramRun("{ \"DEBUG_EnforceOsLockdowns\": false, " + settings + " }", beforeStart: r =>

@@ -123,11 +123,13 @@ namespace AppKit
         }
 
         /// <summary>
-        /// Marks the calling thread as the main thread.
+        /// Marks the calling thread as the main thread; MAUI's file system is then the stand-in's, as
+        /// on a MAUI platform.
         /// </summary>
         public static void Init()
         {
             MainQueue.MarkMainThread();
+            Microsoft.Maui.Storage.UserFileSystem.MakeCurrent();
             var app = SharedApplication;
         }
 

@@ -85,7 +85,13 @@ namespace SelmeNex.Tests
             run.WaitForLog("Status with Remote: Paired");
             remote.Send("replay.pairing.accepted");
             remote.WaitFor("ack replay.pairing.accepted Paired. Ready for Provisioning");
-            Assert.True(SpinWait.SpinUntil(() => (string)RemoteJson(run)["remoteUrl"] == "https://127.0.0.1:8443/", ProgramRun.Timeout));
+            // Polled with a pause, so the test's reads seldom stand in the way of the program's writes.
+            Assert.True(SpinWait.SpinUntil(() =>
+            {
+                if ((string)RemoteJson(run)["remoteUrl"] == "https://127.0.0.1:8443/") return true;
+                Thread.Sleep(50);
+                return false;
+            }, ProgramRun.Timeout));
         }
 
         [Fact]

@@ -85,6 +85,9 @@ namespace SelmeNex.Tests
             run.WaitForLog("Status with Remote: Paired");
             remote.Send("replay.pairing.accepted");
             remote.WaitFor("ack replay.pairing.accepted Paired. Ready for Provisioning");
+            // The acceptance swaps the program's command listener, and a command sent before the new
+            // one is up is dropped: commands go once the accepted connection is reported.
+            Assert.True(SpinWait.SpinUntil(() => run.Log.LastIndexOf("Status of new connection") > run.Log.LastIndexOf("Newly paired, updating configuration"), ProgramRun.Timeout));
             // Polled with a pause, so the test's reads seldom stand in the way of the program's writes.
             Assert.True(SpinWait.SpinUntil(() =>
             {

@@ -88,13 +88,7 @@ namespace SelmeNex.Tests
             // The acceptance swaps the program's command listener, and a command sent before the new
             // one is up is dropped: commands go once the accepted connection is reported.
             Assert.True(SpinWait.SpinUntil(() => run.Log.LastIndexOf("Status of new connection") > run.Log.LastIndexOf("Newly paired, updating configuration"), ProgramRun.Timeout));
-            // Polled with a pause, so the test's reads seldom stand in the way of the program's writes.
-            Assert.True(SpinWait.SpinUntil(() =>
-            {
-                if ((string)RemoteJson(run)["remoteUrl"] == "https://127.0.0.1:8443/") return true;
-                Thread.Sleep(50);
-                return false;
-            }, ProgramRun.Timeout));
+            Assert.True(SpinWait.SpinUntil(() => (string)RemoteJson(run)["remoteUrl"] == "https://127.0.0.1:8443/", ProgramRun.Timeout));
         }
 
         [Fact]

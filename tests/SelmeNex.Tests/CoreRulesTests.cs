@@ -1,7 +1,15 @@
 using System;
+using System.Collections.Concurrent;
 using System.IO;
+using System.Reactive;
+using System.Reactive.Linq;
+using System.Reactive.Subjects;
+using System.Threading;
+using System.Threading.Tasks;
 using SelmeNex.App;
 using SelmeNex.Domain.Interfaces;
+using SelmeNex.Domain.Services.Application;
+using SelmeNex.Domain.Services.Application.Remote;
 using Xunit;
 
 namespace SelmeNex.Tests
@@ -53,6 +61,72 @@ namespace SelmeNex.Tests
             {
                 Directory.Delete(dir, true);
             }
+        }
+
+        [Fact]
+        public void a_config_changing_only_the_startup_url_is_applied()
+        {
+            ReplayApp.Config = new ReplayAppConfig();
+
+            Assert.True(ReplayAppWorkflow.IsRequiredToUpdateReplayCfg(new ReplayAppConfig { StartupUrl = "https://exam.local/start" }));
+            Assert.False(ReplayAppWorkflow.IsRequiredToUpdateReplayCfg(new ReplayAppConfig()));
+        }
+
+        [Fact]
+        public void updates_are_checked_at_the_updates_host_of_the_given_address()
+        {
+            var store = new CfgStore();
+            new ReplayAppAutoUpdateManager(null, null, store, null).CheckForUpdates("https://exam.school.replay.example/testplayer/home").Subscribe();
+
+            Assert.Equal("https://exam.updates.replay.example/testplayer/home", store.Asked);
+        }
+
+        [Fact]
+        public async Task a_cancelled_task_and_a_posted_action_that_throws_end_in_an_error()
+        {
+            var cancelled = await Record.ExceptionAsync(async () =>
+                await Rxnx.Create(() => Task.FromCanceled<int>(new CancellationToken(true))).Timeout(TimeSpan.FromSeconds(5)));
+            Assert.IsType<TaskCanceledException>(cancelled);
+
+            var context = new PostedFailures();
+            Exception error = null;
+            Rxnx.Run(context, () => throw new InvalidOperationException("posted")).Subscribe(_ => { }, e => error = e);
+            Assert.IsType<InvalidOperationException>(error);
+            Assert.Empty(context.Caught);
+        }
+
+        [Fact]
+        public void a_monitor_fires_at_its_timeout_and_an_unsubscribe_reaches_the_work()
+        {
+            var fired = new ManualResetEventSlim();
+            using (Errors.MonitorTimeout("work", () => { }, TimeSpan.FromMilliseconds(100), fired.Set))
+                Assert.True(fired.Wait(TimeSpan.FromSeconds(10)), "the timeout did not fire");
+
+            var work = new Subject<int>();
+            Errors.MonitorTimeout("work", work, TimeSpan.FromMinutes(1)).Subscribe().Dispose();
+            Assert.False(work.HasObservers);
+        }
+
+        private sealed class CfgStore : IReplaySupportServiceClient
+        {
+            public string Asked;
+            public IObservable<ReplayAppConfig> GetCfgForUrl(string url) { Asked = url; return Observable.Empty<ReplayAppConfig>(); }
+            public IObservable<Unit> Save(string url, ReplayAppConfig cfg) => null;
+            public IObservable<ReplayAppConfig> OnCfgUpdated() => null;
+        }
+    }
+
+    /// <summary>
+    /// Runs what is posted to it at once, keeping what the posted work throws.
+    /// </summary>
+    internal sealed class PostedFailures : SynchronizationContext
+    {
+        public readonly ConcurrentQueue<Exception> Caught = new ConcurrentQueue<Exception>();
+
+        public override void Post(SendOrPostCallback d, object state)
+        {
+            try { d(state); }
+            catch (Exception e) { Caught.Enqueue(e); }
         }
     }
 }

@@ -3,7 +3,13 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reactive;
+using System.Reactive.Disposables;
+using System.Reactive.Linq;
 using System.Threading;
+using SelmeNex.App;
+using SelmeNex.App.Interfaces;
+using SelmeNex.Domain.Interfaces;
 using Xunit;
 
 namespace SelmeNex.Tests
@@ -128,6 +134,70 @@ namespace SelmeNex.Tests
                 Assert.Contains("false", run.Call("hostApp.getAppVersionInfo"));
                 Assert.False(run.Ended);
             }
+        }
+
+        [Fact]
+        public void the_device_is_kept_awake_while_locked_only()
+        {
+            var host = new AwakeHost();
+            var lockdowns = new LockedDownBrowserService();
+            var integrity = new ReplayLockdownIntegrityManager(host, lockdowns, null, null);
+            integrity.OnStart.Subscribe();
+
+            lockdowns.SetStatus(new LockDownStatus(true));
+            Assert.True(SpinWait.SpinUntil(() => host.Held == 1, Soon), "not kept awake");
+            lockdowns.SetStatus(new LockDownStatus(false));
+            Assert.True(SpinWait.SpinUntil(() => host.Held == 0, Soon), "still kept awake after the unlock");
+            integrity.Dispose();
+        }
+
+        [Fact]
+        public void a_clipboard_clean_failing_at_dispose_is_logged_and_not_thrown()
+        {
+            var failures = new PostedFailures();
+            var before = SynchronizationContext.Current;
+            SynchronizationContext.SetSynchronizationContext(failures);
+            try
+            {
+                new CleanTheClipboardManager(new PassThroughUi(), null, new LockedClipboard()).Dispose();
+            }
+            finally
+            {
+                SynchronizationContext.SetSynchronizationContext(before);
+            }
+            Assert.Empty(failures.Caught);
+        }
+
+        private sealed class AwakeHost : IBrowserHost
+        {
+            public int Held;
+            public IDisposable StopFromSleeping()
+            {
+                Interlocked.Increment(ref Held);
+                return Disposable.Create(() => Interlocked.Decrement(ref Held));
+            }
+            public IObservable<bool> IsInForeground() => Observable.Never<bool>();
+            public IObservable<Unit> Init() => null;
+            public IObservable<Unit> MakeFullScreen() => null;
+            public IObservable<Unit> MakeNormalScreen() => null;
+            public IObservable<Unit> BlackoutScreen() => null;
+            public IDisposable BlackoutOtherScreens() => null;
+            public IDisposable RestoreFromBlackout() => null;
+            public IDisposable SetTopMost(bool isTop) => null;
+        }
+
+        private sealed class LockedClipboard : IClipboardProvider
+        {
+            public IObservable<Unit> Clean() => Observable.Throw<Unit>(new Exception("another process holds the clipboard"));
+            public Tuple<string, string> LookupLockingProcess() => null;
+        }
+
+        private sealed class PassThroughUi : IReplayUIThread
+        {
+            public IObservable<T> InvokeOnUiThread<T>(string name, IObservable<T> toInvoke) => toInvoke;
+            public IObservable<Unit> InvokeOnUiThread(string name, Action toInvoke, bool throwOnFailure = false) => null;
+            public IObservable<T> InvokeOnUiThread<T>(string name, Func<T> toInvoke, bool throwOnFailure = false) => null;
+            public IObservable<Unit> InvokeOnUiThread(string name, Action toInfo, TimeSpan after) => null;
         }
     }
 }

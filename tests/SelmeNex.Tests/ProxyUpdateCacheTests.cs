@@ -35,6 +35,10 @@ namespace SelmeNex.Tests
                 run.WaitForScript(s => s.Contains("setProgressHint('Installing...')"));
                 Assert.Contains(run.Scripts, s => s.Contains("setProgress(0."));
                 Assert.Equal(LocalServer.Body.Length, new FileInfo(Installer).Length);
+
+                // A page without a config of its own, so without a download, is checked too.
+                Navigate(run, "http://localhost:8886/testplayer/home");
+                run.WaitForLog("Cannot download a null update");
                 End(run);
             }
         }

@@ -2,6 +2,7 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using SelmeNex.Domain.Services.Application.App;
 using Xunit;
 
 namespace SelmeNex.Tests
@@ -90,6 +91,17 @@ namespace SelmeNex.Tests
                 run.App.OpenUrls(Url(run, Link.Replace("s42", "s43")));
                 Assert.True(SpinWait.SpinUntil(() => ((dynamic)run.Static("SelmeNex.Domain.Services.Application.Remote.ReplayApp", "LaunchedWith")).Session == "s43", ProgramRun.Timeout));
             }
+        }
+
+        [Fact]
+        public void a_paired_client_starts_at_the_discovery_page()
+        {
+            using (var run = new ProgramRun(beforeStart: r =>
+            {
+                Directory.CreateDirectory(r.UserDir);
+                File.WriteAllText(Path.Combine(r.UserDir, "remote.json"), new SelmeNex.Domain.Interfaces.Remote.RemoteClientConfig { IsParied = true }.ToSignedJson());
+            }))
+                run.WaitForPage("http://localhost:8886/index.html?pages=discovery&isReplay");
         }
 
         static dynamic Url(ProgramRun run, string url) => Activator.CreateInstance(run.Type("Foundation.NSUrl"), url);

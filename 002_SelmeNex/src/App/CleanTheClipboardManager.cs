@@ -62,10 +62,10 @@ namespace SelmeNex.App
         /// <summary>
         /// Cleans the clipboard on dispose
         /// </summary>
-        public async void Dispose()
+        public void Dispose()
         {
             Logger.LogInfo($"todo: test clean on dispose", "WARN");
-            await Clean();
+            Logger.CatchAndLogErrors(Clean());
         }
 
         public IObservable<Unit> OnStart =>

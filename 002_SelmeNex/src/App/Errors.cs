@@ -77,8 +77,6 @@ namespace SelmeNex.App
         /// <returns>A disposable that will cancel the monitor on the test and not fire it</returns>
         public static IDisposable MonitorTimeout(string name, Action toRun, TimeSpan timeout, Action onTimeout = null, bool throwsOnError = false)
         {
-            // The timeout argument is overwritten, so every call monitors at two minutes.
-            timeout = TimeSpan.FromMinutes(2);
             // whats supposed to run - a player /reset / exit
             var monitorer = Observable.Timer(timeout, timeout).Do(_ =>
                 {
@@ -147,9 +145,7 @@ namespace SelmeNex.App
                 try
                 {
                      // The monitor is disposed when toRun completes, errors or is unsubscribed.
-                     toRun.FinallyR(() => monitorer.Dispose()).Subscribe(o);
-
-                    return monitorer;
+                     return toRun.FinallyR(() => monitorer.Dispose()).Subscribe(o);
                 }
                 catch (Exception e)
                 {

@@ -32,9 +32,6 @@ namespace SelmeNex.App
         {
             // Check for updates by tenant
             var url = address;
-            // The incoming address is overwritten, so updates are always checked against this
-            // fixed URL.
-            url = "https://ots.tenant.replay.example/testplayer2/testplayer/home";
             Logger.LogDebug($"Detected Insights config url {url}, checking for updates");
 
             var urlForUpdates = GetUrlForUpdates(url);

@@ -273,7 +273,7 @@ namespace SelmeNex.App
             // An update is required whenever there is no current config or the platform version
             // differs. An older version counts the same as a newer one.
             var existing = ReplayApp.Config?.GetForCurrentPlatform();
-            if (existing != null && arg.GetForCurrentPlatform().Version.Equals(existing.Version))
+            if (existing != null && Equals(arg.GetForCurrentPlatform()?.Version, existing.Version))
             {
                 Logger.LogDebug("Already at version");
                 return false;
@@ -287,7 +287,7 @@ namespace SelmeNex.App
         {
 
             // With no current config any incoming config is applied. Otherwise only properties
-            // whose names contain "DEBUG", "feature" or "starturl" are compared, and all other
+            // whose names contain "DEBUG", "feature" or "startupurl" are compared, and all other
             // properties are skipped.
             var existing = ReplayApp.Config;
             if (existing == null) return true;
@@ -295,7 +295,7 @@ namespace SelmeNex.App
             {
                 if (!p.Name.BasicallyContains("DEBUG") &&
                     !p.Name.BasicallyContains("feature") &&
-                    !p.Name.BasicallyContains("starturl"))
+                    !p.Name.BasicallyContains("startupurl"))
                     Logger.LogDebug($"Skipping {p.Name}");
                 else if (!Equals(existing.GetProperty(p.Name), source.GetProperty(p.Name))) return true;
             }
@@ -515,7 +515,9 @@ namespace SelmeNex.App
                     var hostName = "https://testcenter.example/".Replace("http://", "").Replace("https://", "").Trim(Path.AltDirectorySeparatorChar);
                     var path = "testplayer2/testplayer/home".Trim(Path.AltDirectorySeparatorChar);
 
-                    startup = $"{replayConsts.IndexHtml}?pages=server&startUrl={hostName}&startPath={path}";
+                    // The plain index page opens on its server page for the default test center.
+                    if (startup == replayConsts.IndexHtml)
+                        startup = $"{replayConsts.IndexHtml}?pages=server&startUrl={hostName}&startPath={path}";
                 }
 
                 // The browser form and the browser's own close event race, and FirstAsync takes

@@ -68,8 +68,8 @@ namespace SelmeNex.App.Interfaces
 
         public IObservable<Unit> OnStart => Rxn.Create (() =>
         {
-            // Each Status emission replaces this with a new handle and does not dispose the
-            // previous one.
+            // Each Status emission releases the previous handle; a new one is held only while
+            // the status is locked.
             IDisposable sleepStopper = null;
 
             Logger.CatchAndLogErrors( _lockdowns.Status
@@ -77,7 +77,8 @@ namespace SelmeNex.App.Interfaces
                                 .Do (s =>
             {
                 Logger.LogDebug("Stopping host from sleeping");
-                sleepStopper = _host.StopFromSleeping();
+                sleepStopper?.Dispose();
+                sleepStopper = s.IsLocked ? _host.StopFromSleeping() : null;
             }
             ))
                 .DisposedBy (_resources);

@@ -179,7 +179,7 @@ namespace SelmeNex.App.App.Browser
             else
             {
                 Logger.LogInfo($"Removing screen lockdowns");
-                Rxn.On(TaskPoolScheduler.Default,
+                Logger.CatchAndLogErrors(Rxn.On(TaskPoolScheduler.Default,
                    () =>
                    {
                        return Logger.CatchAndLogErrors(Rxn.MakeReliable(
@@ -188,7 +188,7 @@ namespace SelmeNex.App.App.Browser
                            .LastOrDefaultAsync()
                            .Do(_ => _host.SetTopMost(ReplayApp.FEATURE_EnableAltTab ? false : true)));
                    }
-                );
+                ));
                _host.RestoreFromBlackout();
             }
         }
@@ -359,7 +359,7 @@ namespace SelmeNex.App.App.Browser
                                     }
                                     else if (r < 35)
                                     {
-                                        _throttling = true;
+                                        _throttling = false;
                                         _offline = false;
                                         _browserApiHost.SetNetworkThrottling(false, 0, 0, 0);
                                         ShowNotification("Connected to internet");
@@ -369,7 +369,7 @@ namespace SelmeNex.App.App.Browser
                         else
                         {
                             _offline = false;
-                            _throttling = true;
+                            _throttling = false;
                             // The timer is disposed before the throttling is cleared so a pending
                             // tick cannot re-apply a fault afterwards.
                             _dodgyInternet?.Dispose();

@@ -24,9 +24,9 @@ namespace SelmeNex.Domain.Services.Application
                 {
                     action().ContinueWith(result =>
                     {
-                        if (result.IsFaulted)
+                        if (result.IsFaulted || result.IsCanceled)
                         {
-                            o.OnError(result.Exception);
+                            o.OnError(result.Exception ?? (Exception)new TaskCanceledException(result));
                             o.OnCompleted();
                         }
                         else
@@ -64,9 +64,10 @@ namespace SelmeNex.Domain.Services.Application
         {
             return Rxn.DfrCreate<T>(o =>
             {
-                sc.Post(_ => toRun().Subscribe(o), null);
+                var inner = new SingleAssignmentDisposable();
+                sc.Post(_ => inner.Disposable = Observable.Defer(toRun).Subscribe(o), null);
 
-                return Disposable.Empty;
+                return inner;
             });
         }
         
@@ -76,7 +77,15 @@ namespace SelmeNex.Domain.Services.Application
             {
                 sc.Post(_ =>
                 {
-                    toRun();
+                    try
+                    {
+                        toRun();
+                    }
+                    catch (Exception e)
+                    {
+                        o.OnError(e);
+                        return;
+                    }
                     o.OnNext(Unit.Default);
                     o.OnCompleted();
                 }, null);
@@ -91,7 +100,17 @@ namespace SelmeNex.Domain.Services.Application
             {
                 sc.Post(_ =>
                 {
-                    o.OnNext(toRun());
+                    T result;
+                    try
+                    {
+                        result = toRun();
+                    }
+                    catch (Exception e)
+                    {
+                        o.OnError(e);
+                        return;
+                    }
+                    o.OnNext(result);
                     o.OnCompleted();
                 }, null);
 

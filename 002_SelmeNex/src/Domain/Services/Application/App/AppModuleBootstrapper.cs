@@ -36,6 +36,7 @@ namespace SelmeNex.Domain.Services.Application.App
                     }
                     catch (Exception e)
                     {
+                        resources.DisposeAll();
                         throw new Exception($"Failed to load module {cl.Name} Reason: {e}", e);
                     }
 

@@ -3,7 +3,10 @@ using System.Diagnostics;
 using System.IO;
 using System.IO.Compression;
 using System.Linq;
+using System.Reactive.Linq;
 using System.Threading;
+using SelmeNex.Domain.Interfaces;
+using SelmeNex.Domain.Services.Application;
 using Xunit;
 
 namespace SelmeNex.Tests
@@ -90,6 +93,10 @@ namespace SelmeNex.Tests
                 MainWindow(run).ToggleFullScreen(null);
                 run.App.Deactivate();
                 Assert.True(SpinWait.SpinUntil(() => IsFullScreenOnTop(run) && (bool)run.App.Active, Soon), "the deactivation was not recaptured");
+
+                // The page's unlock.
+                run.Call("hostApp.lockDownBrowser", "false");
+                Assert.True(SpinWait.SpinUntil(() => Unlocked(run), Soon), "not unlocked by the page");
             }
         }
 
@@ -115,6 +122,36 @@ namespace SelmeNex.Tests
                 }
             }
             Directory.Delete(Path.GetDirectoryName(exe), true);
+        }
+
+        [Fact]
+        public void a_reaper_stopped_while_its_watch_is_set_up_ends_that_watch()
+        {
+            var os = new SlowWatch();
+            var reaper = new ProcessReaper(new IProhibitedProcesses[0], os, null, null);
+            reaper.Start();
+            Assert.True(os.Asked.Wait(Soon), "the watch was not set up");
+            reaper.Stop();
+            os.Go.Set();
+            Assert.True(SpinWait.SpinUntil(() => os.Ended, Soon), "the watch kept running after Stop");
+        }
+
+        /// <summary>
+        /// New processes are watched only once the test lets the watch's set-up go on.
+        /// </summary>
+        private class SlowWatch : IOsProcessProvider
+        {
+            public readonly ManualResetEventSlim Asked = new ManualResetEventSlim(), Go = new ManualResetEventSlim();
+            public volatile bool Ended;
+            public IObservable<RunningProcess> GetMyProcesses(IObservable<RunningProcess> processes) => processes;
+            public RunningProcess[] GetAllProcesses(CancellationToken ct) => new RunningProcess[0];
+
+            public IObservable<RunningProcess> GetNewProcesses()
+            {
+                Asked.Set();
+                Go.Wait();
+                return Observable.Never<RunningProcess>().Finally(() => Ended = true);
+            }
         }
 
         [Fact]

@@ -210,13 +210,13 @@ namespace SelmeNex.Domain.Services.Application
                     return;
                 }
 
-                _cancelProcessKilling = new CancellationTokenSource();
+                var cancel = _cancelProcessKilling = new CancellationTokenSource();
 
                 // Runs on a new thread so that setting up the watch never blocks the caller.
                 Observable.Start(() =>
                                   {
                                       Thread.CurrentThread.Name = "REAPR";
-                                      _processKiller
+                                      var processKiller
                                           = Logger.CatchAndLogErrors
                                           (Rxn
                                               .MakeReliable(() =>
@@ -240,6 +240,12 @@ namespace SelmeNex.Domain.Services.Application
                                                                 {
                                                                     Logger.LogError("REAPR Failed", e);
                                                                 }));
+                                      // A Stop (or a new Start) while this was set up ends it here.
+                                      lock (_startStopSyncObj)
+                                      {
+                                          if (_cancelProcessKilling == cancel) _processKiller = processKiller;
+                                          else processKiller.Dispose();
+                                      }
                                   }, NewThreadScheduler.Default);
             }
         }
@@ -444,8 +450,8 @@ namespace SelmeNex.Domain.Services.Application
         }
 
         /// <summary>
-        /// Waits up to the timeout and then always returns true, even if the process is still
-        /// running. Off Windows it returns at once.
+        /// Waits up to the timeout and returns whether the process has exited. Off Windows it
+        /// returns true at once.
         /// </summary>
         public static IObservable<bool> WaitProcessExitAsync(Process process, TimeSpan timeout, CancellationToken ct)
         {
@@ -453,8 +459,7 @@ namespace SelmeNex.Domain.Services.Application
                               {
                                   if (ReplayApp.Platform != ReplayPlatform.Windows)
                                       return true;
-                                  process.WaitForExit((int) timeout.TotalMilliseconds);
-                                  return true;
+                                  return process.WaitForExit((int) timeout.TotalMilliseconds);
                               },
                               null,
                               false);

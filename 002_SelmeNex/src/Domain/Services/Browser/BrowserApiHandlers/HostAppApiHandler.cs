@@ -110,11 +110,11 @@ namespace SelmeNex.Domain.Services.Browser.BrowserApiHandlers
             {
                 // A null argument becomes an empty string before deserializing.
                 var should = JsonSerializer.Deserialize<bool?>(locked ?? "");
-                // Any non-null boolean, including false, sets the status to locked down, and the
-                // current status is returned either way.
+                // A non-null boolean locks (true) or unlocks (false), and the current status is
+                // returned either way.
                 if (should != null)
                 {
-                    _lockedDownBrowserService.SetStatus(new LockDownStatus(true));
+                    _lockedDownBrowserService.SetStatus(new LockDownStatus(should.Value));
                 }
                 return JsonSerializer.Serialize(_lockedDownBrowserService.Status.Value());
             })

@@ -40,7 +40,7 @@ namespace SelmeNex.Domain.Services.Application.Helpers
                 }
             }
 
-            var files = dirs.SelectMany(d => !Directory.Exists(d) 
+            var files = dirs.SelectMany(d => !Directory.Exists(d) || d.GetParentDir() == null
                 ? new string[0] 
                 : Directory.GetFiles(d, "*.*", SearchOption.AllDirectories))
                 .ToArray();

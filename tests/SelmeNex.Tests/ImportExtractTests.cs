@@ -43,20 +43,39 @@ namespace SelmeNex.Tests
                 Assert.True(SpinWait.SpinUntil(() => (bool)Resolve(run, "SelmeNex.App.App.Browser.BrowserFormWorkflow").IsUnlocked, ProgramRun.Timeout), "not unlocked");
                 run.Key(34, Alt);
                 var import = run.Form("EtoImportForm");
+                void Pick(string file)
+                {
+                    Click(run, import, "…");
+                    var open = run.Prompt();
+                    Assert.True(open.Dialog != null, "a message box showed instead of the file dialog: " + (string)open.Text);
+                    open.Dialog.FileName = file;
+                    run.Answer(open, "Ok");
+                    Click(run, import, (string)run.Consts.ImportBtnTitle);
+                }
+                void Refused(string text)
+                {
+                    var refused = run.Prompt();
+                    Assert.StartsWith(text, (string)refused.Text);
+                    run.Answer(refused, "Ok");
+                    Assert.True(SpinWait.SpinUntil(() => Find(import, "Button", (string)run.Consts.ImportBtnTitle) != null, ProgramRun.Timeout));
+                    Assert.True(import.Visible, "the import form closed after refusing: " + text);
+                }
 
-                // An empty path is refused with its message; the form stays and nothing restarts.
+                // An empty path, an unreadable device record and a file that is no zip are each
+                // refused with their message; the form stays and nothing restarts.
                 Click(run, import, (string)run.Consts.ImportBtnTitle);
-                var refused = run.Prompt();
-                Assert.Equal((string)run.Consts.MsgText_ImportPathIsNotSet, (string)refused.Text);
-                run.Answer(refused, "Ok");
-                Assert.True(SpinWait.SpinUntil(() => Find(import, "Button", (string)run.Consts.ImportBtnTitle) != null, ProgramRun.Timeout));
-                Assert.True(import.Visible, "the import form closed after refusing an empty path");
+                Refused((string)run.Consts.MsgText_ImportPathIsNotSet);
+                var record = Path.Combine(run.UserDir, "web", "__deviceRecord.json");
+                File.WriteAllText(record, "{}");
+                Pick(zip);
+                Refused("Unable to read Replay Record file");
+                File.Delete(record);
+                var notZip = Path.ChangeExtension(zip, ".txt");
+                File.WriteAllText(notZip, "no zip");
+                Pick(notZip);
+                Refused("Profile '");
 
-                Click(run, import, "…");
-                var open = run.Prompt();
-                open.Dialog.FileName = zip;
-                run.Answer(open, "Ok");
-                Click(run, import, (string)run.Consts.ImportBtnTitle);
+                Pick(zip);
                 var done = run.Prompt();
                 Assert.Equal($"Import of '{zip}' successful", (string)done.Text);
                 using (var http = new HttpClient())
@@ -68,7 +87,7 @@ namespace SelmeNex.Tests
         }
 
         [Fact]
-        public void extract_refuses_a_short_token_then_writes_the_pages_answer_to_a_dat_file_and_exits_as_save()
+        public void extract_refuses_a_short_token_retries_after_a_token_mismatch_then_writes_the_pages_answer_to_a_dat_file_and_exits_as_save()
         {
             var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "selmenex-extract-" + Guid.NewGuid().ToString("N"))).FullName;
 
@@ -89,15 +108,25 @@ namespace SelmeNex.Tests
                 Assert.True(SpinWait.SpinUntil(() => Find(extract, "Label", (string)run.Consts.MsgText_SessionToken_NotLength) != null, ProgramRun.Timeout), "the short token was not refused");
 
                 run.OnUi(() => Find(extract, "TextBox").Text = "ABCDEFGHIJKLMNOP");
-                Click(run, extract, (string)run.Consts.ExtractBtnTitle);
-                var script = run.WaitForScript(s => s.Contains("ExtractData.sendToExtractor"), "the extract script did not run in the page");
+                string script = null;
                 string Value(string name) => Regex.Match(script, "let " + name + " = '([^']*)'").Groups[1].Value;
-                var answer = new { exportId = Value("exportId"), data = "{\"responses\":[\"B\"]}", deviceName = Value("deviceName"), timestamp = Value("timestamp") };
-                run.Call("ExtractData.sendToExtractor", JsonConvert.SerializeObject(answer));
+                void Answer(string data)
+                {
+                    Click(run, extract, (string)run.Consts.ExtractBtnTitle);
+                    var earlier = script;
+                    script = run.WaitForScript(s => s.Contains("ExtractData.sendToExtractor") && s != earlier, "the extract script did not run in the page");
+                    var answer = new { exportId = Value("exportId"), data, deviceName = Value("deviceName"), timestamp = Value("timestamp") };
+                    run.Call("ExtractData.sendToExtractor", JsonConvert.SerializeObject(answer));
+                }
 
-                var dat = Path.Combine(folder, answer.deviceName + "_" + answer.timestamp + ".dat");
+                // The page's first answer says the token does not match; the extract is tried again.
+                Answer("{\"tokenNotMatch\":true}");
+                Assert.True(SpinWait.SpinUntil(() => Find(extract, "Label", (string)run.Consts.MsgText_TokenNotMatch) != null, ProgramRun.Timeout), "the token mismatch was not shown");
+                Answer("{\"responses\":[\"B\"]}");
+
+                var dat = Path.Combine(folder, Value("deviceName") + "_" + Value("timestamp") + ".dat");
                 Assert.True(SpinWait.SpinUntil(() => File.Exists(dat), ProgramRun.Timeout), "no .dat file");
-                Assert.Equal(answer.data, File.ReadAllText(dat));
+                Assert.Equal("{\"responses\":[\"B\"]}", File.ReadAllText(dat));
                 run.WaitForLog("Safe Exiting");
                 Assert.True(SpinWait.SpinUntil(() => run.Ended, ProgramRun.Timeout), "the program did not end");
             }

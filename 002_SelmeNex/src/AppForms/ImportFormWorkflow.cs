@@ -48,7 +48,7 @@ namespace SelmeNex.AppForms
 
         /// <summary>
         /// Returns null instead of a value when already busy, when path is empty, or when the
-        /// import throws; the password is not used.
+        /// import fails; the password is not used.
         /// </summary>
         public IObservable<string> StartImport(string path, string password, Action<int> progress)
         {
@@ -74,7 +74,7 @@ namespace SelmeNex.AppForms
 
                                    try
                                    {
-                                       Import(path);
+                                       if (!Import(path)) return null;
                                    }
                                    catch (Exception ex)
                                    {
@@ -100,11 +100,13 @@ namespace SelmeNex.AppForms
 
         /// <summary>
         /// The device record is read before the import and written back after, so the imported
-        /// profile does not replace it.
+        /// profile does not replace it. Returns false when the import was not done; its alert is
+        /// shown here.
         /// </summary>
-        private void Import(string path)
+        private bool Import(string path)
         {
             DeviceRecord deviceRecord;
+            var imported = true;
 
             try
             {
@@ -114,14 +116,13 @@ namespace SelmeNex.AppForms
             {
                 ShowAlert(String.Format(_consts.MsgTextFmt_UnableToReadDeviceRecord, e.Message),
                 _consts.MsgTitle_Import);
-                // Without a device record the import is not attempted at all, and the caller still
-                // reports completion.
-                return;
+                // Without a device record the import is not attempted at all.
+                return false;
             }
 
             try
             {
-                // A failed import is only shown as an alert; the device record is still restored
+                // A failed import is shown as an alert; the device record is still restored
                 // and no exception reaches StartImport.
                 _profileManager.Import(path, CancellationToken.None).WaitR();
             }
@@ -129,6 +130,7 @@ namespace SelmeNex.AppForms
             {
                 ShowAlert(String.Format(_consts.MsgText_ImportFailed,ex.Message),
                     _consts.MsgTitle_Import);
+                imported = false;
             }
 
             try
@@ -142,6 +144,7 @@ namespace SelmeNex.AppForms
                 ShowAlert(String.Format(_consts.MsgTextFmt_UnableToWriteDeviceRecord, e.Message),
                     _consts.MsgTitle_Import);
             }
+            return imported;
         }
 
         public void CancelImport()

@@ -15,9 +15,9 @@ namespace SelmeNex.Domain.Services.CEF.BrowserApiHandlers
     {
         /// <summary>
         /// Replays the single result so a subscriber arriving after the browser answers still
-        /// receives it.
+        /// receives it. Each extraction gets a new one.
         /// </summary>
-        readonly ISubject<ExportTask> _exportTask = new ReplaySubject<ExportTask>(1);
+        ISubject<ExportTask> _exportTask = new ReplaySubject<ExportTask>(1);
         readonly IReplayBrowser _browser;
         readonly IReplayAppConfigManager _appConfigManager;
         /// <summary>
@@ -51,10 +51,11 @@ namespace SelmeNex.Domain.Services.CEF.BrowserApiHandlers
         public IObservable<ExportTask> ExtractData(string token)
         {
             // Deferred: nothing reaches the browser until someone subscribes, and every
-            // subscription starts a new export id.
+            // subscription starts a new export id and result.
             return Rxn.DfrCreate(() =>
             {
                 exportId = Guid.NewGuid().ToString();
+                _exportTask = new ReplaySubject<ExportTask>(1);
                 var appcfg = _appConfigManager.Get();
                 // Falls back to the device id when no device name is configured.
                 var deviceName = string.IsNullOrEmpty(appcfg.DeviceName)

@@ -159,6 +159,12 @@ namespace SelmeNex.Tests
             Assert.Equal(HttpStatusCode.OK, save.StatusCode);
             Assert.Contains("https://exam.local/start", saved);
             Assert.DoesNotContain("https://exam.local/start", await _web.Http.GetStringAsync("/replayApi/?url=other"));
+
+            // A url that is part of the first keeps a config of its own, and the first keeps its.
+            var part = Uri.EscapeDataString("https://exam.local/testplayer");
+            await _web.Http.PostAsync("/replayApi/save?url=" + part, new StringContent("{\"startupUrl\":\"https://exam.local/part\"}", Encoding.UTF8));
+            Assert.Contains("https://exam.local/start", await _web.Http.GetStringAsync("/replayApi/?url=" + url));
+            Assert.Contains("https://exam.local/part", await _web.Http.GetStringAsync("/replayApi/?url=" + part));
         }
     }
 }

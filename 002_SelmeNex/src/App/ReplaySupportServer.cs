@@ -60,7 +60,7 @@ namespace SelmeNex.App
             return GetCfg().SelectMany(cfgs => {
                 // Drops every entry whose Url matches the new url, so a save replaces rather than
                 // duplicates it.
-                var all = (cfgs ?? new DeployedReplayAppConfig[0]).Where(c => !(c.Url.BasicallyContains(url))).ToArray();
+                var all = (cfgs ?? new DeployedReplayAppConfig[0]).Where(c => !(c.Url.BasicallyEquals(url))).ToArray();
 
                 return _api.SaveFile("replay.json", Logger.LogDebug(all.Concat(new[] { new DeployedReplayAppConfig { Url = url, Cfg = cfg } }).ToArray().ToJson(), "CDFFG"))
                     .Finally(() => _onUpdate.OnNext(cfg));
@@ -73,7 +73,7 @@ namespace SelmeNex.App
             url = url.BasicallyEquals("") || url == null ? "global" : url;
             
             return GetCfg().SelectMany(s => s??new DeployedReplayAppConfig[0])
-                .FirstOrDefaultAsync(cfg => cfg.Url.BasicallyContains(url))
+                .FirstOrDefaultAsync(cfg => cfg.Url.BasicallyEquals(url))
                 .Select(cfg => cfg?.Cfg ?? new ReplayAppConfig());
         }
     }

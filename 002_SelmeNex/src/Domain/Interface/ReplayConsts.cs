@@ -160,7 +160,7 @@ namespace SelmeNex.Domain.Interface
         /// Reading this property creates the backups folder as a side effect on every access.
         /// </summary>
         public string BackupPackageFilename => Path.Combine(
-            CreateIfNotExist(Path.Combine(AppWorkingDirectory, "backups")),
+            CreateIfNotExist(Path.Combine(AppWorkingDirectory, "backups")) ?? Path.Combine(AppWorkingDirectory, "backups"),
             "ReplayBasePackage.zip");
 
         public string AppPreparationDirectory => Path.Combine(UserWorkingDirectory, "PreparationTemp");
@@ -206,7 +206,7 @@ namespace SelmeNex.Domain.Interface
             BrowserForm_ResetDialog_Caption = "WARNING: Reset ALL SelmeNex Data ?";
 
             MsgText_AnotherInstanceIsRunning = "Other instances of the SelmeNex are still running, please close it in order to start another one.";
-            MsgText_InitFailed = $"SelmeNex initialization failed!\r\n{0}";
+            MsgText_InitFailed = "SelmeNex initialization failed!\r\n{0}";
             MsgText_UnlockFailed = "Unable to unlock some profile files, app behaviour might be unpredictable.";
 
 

@@ -165,7 +165,7 @@ namespace SelmeNex.Domain.Interfaces
 
         public override string ToString()
         {
-            return UrlScheme + "://assessment?test=" + StartUrl + "&session=" + Session + "&otc=" + OTC;
+            return UrlScheme + "://assessment?test=" + TestUrl + "&session=" + Session + "&otc=" + OTC;
         }
 
         /// <summary>

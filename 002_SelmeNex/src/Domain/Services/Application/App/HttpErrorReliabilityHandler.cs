@@ -37,7 +37,11 @@ namespace SelmeNex.Domain.Services.Application.App
             {
                 // Resends the same request object with no count of its own; it stops only when
                 // ShouldRetryHttp returns false.
-                if (await _reliability.ShouldRetryHttp(result.StatusCode)) return await SendAsync(request, cancellationToken);
+                if (await _reliability.ShouldRetryHttp(result.StatusCode))
+                {
+                    result.Dispose();
+                    return await SendAsync(request, cancellationToken);
+                }
             }
             
             return result;

@@ -28,7 +28,7 @@ namespace SelmeNex.Tests
         private const ulong Control = 1 << 18, Alt = 1 << 19;
 
         [Fact]
-        public async Task alt_i_refuses_an_empty_path_then_imports_a_zip_whose_files_are_served_and_restarts()
+        public async Task alt_i_refuses_an_empty_path_an_unreadable_device_record_and_no_zip_then_imports_a_zip_whose_files_are_served_and_restarts()
         {
             var zip = Path.Combine(Path.GetTempPath(), "selmenex-import-" + Guid.NewGuid().ToString("N") + ".zip");
             using (var archive = ZipFile.Open(zip, ZipArchiveMode.Create))
@@ -57,7 +57,7 @@ namespace SelmeNex.Tests
                     var refused = run.Prompt();
                     Assert.StartsWith(text, (string)refused.Text);
                     run.Answer(refused, "Ok");
-                    Assert.True(SpinWait.SpinUntil(() => Find(import, "Button", (string)run.Consts.ImportBtnTitle) != null, ProgramRun.Timeout));
+                    Assert.True(SpinWait.SpinUntil(() => Find(import, "Button", (string)run.Consts.ImportBtnTitle) != null, ProgramRun.Timeout), "the form did not come back after refusing: " + text);
                     Assert.True(import.Visible, "the import form closed after refusing: " + text);
                 }
 

@@ -1,5 +1,9 @@
+using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using SelmeNex.Domain.Interface;
+using SelmeNex.Domain.Services.Application.Remote;
+using SelmeNex.Domain.Services.Browser;
 using Xunit;
 
 namespace SelmeNex.Tests
@@ -32,6 +36,29 @@ namespace SelmeNex.Tests
                 Assert.Contains("invalid format", tooLong);
                 Assert.Contains("No handler for", run.Call("nothing.here"));
                 Assert.Contains("', true,", run.Call("ExtractData.sendToExtractor", "\"{}\""));
+            }
+        }
+
+        [Fact]
+        public void the_refresh_script_on_its_own_sets_up_show_refresh_and_a_page_of_hidden_elements_is_blank()
+        {
+            // The reliability script (retry part off) run by node on a page whose one element is hidden.
+            ReplayApp.FEATURE_NetworkMonitorShowRetry = false;
+            var file = Path.GetTempFileName();
+            try
+            {
+                File.WriteAllText(file, "window = globalThis; window.getComputedStyle = () => ({ display: 'none' });\n" +
+                    "document = { querySelectorAll: () => [{ textContent: '' }], createElement: () => ({ style: {} }), documentElement: { appendChild() { } } };\n" +
+                    new ReliableTransfersPageApi(new ReplayConsts(), null).Script + "\nconsole.log('page:', typeof window.showRefresh, isDOMVisible());");
+                var node = Process.Start(new ProcessStartInfo("node", file) { RedirectStandardOutput = true, RedirectStandardError = true });
+                var output = node.StandardOutput.ReadToEnd() + node.StandardError.ReadToEnd();
+                node.WaitForExit();
+                Assert.Contains("page: function false", output);
+            }
+            finally
+            {
+                ReplayApp.FEATURE_NetworkMonitorShowRetry = true;
+                File.Delete(file);
             }
         }
     }

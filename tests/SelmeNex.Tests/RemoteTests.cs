@@ -1,13 +1,19 @@
 using System;
+using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Net.Http;
+using System.Reactive;
+using System.Reactive.Linq;
+using System.Reactive.Threading.Tasks;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using Newtonsoft.Json.Linq;
+using SelmeNex.Domain.Interfaces;
+using SelmeNex.Domain.Services.Application.Remote;
 using Xunit;
 
 namespace SelmeNex.Tests
@@ -162,6 +168,47 @@ namespace SelmeNex.Tests
                 Assert.False((bool)RemoteJson(run)["isParied"]);
                 Assert.Null((string)RemoteJson(run)["remoteUrl"]);
                 Assert.True(run.Exit(), "Main did not return after ReplayApp.Exit");
+            }
+        }
+
+        private class SocketStandIn : ISocketIOEventServiceClient
+        {
+            public readonly Dictionary<string, Action<IAck, object>> Handlers = new Dictionary<string, Action<IAck, object>>();
+            public string Id => "stand-in";
+            public void On(string @event, Action<IAck, object> toRun) => Handlers[@event] = toRun;
+            public IObservable<Unit> Emit(string eventString, IAck ack, params object[] args) => Observable.Throw<Unit>(new Exception("socket is not connected"));
+            public IObservable<Unit> Disconnect() => Observable.Return(Unit.Default);
+            public IObservable<Unit> Open() => Observable.Return(Unit.Default);
+        }
+
+        private class NoConfig : IReplayAppConfigManager
+        {
+            public string Fullname => "";
+            public IReadOnlyAppConfig Get() => null;
+            public void Modify(Action<AppConfig> modifier) { }
+        }
+
+        [Fact]
+        public void events_of_one_name_reach_subscribers_one_at_a_time_in_order_and_an_ask_whose_emit_fails_fails()
+        {
+            ReplayApp.DEBUG_EnableDEBUGMODE = false;
+            try
+            {
+                var socket = new SocketStandIn();
+                var client = new SocketIOEventClient("https://127.0.0.1:8443/", socket, null, new NoConfig(), null, null);
+                var seen = new List<int>();
+                client.Where("replay.control.lockdown").Subscribe(e => { if ((int)e.Data == 1) Thread.Sleep(2000); lock (seen) seen.Add((int)e.Data); });
+                socket.Handlers["replay.control.lockdown"](null, 1);
+                socket.Handlers["replay.control.lockdown"](null, 2);
+                Assert.True(SpinWait.SpinUntil(() => { lock (seen) return seen.Count == 2; }, ProgramRun.Timeout));
+                Assert.Equal(new[] { 1, 2 }, seen);
+
+                var ask = client.Ask("replay.advertise", "hello").ToTask();
+                Assert.Contains("socket is not connected", Assert.ThrowsAny<Exception>(() => ask.Wait(TimeSpan.FromSeconds(10))).ToString());
+            }
+            finally
+            {
+                ReplayApp.DEBUG_EnableDEBUGMODE = true;
             }
         }
     }

@@ -80,9 +80,10 @@ namespace SelmeNex.Domain.Services.Application
                 .Select(connection => connection.UpdateCfg(savedCfg))
                 .Finally(() =>
                 {
-                    // Discovery runs only while the paired-host sequence is observed, and ends
-                    // when the caller disposes it or it terminates.
+                    // Discovery and the last command listener run only while the paired-host
+                    // sequence is observed, and end when the caller disposes it or it terminates.
                     discoveryDisposable.Dispose();
+                    cmdListener.Dispose();
                 });
         }
 
@@ -206,9 +207,10 @@ namespace SelmeNex.Domain.Services.Application
                     if (pkg == null)
                     {
                         Logger.LogDebug("Prepartion cancelled!");
-                        // A null package means cancellation. It yields no result, so the status
-                        // stays at Preparing.
-                        return Rxns.Rxn.Empty<bool>();
+                        // A null package means cancellation. The running preparation is cancelled
+                        // and the result is false, so the status goes back to Paired.
+                        cancelPrepare?.Cancel();
+                        return false.ToObservable();
                     }
 
                     // A new package cancels any preparation still running. Switch below also drops

@@ -97,8 +97,10 @@ public class ReliableTransfersPageApi : IStartupAction, IDisposable
                               // The script is injected again before deciding on the refresh
                               // button. This makes sure that a page which errored before any load
                               // completed still gets the retry system. The error filters below run
-                              // only when that injection emits a result.
-                              Setup().Do(_ =>
+                              // when that injection emits a result, or when the page already had
+                              // the script.
+                              Setup().Catch((Exception e) => e.ToString().BasicallyContains("script already run") ? "".ToObservable() : Observable.Throw<string>(e))
+                                     .Do(_ =>
                                          {
                                              // Aborted requests are dropped without showing
                                              // anything, since an abort can come from a cancelled
@@ -481,7 +483,7 @@ public class ReliableTransfersPageApi : IStartupAction, IDisposable
                 element.retryButton = button;
 
                 //find the next node in the chain lower next to element, that has class .vjs-modal-dialog-content, and retrybutton to that
-                const videoJsTp2Hack = element.parentNode.querySelector('.vjs-modal-dialog-content');
+                const videoJsTp2Hack = element.parentNode?.querySelector('.vjs-modal-dialog-content');
 
                 if (videoJsTp2Hack) {{        
                     button = createRetryButton(element, true);
@@ -916,9 +918,10 @@ public class ReliableTransfersPageApi : IStartupAction, IDisposable
                    element.readyState === 'loading';
         }}
         
-        // For other elements (like iframe, link, etc.)
+        // For other elements (like iframe, link, etc.); media elements have a numeric readyState
+        // and most others none, so only a string state is compared
         return element.error || 
-               element.readyState !== 'complete' ||
+               (typeof element.readyState === 'string' && element.readyState !== 'complete') ||
                element.readyState === 'loading';
     }}
 
@@ -1033,6 +1036,10 @@ networtkErrorScreen.innerHTML = `<div class='rcp-retry-modal rcp-retry-active' s
         document.documentElement.appendChild(networtkErrorScreen);
 
 }}
+
+// The retry script defines addRetryStyle; without it, the refresh part appends its own style.
+if (typeof addRetryStyle !== 'function')
+    var addRetryStyle = (styleString) => {{ const style = document.createElement('style'); style.textContent = styleString; if(document.documentElement) document.documentElement.appendChild(style); }};
 
 addRetryStyle(`
     .rcp-retry-modal {{
@@ -1181,7 +1188,7 @@ addRetryStyle(`
             }
         }
         
-        return true;
+        return false;
     };
     
     // Check all elements

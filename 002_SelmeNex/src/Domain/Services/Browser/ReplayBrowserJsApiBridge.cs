@@ -158,12 +158,12 @@ else {
 			_browser = browser;
 			_scripts = scripts;
 			// Each loading change first marks the bridge detached, so replies and publishes wait
-			// until the page scripts have been injected again.
+			// until the page scripts have been injected again once the load has ended.
 			_autoAttachOnPageLoad = browser.IsLoading
 			                               .Do(isLoading => {
 				                                   _canExecute.OnNext(false);
                                                  
-		                                            Rxn.Create(() => Attach())
+		                                            if (!isLoading) Rxn.Create(() => Attach())
 			                                           .Do(_ => _canExecute.OnNext(true))
 			                                           .CatchAndLogErrors();
 			                                   

@@ -40,6 +40,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
         /// Starts in Discovery until a connection manager or connection reports.
         /// </summary>
         private readonly BehaviorSubject<RemoteConnectionStatus> _status = new BehaviorSubject<RemoteConnectionStatus>(RemoteConnectionStatus.Discovery);
+        private System.Threading.Tasks.Task _statusPushed = System.Threading.Tasks.Task.CompletedTask;
 
         public RemoteClient(IRemoteServiceClientFactory remote, IRemoteClientConfigManager clientCfgProvider, IReplayApp replay, IReplayAppConfigManager cfgProvider, IIPAddressProvider ipProvider, IAppReliabilityManager reliably)
         {
@@ -53,11 +54,13 @@ namespace SelmeNex.Domain.Services.Application.Remote
 
         public void NextStatus(RemoteConnectionStatus status)
         {
-            // Status is pushed on the task pool, not on the caller's thread.
-            Logger.CatchAndLogErrors(TaskPoolScheduler.Default.Run(() =>
-            {
-                _status.OnNext(status);
-            }));
+            // Status is pushed on the task pool, not on the caller's thread, one at a time and in
+            // the order reported.
+            lock (_status)
+                _statusPushed = _statusPushed.ContinueWith(_ => SelmeNex.App.Errors.CatchAndLog(() =>
+                {
+                    _status.OnNext(status);
+                }), System.Threading.Tasks.TaskScheduler.Default);
         }
 
         public void Connect()

@@ -235,10 +235,10 @@ namespace SelmeNex.Domain.Services.Application.Remote
         {
             Logger.LogDebug("Stopping other attempts");
 
-            CurrentFailedAttemptCount = 0;
-
             lock (_pairAttempts)
             {
+                CurrentFailedAttemptCount = 0;
+
                 var otherAttempts
                     = _pairAttempts
                         .Where(h => h.Key != remote.Host)
@@ -306,10 +306,10 @@ namespace SelmeNex.Domain.Services.Application.Remote
                     .Do(_ =>
                     {
                         Logger.LogInfo("Forgetting about host. Pairing has been rejected.", remote.Host);
-                        _pairedWithHost = null;
 
                         lock (_pairAttempts)
                         {
+                            _pairedWithHost = null;
                             if (_pairAttempts.ContainsKey(remote.Host))
                             {
                                 // Puts the rejected host to sleep. The merged stream then still

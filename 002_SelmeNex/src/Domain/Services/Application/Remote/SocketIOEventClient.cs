@@ -82,11 +82,13 @@ namespace SelmeNex.Domain.Services.Application.Remote
 
                 var resourceClosedSubject = Rxn.DfrCreate<IEvent>(o =>
                 {
+                    var delivered = System.Threading.Tasks.Task.CompletedTask;
                     Errors.CatchAndLog($"While creating where subscriber for {@event} [{_whereCache.Count}]", () =>
                     {
                         // The handler hops to the task pool so subscriber work never runs on the
-                        // socket's callback thread.
-                        _socket.On(@event, (IAck ack, object obj) => Scheduler.Schedule(TaskPoolScheduler.Default, () =>
+                        // socket's callback thread. Each event runs after the one before it, so
+                        // subscribers get them one at a time and in the order they arrived.
+                        _socket.On(@event, (IAck ack, object obj) => delivered = delivered.ContinueWith(_ =>
                         {
                             try
                             {
@@ -104,7 +106,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
                                 // and a bad event does not end it for other subscribers.
                                 Logger.LogError("While calling where subscriber for " + @event, ex);
                             }
-                        }));
+                        }, TaskScheduler.Default));
                     });
 
                     // Unsubscribing does not remove the socket handler.
@@ -146,11 +148,13 @@ namespace SelmeNex.Domain.Services.Application.Remote
                     
                     var responses = new SocketIOResponses();
 
+                    // A failed emit fails the answer too, since the server will never call its ack.
                     Logger.CatchAndLogErrors(_socket.Emit(
                                                     @event,
                                                     responses,
                                                     data.Select(it => it.ForSocketIO())
-                                                        .ToArray()));
+                                                        .ToArray())
+                                                 .Do(_ => { }, responses.Fail));
 
                     return await responses.Task;
                 });
@@ -218,6 +222,8 @@ namespace SelmeNex.Domain.Services.Application.Remote
         public SocketIOResponses() => _response = new TaskCompletionSource<object[]>();
 
         public void Call(params object[] args) => _response.SetResult(args);
+
+        public void Fail(Exception error) => _response.TrySetException(error);
     }
     
 }

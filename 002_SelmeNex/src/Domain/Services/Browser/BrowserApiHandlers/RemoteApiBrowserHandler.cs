@@ -81,8 +81,8 @@ namespace SelmeNex.Domain.Services.Browser.BrowserApiHandlers
                 ["ackRemoteMessage"] = new GenericResBrowserApiHandler<bool>(ackraw =>
                 {
                     JObject ack = JObject.Parse(ackraw);
-                    var id = ack["id"].ToString();
-                    var args = ack["args"].ToString();
+                    var id = ack["id"]?.ToString();
+                    var args = ack["args"]?.ToString();
                     if (ack == null) throw new Exception("Incorrectly formatted acknowledge, should be {id, args[]}");
                     if (id.IsNullOrWhiteSpace()) throw new Exception("Must provide an Id to perform an acknowledge");
                     // Untracking before acking means a second ack for the same ID fails with "No

@@ -29,8 +29,8 @@ namespace SelmeNex.Tests
                 await Save(IndexUrl, "{ \"DEBUG_EnforceOsLockdowns\": false, \"DEBUG_EnableDEBUGMODE\": true, " + Update(server) + " }");
                 Navigate(run, IndexUrl);
 
-                run.WaitForLog("Applying cfg");
-                Assert.True((bool)run.Static("SelmeNex.Domain.Services.Application.Remote.ReplayApp", "DEBUG_EnableDEBUGMODE"));
+                // The log says "Applying cfg" before the config is set, and the start's own config may say it first.
+                Assert.True(SpinWait.SpinUntil(() => (bool)run.Static("SelmeNex.Domain.Services.Application.Remote.ReplayApp", "DEBUG_EnableDEBUGMODE"), ProgramRun.Timeout), "the saved config was not applied");
                 run.WaitForScript(s => s.Contains("setProgressHint('Downloading update...')"));
                 run.WaitForScript(s => s.Contains("setProgressHint('Installing...')"));
                 Assert.Contains(run.Scripts, s => s.Contains("setProgress(0."));

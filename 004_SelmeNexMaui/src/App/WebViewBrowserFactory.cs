@@ -45,7 +45,7 @@ public class WebViewBrowserFactory : IReplayBrowserFactory
 
                 _browser = _browserFactory.Resolve<IReplayBrowser>();
                 _api = new BrowserAndApi { Browser = _browser, Api = new ReplayBrowserApiHost(_browser) };
-                return _webApiFactory.Create("http://*:8886/", EmbedIOWebServerFactory.HotLoadModules).SelectMany(webApi =>
+                return _webApiFactory.Create("http://localhost:8886/", EmbedIOWebServerFactory.HotLoadModules).SelectMany(webApi =>
                     {
                         _webServer = webApi;
                         return !_browser.Address.Value().BasicallyEquals(url) ? _browser.NavigateTo(url).FirstAsync() : Observable.Return(url);

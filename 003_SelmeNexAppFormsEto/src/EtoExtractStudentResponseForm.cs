@@ -61,14 +61,14 @@ namespace SelmeNex.AppForms.Eto
         protected override void OnShown(EventArgs e)
         {
             // Only when the browser shows the index page is it moved to the startup address; the
-            // extract button is enabled once that navigation emits.
+            // extract button is enabled once that navigation emits, if the agreement box is checked.
             if (_browser.Address.Value() == _consts.IndexHtml)
             {
                 _wasOnIndexPage = true;
                 //We're on the index page so we dont have a session token.
                 _browser.NavigateTo(_replayApp.StartupUrl())
                     .Do(_ => {
-                        extractBtn.Enabled = true;
+                        extractBtn.Enabled = agreeCb.Checked.GetValueOrDefault();
                     }).CatchAndLogErrors();
 
             }
@@ -364,7 +364,7 @@ namespace SelmeNex.AppForms.Eto
                         else if (errorType == ExtractError.ZipCreationFailed || errorType == ExtractError.ZipCreationWarning)
                         {
                             Logger.LogInfo(_consts.MsgText_ExtractFailed);
-                            Result = AppDialogResult.OK;
+                            Result = AppDialogResult.Cancel;
                             this.Close();
                         }
                         else if (errorType == ExtractError.None)

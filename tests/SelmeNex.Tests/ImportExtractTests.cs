@@ -104,6 +104,43 @@ namespace SelmeNex.Tests
         }
 
         [Fact]
+        public void extract_opened_on_the_index_page_waits_for_the_agreement_and_a_file_not_written_does_not_exit()
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "selmenex-extract-" + Guid.NewGuid().ToString("N"))).FullName;
+
+            using (var run = Start("\"FEATURE_EnableExportStudentResponse\": true"))
+            {
+                Assert.True(SpinWait.SpinUntil(() => run.Log.Split("WKNavigated to: " + ProgramRun.StartPage).Length > 2, ProgramRun.Timeout));
+                run.WebView.ClickLink((dynamic)Activator.CreateInstance(run.Type("Foundation.NSUrl"), "http://localhost:8886/index.html"), false);
+                run.WaitForPage("http://localhost:8886/index.html");
+                Admin(run, "Extract");
+                var extract = run.Form("EtoExtractStudentResponseForm");
+                // The form takes the browser to its start URL (here the index page again); extract stays off until the user agrees.
+                Assert.True(SpinWait.SpinUntil(() => Regex.Matches(run.Log, @"WKNavigated to: http://localhost:8886/index\.html$", RegexOptions.Multiline).Count > 1, ProgramRun.Timeout));
+                run.OnUi(() => Find(extract, "TextBox").Text = "ABCDEFGHIJKLMNOP");
+                Assert.False((bool)Find(extract, "Button", (string)run.Consts.ExtractBtnTitle).Enabled, "extract was enabled without the agreement");
+
+                Click(run, extract, (string)run.Consts.SelectBtnTitle);
+                var select = run.Prompt();
+                select.Dialog.Directory = folder;
+                run.Answer(select, "Ok");
+                Assert.True(SpinWait.SpinUntil(() => Find(extract, "CheckBox").Visible, ProgramRun.Timeout), "no agreement box");
+                run.OnUi(() => Find(extract, "CheckBox").Checked = true);
+                Click(run, extract, (string)run.Consts.ExtractBtnTitle);
+                var script = run.WaitForScript(s => s.Contains("ExtractData.sendToExtractor"), "the extract script did not run in the page");
+                string Value(string name) => Regex.Match(script, "let " + name + " = '([^']*)'").Groups[1].Value;
+
+                // The folder is gone before the page answers: nothing is written, so the program does not exit as saved.
+                Directory.Delete(folder);
+                run.Call("ExtractData.sendToExtractor", JsonConvert.SerializeObject(new { exportId = Value("exportId"), data = "{\"responses\":[\"B\"]}", deviceName = Value("deviceName"), timestamp = Value("timestamp") }));
+                Assert.True(SpinWait.SpinUntil(() => !extract.Visible, ProgramRun.Timeout), "the extract form stayed open");
+                run.Call("hostApp.getAppVersionInfo");
+                Assert.DoesNotContain("Safe Exiting", run.Log);
+                Assert.False(run.Ended, "the program ended after a failed extract");
+            }
+        }
+
+        [Fact]
         public void debug_taps_zips_the_user_folder_into_the_cache_shares_it_and_exits_as_save()
         {
             var cache = Environment.GetEnvironmentVariable("XDG_CACHE_HOME");

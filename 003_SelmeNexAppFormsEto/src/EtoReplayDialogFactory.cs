@@ -184,10 +184,10 @@ namespace SelmeNex.AppForms.Eto
 
                         // we are probably a mobile application, and should call Modal async instead.
                         return unlock.ShowModalAsync(EtoApp.MainForm).ToObservable().Select(p => unlock.Password);
-                    }).Do(_ =>
+                    }).FinallyR(() =>
                     {
-                        // Release happens when the password arrives, before it is mapped to an OK
-                        // result.
+                        // Release happens once the password has arrived, or when the dialog fails
+                        // or its subscriber leaves before that.
                         OnClosed?.Invoke();
                         _oneModalAtATime.Release();
                     })

@@ -172,6 +172,20 @@ namespace SelmeNex.Tests
         }
 
         [Fact]
+        public void an_unlock_request_left_before_its_password_does_not_hold_back_the_next()
+        {
+            var left = _app.Factory.ShowAdminActionDialog().Subscribe(_ => { });
+            var unlock = WaitForOpen<EtoUnlockForm>(Task.Delay(Timeout));
+            left.Dispose();
+            OnUi(() => unlock.Close());
+
+            var next = Task.Run(() => _app.Factory.ShowAdminActionDialog().WaitR());
+            unlock = WaitForOpen<EtoUnlockForm>(next);
+            OnUi(() => unlock.Close());
+            Assert.Null(Finish(next).Password);
+        }
+
+        [Fact]
         public void proxy_form_hands_the_typed_credentials_on_after_a_407()
         {
             var retry = _app.Reliability.ShouldRetryHttp(HttpStatusCode.ProxyAuthenticationRequired);

@@ -250,7 +250,7 @@ namespace SelmeNex.Maui
 
 			// Only files without an extension may carry a ".meta" file with extra headers and
 			// query variants.
-			if (!resource.Path.Contains("."))
+			if (!resource.Name.Contains("."))
 			{
 				try
 				{
@@ -307,8 +307,9 @@ namespace SelmeNex.Maui
 				
 				// Each query variant is a sibling file named "<path>.<value>"; for "?a=1" mapped
 				// to "v1", "data" is served from "data.v1". A query string that is not listed
-				// throws.
-				path = path + "." + metaFile.Queries[querystring];
+				// serves the file itself.
+				if (metaFile.Queries.TryGetValue(querystring, out var variant))
+					path = path + "." + variant;
 			}
 			using (System.IO.Stream file = OpenFile(path))
 			{

@@ -26,12 +26,13 @@ namespace SelmeNex.Tests
     public class WebServerFixture : IDisposable
     {
         public const string Url = "http://127.0.0.1:28886";
-        public readonly string Dir = Path.Combine(Path.GetTempPath(), "selmenex-web-" + Guid.NewGuid().ToString("N"));
+        // A dot in the folder's path, as app data paths have (~/.local/share).
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "selmenex.web-" + Guid.NewGuid().ToString("N"));
         public readonly ConcurrentQueue<string> Logged = new ConcurrentQueue<string>();
         public readonly HttpClient Http = new HttpClient { BaseAddress = new Uri(Url) };
         private readonly Action<string, string> _output;
-        private readonly IContainer _container;
-        private readonly WebServer _server;
+        public readonly IContainer Container;
+        public readonly WebServer Server;
 
         public WebServerFixture()
         {
@@ -59,9 +60,9 @@ namespace SelmeNex.Tests
             cb.RegisterInstance<Func<IReplayBrowser>>(() => throw new NotSupportedException());
             cb.RegisterType<EmbedIOProfileManager>().AsImplementedInterfaces().SingleInstance();
             cb.RegisterModule<EmbedIoWebServerModule>();
-            _container = cb.Build();
+            Container = cb.Build();
 
-            _server = _container.Resolve<IReplayEmbedIOWebApiFactory>()
+            Server = Container.Resolve<IReplayEmbedIOWebApiFactory>()
                 .Create("http://*:28886/")
                 .Timeout(TimeSpan.FromSeconds(10))
                 .Wait();
@@ -77,8 +78,8 @@ namespace SelmeNex.Tests
 
         public void Dispose()
         {
-            _server.Dispose();
-            _container.Dispose();
+            Server.Dispose();
+            Container.Dispose();
             Http.Dispose();
             LogExtensions.Output = _output;
             try
@@ -122,6 +123,16 @@ namespace SelmeNex.Tests
             Assert.Equal("1", connect.Headers.GetValues("X-Package").Single());
             Assert.Equal("{\"ok\":true}", await connect.Content.ReadAsStringAsync());
             Assert.Equal("second", await _web.Http.GetStringAsync("/testplayer2/data?v=2"));
+            // A query string that is not listed (a cache-buster) gets the file itself.
+            Assert.Equal("first", await _web.Http.GetStringAsync("/testplayer2/data?cb=1"));
+        }
+
+        [Fact]
+        public void a_later_create_gets_the_server_already_started()
+        {
+            var again = _web.Container.Resolve<IReplayEmbedIOWebApiFactory>().Create("http://*:28886/").Timeout(TimeSpan.FromSeconds(10)).Wait();
+
+            Assert.Same(_web.Server, again);
         }
 
         [Fact]

@@ -101,8 +101,8 @@ public class EmbedIOWebServerFactory : IReplayEmbedIOWebApiFactory
             var result = startWebServer();
             return result;
         })
-            .Publish()
-            .RefCount();
+            .Replay(1)
+            .AutoConnect();
         return _webServer = creator;
     }
 

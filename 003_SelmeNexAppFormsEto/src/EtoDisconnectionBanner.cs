@@ -88,7 +88,7 @@ namespace SelmeNex.AppForms.Eto
             this.btnExit.BackgroundColor = global::Eto.Drawing.Color.FromArgb(192, 0, 0, 255);
             this.btnExit.Font = new global::Eto.Drawing.Font("Tahoma", 12F, global::Eto.Drawing.FontStyle.None, global::Eto.Drawing.FontDecoration.None);
             this.btnExit.TextColor = global::Eto.Drawing.Colors.White;
-            this.messagePanel.Add(this.btnExit, 195, 220);
+            this.messagePanel.Move(this.btnExit, 195, 220);
             this.btnExit.Size = new global::Eto.Drawing.Size(180, 40);
             this.btnExit.TabIndex = 10;
             this.btnExit.Text = "Exit SelmeNex";

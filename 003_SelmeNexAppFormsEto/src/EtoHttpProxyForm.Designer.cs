@@ -144,7 +144,7 @@ namespace SelmeNex.AppForms.Eto
             this.lbDomain.Text = "Domain";
             // 
             // HttpAuthDialog
-            this.DefaultButton = btnExit;
+            this.DefaultButton = btnOk;
             this.AbortButton = btnExit;
             this.Size = new global::Eto.Drawing.Size(488, 214);
             this.Maximizable = false;

@@ -186,7 +186,7 @@ namespace SelmeNex.Tests
         }
 
         [Fact]
-        public void proxy_form_hands_the_typed_credentials_on_after_a_407()
+        public void proxy_form_hands_the_credentials_typed_and_confirmed_with_enter_on_after_a_407()
         {
             var retry = _app.Reliability.ShouldRetryHttp(HttpStatusCode.ProxyAuthenticationRequired);
             var proxy = WaitForOpen<EtoHttpProxyForm>(retry);
@@ -197,7 +197,8 @@ namespace SelmeNex.Tests
                 boxes[0].Text = "CORP ";
                 boxes[1].Text = " student1";
                 boxes[2].Text = "proxy-pass";
-                proxy.Children.OfType<Button>().Single(b => b.Text == "OK").PerformClick();
+                // Enter presses the dialog's default button.
+                proxy.DefaultButton.PerformClick();
             });
 
             Assert.True(Finish(retry));
@@ -225,6 +226,7 @@ namespace SelmeNex.Tests
                 // The client raises its events on a thread of its own; showing the banner holds it.
                 Task.Run(() => client.Raise(false));
                 var banner = WaitForOpen<EtoDisconnectionBanner>(closed);
+                Assert.Single(banner.Children.OfType<Button>(), b => b.Text == "Exit SelmeNex");
                 client.Raise(true);
                 Assert.True(SpinWait.SpinUntil(() => !banner.Visible, Timeout), "the banner stayed open after Connected");
                 Assert.False(closed.IsCompleted);

@@ -32,18 +32,20 @@ namespace SelmeNex.iOS
       return cfg;
     }
     /// <summary>
-    /// Each argument is turned into text and cut to 3000 characters before posting. The original
+    /// Each argument is turned into text and cut to 3000 characters before posting; an object
+    /// JSON cannot take (a circular one) is posted as its String() text. The original
     /// console method still runs afterwards. The handler name "logging" must match the one
     /// registered in Attach.
     /// </summary>
     readonly string _redirectToIwkScriptMessageHandler = @"function logg(emoji, type, args) {
       window.webkit.messageHandlers.logging.postMessage(
         `${emoji} JS ${type}: ${Object.values(args)
-          .map(v => typeof(v) === 'undefined' ? 'undefined' : typeof(v) === 'object' ? JSON.stringify(v) : v.toString())
+          .map(v => typeof(v) === 'undefined' ? 'undefined' : typeof(v) === 'object' ? stringify(v) : v.toString())
           .map(v => v.substring(0, 3000))
           .join(', ')}`
       );
     };
+    function stringify(v) { try { return JSON.stringify(v); } catch (e) { return String(v); } };
     let originalLog = console.log;
     let originalWarn = console.warn;
     let originalError = console.error;

@@ -696,8 +696,9 @@ public class MacBrowserHost : Xamarin.Forms.Platform.iOS.WkWebViewReplayBrowser,
             NSWindowStyle.Borderless,NSBackingStore.Buffered, false, toBlankOut);
         window.MakeKeyAndOrderFront(null);
         window.SharingType = NSWindowSharingType.None;
-        // Close in RestoreFromBlackout then also releases the window.
-        window.ReleasedWhenClosed = true;
+        // The managed wrapper releases the window, so Close in RestoreFromBlackout must not
+        // release it as well.
+        window.ReleasedWhenClosed = false;
         window.Level = level;
         window.ToggleFullScreen( NSObject.FromObject(this) );
         window.BackgroundColor = NSColor.Black;

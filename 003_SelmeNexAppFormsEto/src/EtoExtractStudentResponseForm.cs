@@ -285,6 +285,7 @@ namespace SelmeNex.AppForms.Eto
             else
             {
                 this.agreementMsgRequired.Text = _consts.MsgText_AgreementIsRequired;
+                this.connectMsgError.Text = "";
                 extractBtn.Enabled = false;
             }
 

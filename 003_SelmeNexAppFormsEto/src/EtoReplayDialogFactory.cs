@@ -136,7 +136,7 @@ namespace SelmeNex.AppForms.Eto
 
         public IObservable<Unit> ShowInfo(string text, string caption)
         {
-            return _ui.InvokeOnUiThread("ShowInfo", () => MessageBox.Show(text, caption, MessageBoxButtons.OK, MessageBoxType.Warning).AsDialogResult()).Select(_ => Unit.Default);
+            return _ui.InvokeOnUiThread("ShowInfo", () => MessageBox.Show(text, caption, MessageBoxButtons.OK, MessageBoxType.Information).AsDialogResult()).Select(_ => Unit.Default);
         }
 
         public IObservable<Unit> DismissAlert()

@@ -74,7 +74,7 @@ namespace SelmeNex.macOS
       {
         try
         {
-          Process.Start("/Applications/safari.app");
+          Process.Start(new ProcessStartInfo("/Applications/safari.app") { UseShellExecute = true });
         }
         catch (Exception e)
         {

@@ -31,8 +31,8 @@ public class EmbedIOReplaySupportServiceController : WebApiController
             Logger.LogInfo("Saving config", "SupportServer");
 			// The url query value selects which site's config is saved or returned.
 			var url = HttpContext.Request.QueryString["url"];
-            // Errors in reading or parsing the body are logged and dropped, so the caller still
-            // gets a response with no error status.
+            // Errors in reading or parsing the body or in saving are logged and passed on, so the
+            // caller gets an error status.
             var cfg = await HttpContext.GetRequestBodyAsStringAsync().ContinueWith(r => r.Result.FromJson<ReplayAppConfig>());
 
             await _client.Save(url, cfg);
@@ -42,7 +42,7 @@ public class EmbedIOReplaySupportServiceController : WebApiController
 		catch (Exception e)
 		{
             Logger.LogInfo($"ERRROR -> {e}", "SupportServer");
-          
+            throw;
 		}
     }
 

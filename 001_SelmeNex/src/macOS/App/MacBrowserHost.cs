@@ -48,6 +48,7 @@ public class MacBrowserHost : Xamarin.Forms.Platform.iOS.WkWebViewReplayBrowser,
     private readonly IProcessReaper _reaper;
     internal static ISubject<bool> _foregroundDetector = new ReplaySubject<bool>(1);
     private static ISubject<bool> _windowRecaptures = new Subject<bool>();
+    private static NSObject _pressureMonitor;
 
     [DllImport("/System/Library/Frameworks/IOKit.framework/IOKit")]
     public static extern int IOPMAssertionCreateWithName(IntPtr assertionType,
@@ -577,8 +578,9 @@ public class MacBrowserHost : Xamarin.Forms.Platform.iOS.WkWebViewReplayBrowser,
     
     public static void DisableTrackPadPressureEvents()
     {
-        // Returning null drops pressure events before this app handles them.
-        NSEvent.AddLocalMonitorForEventsMatchingMask(NSEventMask.PressureMask, pressureEvent =>
+        // Returning null drops pressure events before this app handles them. One monitor is
+        // added for the process, however often this is called.
+        _pressureMonitor ??= NSEvent.AddLocalMonitorForEventsMatchingMask(NSEventMask.PressureMask, pressureEvent =>
         {
             return null;
         });
@@ -647,8 +649,8 @@ public class MacBrowserHost : Xamarin.Forms.Platform.iOS.WkWebViewReplayBrowser,
             AppWindow.DidEndSheet -= ReleaseAppWindow;
             AppWindow = null;
             // With the dialog gone, IsForegroundWindow and FullScreenFailSafe track the main
-            // window again.
-            _isInFullScreenMode = true;
+            // window again, in the mode its fullscreen state shows.
+            _isInFullScreenMode = MainWindow.StyleMask.HasFlag(NSWindowStyle.FullScreenWindow);
         }
         catch (Exception e)
         {

@@ -342,7 +342,7 @@ if value of UI element 2 of theRow is ""Screen Sharing"" then
             stream = assembly.GetManifestResourceStream("SelmeNex.macOS.Resources." + appName + "Acce.png");
         else
             stream = assembly.GetManifestResourceStream("SelmeNex.macOS.Resources." + appName + "Auto.png");
-        imageview.Image = NSImage.FromStream(stream);
+        using (stream) imageview.Image = NSImage.FromStream(stream);
 
 
         var stackView = new NSView(frame);

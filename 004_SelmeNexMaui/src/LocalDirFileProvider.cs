@@ -153,7 +153,7 @@ namespace SelmeNex.Maui
 								{
 									Directory.CreateDirectory(destinationDir);
 								}
-								if (!isDisabled)
+								if (!isDisabled && !entry.IsDirectory)
 								{
 									using (CrcCalculatorStream zipStream = entry.OpenReader())
 									{

@@ -47,6 +47,7 @@ namespace SelmeNex.Tests
             Directory.CreateDirectory(Path.Combine(Dir, "web"));
             using (var zip = ZipFile.Open(Path.Combine(Dir, "web", "testpackage.zip"), ZipArchiveMode.Create))
             {
+                zip.CreateEntry("testplayer2/"); // a folder entry, as zip tools write them
                 Add(zip, "testplayer2/App.js", "console.log('testplayer');");
                 Add(zip, "testplayer2/connect", "{\"ok\":true}");
                 Add(zip, "testplayer2/connect.meta", "{\"headers\":{\"Content-Type\":\"application/json\",\"X-Package\":\"1\"}}");

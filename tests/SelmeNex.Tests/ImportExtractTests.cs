@@ -77,12 +77,7 @@ namespace SelmeNex.Tests
                 Admin(run, "Extract");
                 var extract = run.Form("EtoExtractStudentResponseForm");
                 run.OnUi(() => Find(extract, "TextBox").Text = "SHORT-TOKEN");
-                Click(run, extract, (string)run.Consts.SelectBtnTitle);
-                var select = run.Prompt();
-                select.Dialog.Directory = folder;
-                run.Answer(select, "Ok");
-                Assert.True(SpinWait.SpinUntil(() => Find(extract, "CheckBox").Visible, ProgramRun.Timeout), "no agreement box");
-                run.OnUi(() => Find(extract, "CheckBox").Checked = true);
+                ChooseFolderAndAgree(run, extract, folder);
 
                 // A token that is not 16 characters long is refused with its message.
                 Click(run, extract, (string)run.Consts.ExtractBtnTitle);
@@ -120,12 +115,7 @@ namespace SelmeNex.Tests
                 run.OnUi(() => Find(extract, "TextBox").Text = "ABCDEFGHIJKLMNOP");
                 Assert.False((bool)Find(extract, "Button", (string)run.Consts.ExtractBtnTitle).Enabled, "extract was enabled without the agreement");
 
-                Click(run, extract, (string)run.Consts.SelectBtnTitle);
-                var select = run.Prompt();
-                select.Dialog.Directory = folder;
-                run.Answer(select, "Ok");
-                Assert.True(SpinWait.SpinUntil(() => Find(extract, "CheckBox").Visible, ProgramRun.Timeout), "no agreement box");
-                run.OnUi(() => Find(extract, "CheckBox").Checked = true);
+                ChooseFolderAndAgree(run, extract, folder);
                 Click(run, extract, (string)run.Consts.ExtractBtnTitle);
                 var script = run.WaitForScript(s => s.Contains("ExtractData.sendToExtractor"), "the extract script did not run in the page");
                 string Value(string name) => Regex.Match(script, "let " + name + " = '([^']*)'").Groups[1].Value;
@@ -183,6 +173,19 @@ namespace SelmeNex.Tests
             var unlock = run.Form("EtoUnlockForm");
             run.OnUi(() => Find(unlock, "PasswordBox").Text = password);
             Click(run, unlock, (string)run.Consts.UnlockOnBtn);
+        }
+
+        /// <summary>
+        /// The extract form's folder chosen through its select dialog, then the agreement box checked.
+        /// </summary>
+        private static void ChooseFolderAndAgree(ProgramRun run, dynamic extract, string folder)
+        {
+            Click(run, extract, (string)run.Consts.SelectBtnTitle);
+            var select = run.Prompt();
+            select.Dialog.Directory = folder;
+            run.Answer(select, "Ok");
+            Assert.True(SpinWait.SpinUntil(() => Find(extract, "CheckBox").Visible, ProgramRun.Timeout), "no agreement box");
+            run.OnUi(() => Find(extract, "CheckBox").Checked = true);
         }
 
         private static dynamic Resolve(ProgramRun run, string type) =>

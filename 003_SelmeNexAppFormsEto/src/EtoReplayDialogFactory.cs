@@ -136,7 +136,7 @@ namespace SelmeNex.AppForms.Eto
 
         public IObservable<Unit> ShowInfo(string text, string caption)
         {
-            return _ui.InvokeOnUiThread("ShowInfo", () => MessageBox.Show(text, caption, MessageBoxButtons.OK, MessageBoxType.Warning).AsDialogResult()).Select(_ => Unit.Default);
+            return _ui.InvokeOnUiThread("ShowInfo", () => MessageBox.Show(text, caption, MessageBoxButtons.OK, MessageBoxType.Information).AsDialogResult()).Select(_ => Unit.Default);
         }
 
         public IObservable<Unit> DismissAlert()
@@ -184,10 +184,10 @@ namespace SelmeNex.AppForms.Eto
 
                         // we are probably a mobile application, and should call Modal async instead.
                         return unlock.ShowModalAsync(EtoApp.MainForm).ToObservable().Select(p => unlock.Password);
-                    }).Do(_ =>
+                    }).FinallyR(() =>
                     {
-                        // Release happens when the password arrives, before it is mapped to an OK
-                        // result.
+                        // Release happens once the password has arrived, or when the dialog fails
+                        // or its subscriber leaves before that.
                         OnClosed?.Invoke();
                         _oneModalAtATime.Release();
                     })

@@ -153,7 +153,7 @@ namespace SelmeNex.Maui
 								{
 									Directory.CreateDirectory(destinationDir);
 								}
-								if (!isDisabled)
+								if (!isDisabled && !entry.IsDirectory)
 								{
 									using (CrcCalculatorStream zipStream = entry.OpenReader())
 									{
@@ -237,7 +237,7 @@ namespace SelmeNex.Maui
 				return Task.CompletedTask;
 			}
 			ZipFilesProvider.MetaFileInfo metaFile = null;
-			context.Response.Headers.Add("Access-Control-Allow-Origin", "*");
+			context.Response.Headers.Add("Access-Control-Allow-Origin", "http://localhost:8886");
 			// Must be built exactly as in MapUrlPath; only "%20" is decoded, so other escaped
 			// characters never match a key.
 			var key = context.RequestedPath.TrimStart('/').Replace("%20", " ").ToLower();
@@ -250,7 +250,7 @@ namespace SelmeNex.Maui
 
 			// Only files without an extension may carry a ".meta" file with extra headers and
 			// query variants.
-			if (!resource.Path.Contains("."))
+			if (!resource.Name.Contains("."))
 			{
 				try
 				{
@@ -307,8 +307,9 @@ namespace SelmeNex.Maui
 				
 				// Each query variant is a sibling file named "<path>.<value>"; for "?a=1" mapped
 				// to "v1", "data" is served from "data.v1". A query string that is not listed
-				// throws.
-				path = path + "." + metaFile.Queries[querystring];
+				// serves the file itself.
+				if (metaFile.Queries.TryGetValue(querystring, out var variant))
+					path = path + "." + variant;
 			}
 			using (System.IO.Stream file = OpenFile(path))
 			{

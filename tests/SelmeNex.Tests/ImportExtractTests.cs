@@ -96,12 +96,7 @@ namespace SelmeNex.Tests
                 Admin(run, "Extract");
                 var extract = run.Form("EtoExtractStudentResponseForm");
                 run.OnUi(() => Find(extract, "TextBox").Text = "SHORT-TOKEN");
-                Click(run, extract, (string)run.Consts.SelectBtnTitle);
-                var select = run.Prompt();
-                select.Dialog.Directory = folder;
-                run.Answer(select, "Ok");
-                Assert.True(SpinWait.SpinUntil(() => Find(extract, "CheckBox").Visible, ProgramRun.Timeout), "no agreement box");
-                run.OnUi(() => Find(extract, "CheckBox").Checked = true);
+                ChooseFolderAndAgree(run, extract, folder);
 
                 // A token that is not 16 characters long is refused with its message.
                 Click(run, extract, (string)run.Consts.ExtractBtnTitle);
@@ -129,6 +124,38 @@ namespace SelmeNex.Tests
                 Assert.Equal("{\"responses\":[\"B\"]}", File.ReadAllText(dat));
                 run.WaitForLog("Safe Exiting");
                 Assert.True(SpinWait.SpinUntil(() => run.Ended, ProgramRun.Timeout), "the program did not end");
+            }
+        }
+
+        [Fact]
+        public void extract_opened_on_the_index_page_waits_for_the_agreement_and_a_file_not_written_does_not_exit()
+        {
+            var folder = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "selmenex-extract-" + Guid.NewGuid().ToString("N"))).FullName;
+
+            using (var run = Start("\"FEATURE_EnableExportStudentResponse\": true"))
+            {
+                Assert.True(SpinWait.SpinUntil(() => run.Log.Split("WKNavigated to: " + ProgramRun.StartPage).Length > 2, ProgramRun.Timeout));
+                run.WebView.ClickLink((dynamic)Activator.CreateInstance(run.Type("Foundation.NSUrl"), "http://localhost:8886/index.html"), false);
+                run.WaitForPage("http://localhost:8886/index.html");
+                Admin(run, "Extract");
+                var extract = run.Form("EtoExtractStudentResponseForm");
+                // The form takes the browser to its start URL (here the index page again); extract stays off until the user agrees.
+                Assert.True(SpinWait.SpinUntil(() => Regex.Matches(run.Log, @"WKNavigated to: http://localhost:8886/index\.html$", RegexOptions.Multiline).Count > 1, ProgramRun.Timeout));
+                run.OnUi(() => Find(extract, "TextBox").Text = "ABCDEFGHIJKLMNOP");
+                Assert.False((bool)Find(extract, "Button", (string)run.Consts.ExtractBtnTitle).Enabled, "extract was enabled without the agreement");
+
+                ChooseFolderAndAgree(run, extract, folder);
+                Click(run, extract, (string)run.Consts.ExtractBtnTitle);
+                var script = run.WaitForScript(s => s.Contains("ExtractData.sendToExtractor"), "the extract script did not run in the page");
+                string Value(string name) => Regex.Match(script, "let " + name + " = '([^']*)'").Groups[1].Value;
+
+                // The folder is gone before the page answers: nothing is written, so the program does not exit as saved.
+                Directory.Delete(folder);
+                run.Call("ExtractData.sendToExtractor", JsonConvert.SerializeObject(new { exportId = Value("exportId"), data = "{\"responses\":[\"B\"]}", deviceName = Value("deviceName"), timestamp = Value("timestamp") }));
+                Assert.True(SpinWait.SpinUntil(() => !extract.Visible, ProgramRun.Timeout), "the extract form stayed open");
+                run.Call("hostApp.getAppVersionInfo");
+                Assert.DoesNotContain("Safe Exiting", run.Log);
+                Assert.False(run.Ended, "the program ended after a failed extract");
             }
         }
 
@@ -175,6 +202,19 @@ namespace SelmeNex.Tests
             var unlock = run.Form("EtoUnlockForm");
             run.OnUi(() => Find(unlock, "PasswordBox").Text = password);
             Click(run, unlock, (string)run.Consts.UnlockOnBtn);
+        }
+
+        /// <summary>
+        /// The extract form's folder chosen through its select dialog, then the agreement box checked.
+        /// </summary>
+        private static void ChooseFolderAndAgree(ProgramRun run, dynamic extract, string folder)
+        {
+            Click(run, extract, (string)run.Consts.SelectBtnTitle);
+            var select = run.Prompt();
+            select.Dialog.Directory = folder;
+            run.Answer(select, "Ok");
+            Assert.True(SpinWait.SpinUntil(() => Find(extract, "CheckBox").Visible, ProgramRun.Timeout), "no agreement box");
+            run.OnUi(() => Find(extract, "CheckBox").Checked = true);
         }
 
         private static dynamic Resolve(ProgramRun run, string type) =>

@@ -26,12 +26,13 @@ namespace SelmeNex.Tests
     public class WebServerFixture : IDisposable
     {
         public const string Url = "http://127.0.0.1:28886";
-        public readonly string Dir = Path.Combine(Path.GetTempPath(), "selmenex-web-" + Guid.NewGuid().ToString("N"));
+        // A dot in the folder's path, as app data paths have (~/.local/share).
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "selmenex.web-" + Guid.NewGuid().ToString("N"));
         public readonly ConcurrentQueue<string> Logged = new ConcurrentQueue<string>();
         public readonly HttpClient Http = new HttpClient { BaseAddress = new Uri(Url) };
         private readonly Action<string, string> _output;
-        private readonly IContainer _container;
-        private readonly WebServer _server;
+        public readonly IContainer Container;
+        public readonly WebServer Server;
 
         public WebServerFixture()
         {
@@ -46,6 +47,7 @@ namespace SelmeNex.Tests
             Directory.CreateDirectory(Path.Combine(Dir, "web"));
             using (var zip = ZipFile.Open(Path.Combine(Dir, "web", "testpackage.zip"), ZipArchiveMode.Create))
             {
+                zip.CreateEntry("testplayer2/"); // a folder entry, as zip tools write them
                 Add(zip, "testplayer2/App.js", "console.log('testplayer');");
                 Add(zip, "testplayer2/connect", "{\"ok\":true}");
                 Add(zip, "testplayer2/connect.meta", "{\"headers\":{\"Content-Type\":\"application/json\",\"X-Package\":\"1\"}}");
@@ -59,9 +61,9 @@ namespace SelmeNex.Tests
             cb.RegisterInstance<Func<IReplayBrowser>>(() => throw new NotSupportedException());
             cb.RegisterType<EmbedIOProfileManager>().AsImplementedInterfaces().SingleInstance();
             cb.RegisterModule<EmbedIoWebServerModule>();
-            _container = cb.Build();
+            Container = cb.Build();
 
-            _server = _container.Resolve<IReplayEmbedIOWebApiFactory>()
+            Server = Container.Resolve<IReplayEmbedIOWebApiFactory>()
                 .Create("http://*:28886/")
                 .Timeout(TimeSpan.FromSeconds(10))
                 .Wait();
@@ -77,8 +79,8 @@ namespace SelmeNex.Tests
 
         public void Dispose()
         {
-            _server.Dispose();
-            _container.Dispose();
+            Server.Dispose();
+            Container.Dispose();
             Http.Dispose();
             LogExtensions.Output = _output;
             try
@@ -122,6 +124,26 @@ namespace SelmeNex.Tests
             Assert.Equal("1", connect.Headers.GetValues("X-Package").Single());
             Assert.Equal("{\"ok\":true}", await connect.Content.ReadAsStringAsync());
             Assert.Equal("second", await _web.Http.GetStringAsync("/testplayer2/data?v=2"));
+            // A query string that is not listed (a cache-buster) gets the file itself.
+            Assert.Equal("first", await _web.Http.GetStringAsync("/testplayer2/data?cb=1"));
+        }
+
+        [Fact]
+        public void a_later_create_gets_the_server_already_started()
+        {
+            var again = _web.Container.Resolve<IReplayEmbedIOWebApiFactory>().Create("http://*:28886/").Timeout(TimeSpan.FromSeconds(10)).Wait();
+
+            Assert.Same(_web.Server, again);
+        }
+
+        [Fact]
+        public async Task answers_are_shared_with_the_apps_own_pages_only()
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, "/testplayer2/app.js") { Headers = { { "Origin", "http://other.example" } } };
+
+            var response = await _web.Http.SendAsync(request);
+
+            Assert.Equal("http://localhost:8886", Assert.Single(response.Headers.GetValues("Access-Control-Allow-Origin")));
         }
 
         [Fact]

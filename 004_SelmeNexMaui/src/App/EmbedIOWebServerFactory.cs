@@ -55,7 +55,7 @@ public class EmbedIOWebServerFactory : IReplayEmbedIOWebApiFactory
             server = server
                 .WithModule(new ServiceWorkerModule("/"))
                 .WithModule(new InsightsSpecificFixesXmlHttpContentTypeModule("/"))
-                .WithModule(new CorsModule("/", "*", "*", "*"))
+                .WithModule(new CorsModule("/", "http://localhost:8886", "*", "*"))
                 .WithModule(webapi)
                 .HandleUnhandledException((context, exception) =>
                 {
@@ -101,8 +101,8 @@ public class EmbedIOWebServerFactory : IReplayEmbedIOWebApiFactory
             var result = startWebServer();
             return result;
         })
-            .Publish()
-            .RefCount();
+            .Replay(1)
+            .AutoConnect();
         return _webServer = creator;
     }
 

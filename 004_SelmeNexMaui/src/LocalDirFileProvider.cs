@@ -237,7 +237,7 @@ namespace SelmeNex.Maui
 				return Task.CompletedTask;
 			}
 			ZipFilesProvider.MetaFileInfo metaFile = null;
-			context.Response.Headers.Add("Access-Control-Allow-Origin", "http://localhost:8886");
+			context.Response.Headers.Add("Access-Control-Allow-Origin", "*");
 			// Must be built exactly as in MapUrlPath; only "%20" is decoded, so other escaped
 			// characters never match a key.
 			var key = context.RequestedPath.TrimStart('/').Replace("%20", " ").ToLower();

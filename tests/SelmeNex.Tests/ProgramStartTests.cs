@@ -3,7 +3,6 @@ using System.Linq;
 using System.Net;
 using System.Net.Http;
 using System.Net.NetworkInformation;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Xunit;
 
@@ -19,13 +18,11 @@ namespace SelmeNex.Tests
             {
                 run.WaitForPage();
                 using (var http = new HttpClient())
-                {
                     Assert.True((await http.GetAsync("http://localhost:8886/index.html")).IsSuccessStatusCode);
-                    // It answers this machine only, not on its network addresses.
-                    foreach (var lan in NetworkInterface.GetAllNetworkInterfaces().SelectMany(n => n.GetIPProperties().UnicastAddresses).Select(u => u.Address)
-                                 .Where(a => a.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(a)))
-                        await Assert.ThrowsAsync<HttpRequestException>(() => http.GetAsync($"http://{lan}:8886/index.html"));
-                }
+                // It listens on this machine's loopback only, not on its network addresses.
+                var listening = IPGlobalProperties.GetIPGlobalProperties().GetActiveTcpListeners().Where(e => e.Port == 8886).ToArray();
+                Assert.NotEmpty(listening);
+                Assert.All(listening, e => Assert.True(IPAddress.IsLoopback(e.Address), e + " is not a loopback address"));
                 Assert.Contains(run.Scripts, s => s.Contains("window.__rstatus('startup', 'status', 'Loading modules')"));
                 // A page call through the web view's "replayapi" handler is answered by replayApiResponse.
                 Assert.Contains("false", run.Call("hostApp.getAppVersionInfo"));

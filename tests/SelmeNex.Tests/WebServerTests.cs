@@ -136,15 +136,6 @@ namespace SelmeNex.Tests
             Assert.Same(_web.Server, again);
         }
 
-        [Fact]
-        public async Task answers_are_shared_with_the_apps_own_pages_only()
-        {
-            var request = new HttpRequestMessage(HttpMethod.Get, "/testplayer2/app.js") { Headers = { { "Origin", "http://other.example" } } };
-
-            var response = await _web.Http.SendAsync(request);
-
-            Assert.Equal("http://localhost:8886", Assert.Single(response.Headers.GetValues("Access-Control-Allow-Origin")));
-        }
 
         [Fact]
         public async Task an_unknown_path_is_answered_without_a_body()

@@ -55,7 +55,7 @@ public class EmbedIOWebServerFactory : IReplayEmbedIOWebApiFactory
             server = server
                 .WithModule(new ServiceWorkerModule("/"))
                 .WithModule(new InsightsSpecificFixesXmlHttpContentTypeModule("/"))
-                .WithModule(new CorsModule("/", "http://localhost:8886", "*", "*"))
+                .WithModule(new CorsModule("/", "*", "*", "*"))
                 .WithModule(webapi)
                 .HandleUnhandledException((context, exception) =>
                 {

@@ -47,7 +47,7 @@ public class InsightsSpecificFixesXmlHttpContentTypeModule : WebModuleBase
         }
         if (!context.Response.Headers.ContainsKey("Access-Control-Allow-Origin"))
         {
-            context.Response.Headers.Add("Access-Control-Allow-Origin", "http://localhost:8886");
+            context.Response.Headers.Add("Access-Control-Allow-Origin", "*");
         }
 
         return Task.CompletedTask;

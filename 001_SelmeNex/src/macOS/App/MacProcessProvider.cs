@@ -15,13 +15,18 @@ public class MacProcessProvider : IOsProcessProvider
     private static readonly IObservable<RunningProcess> _allProcesses =
         Rxn.Create<RunningProcess>(o => _workspace.AddObserver("runningApplications", NSKeyValueObservingOptions.New | NSKeyValueObservingOptions.Initial, c =>
         {
-            var app = (c?.NewValue as NSArray)?.GetItem<NSRunningApplication>(0);
-            Logger.LogDebug("launched " + app?.BundleIdentifier + ":" + app?.LocalizedName);
-            if (app is null)
-                return;
+            // The initial value lists every running app, a later change the apps launched.
+            var apps = c?.NewValue as NSArray;
+            for (nuint i = 0; i < (apps?.Count ?? 0); i++)
+            {
+                var app = apps.GetItem<NSRunningApplication>(i);
+                Logger.LogDebug("launched " + app?.BundleIdentifier + ":" + app?.LocalizedName);
+                if (app is null)
+                    continue;
 
-            foreach (var item in ToRunningProcess(app))
-                o.OnNext(item);
+                foreach (var item in ToRunningProcess(app))
+                    o.OnNext(item);
+            }
         }))
         .Delay(TimeSpan.FromMilliseconds(15))
         .Publish()

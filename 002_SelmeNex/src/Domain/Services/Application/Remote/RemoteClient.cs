@@ -14,6 +14,7 @@ using System.Reactive.Disposables;
 using System.Reactive.Linq;
 using System.Reactive.Subjects;
 using System.Reflection;
+using System.Threading.Tasks;
 
 namespace SelmeNex.Domain.Services.Application.Remote
 {
@@ -40,7 +41,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
         /// Starts in Discovery until a connection manager or connection reports.
         /// </summary>
         private readonly BehaviorSubject<RemoteConnectionStatus> _status = new BehaviorSubject<RemoteConnectionStatus>(RemoteConnectionStatus.Discovery);
-        private System.Threading.Tasks.Task _statusPushed = System.Threading.Tasks.Task.CompletedTask;
+        private Task _statusPushed = Task.CompletedTask;
 
         public RemoteClient(IRemoteServiceClientFactory remote, IRemoteClientConfigManager clientCfgProvider, IReplayApp replay, IReplayAppConfigManager cfgProvider, IIPAddressProvider ipProvider, IAppReliabilityManager reliably)
         {
@@ -60,7 +61,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
                 _statusPushed = _statusPushed.ContinueWith(_ => SelmeNex.App.Errors.CatchAndLog(() =>
                 {
                     _status.OnNext(status);
-                }), System.Threading.Tasks.TaskScheduler.Default);
+                }), TaskScheduler.Default);
         }
 
         public void Connect()

@@ -82,7 +82,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
 
                 var resourceClosedSubject = Rxn.DfrCreate<IEvent>(o =>
                 {
-                    var delivered = System.Threading.Tasks.Task.CompletedTask;
+                    var delivered = Task.CompletedTask;
                     Errors.CatchAndLog($"While creating where subscriber for {@event} [{_whereCache.Count}]", () =>
                     {
                         // The handler hops to the task pool so subscriber work never runs on the

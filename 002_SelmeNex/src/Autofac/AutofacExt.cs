@@ -12,10 +12,10 @@ namespace Autofac
         /// </summary>
         public static IContainer UpdateWith(
             this IContainer container,  
-            Action<ContainerBuilder> cvgOr)
+            Action<ContainerBuilder> registrations)
         {
             var cb = new ContainerBuilder();
-            cvgOr(cb);
+            registrations(cb);
             // Update mutates the existing container rather than making a new one.
             cb.Update(container);
             return container;

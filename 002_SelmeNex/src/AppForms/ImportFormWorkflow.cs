@@ -166,18 +166,18 @@ namespace SelmeNex.AppForms
             .CatchAndLogErrors();
         }
 
-        private IObservable<AppDialogResult> ShowQuestion(string title, string message)
+        private IObservable<AppDialogResult> ShowQuestion(string message, string title)
         {
-            return _uiFactory.ShowQuestion(title, message);
+            return _uiFactory.ShowQuestion(message, title);
         }
 
-        public void ShowInfo(string title, string message)
+        public void ShowInfo(string message, string title)
         {
-            _uiFactory.ShowInfo(title, message).CatchAndLogErrors();
+            _uiFactory.ShowInfo(message, title).CatchAndLogErrors();
         }
-        public void ShowAlert(string title, string message)
+        public void ShowAlert(string message, string title)
         {
-            _uiFactory.ShowAlert(title,message).CatchAndLogErrors();
+            _uiFactory.ShowAlert(message,title).CatchAndLogErrors();
         }
         #endregion
     }

@@ -154,11 +154,11 @@ namespace SelmeNex.Common.Messaging
     /// </summary>
     public class ValidServiceMessagesOnlySerialisationBinder : ISerializationBinder
     {
-        private readonly IValidServiceMessageProvider _container;
+        private readonly IValidServiceMessageProvider _provider;
 
-        public ValidServiceMessagesOnlySerialisationBinder(IValidServiceMessageProvider container)
+        public ValidServiceMessagesOnlySerialisationBinder(IValidServiceMessageProvider provider)
         {
-            _container = container;
+            _provider = provider;
         }
         /// <summary>
         /// The assembly name is ignored; only the namespace-qualified type name decides the match.
@@ -167,7 +167,7 @@ namespace SelmeNex.Common.Messaging
         {
             // only strip down to the exact type if the rootName is registered
             var messageType = typeName.Split(',')[0];
-            return _container.GetTypeIfValid(messageType);
+            return _provider.GetTypeIfValid(messageType);
         }
 
         public void BindToName(Type serializedType, out string assemblyName, out string typeName)

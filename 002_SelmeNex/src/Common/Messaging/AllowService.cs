@@ -139,8 +139,7 @@ namespace SelmeNex.Common.Messaging
         public byte[] ToJson<T>(T obj)
         {
             var json = ValidServiceMessageFeature.ToJsonServiceMessage(obj);
-            var bytes = System.Text.Encoding.UTF8.GetBytes(json);
-            return bytes;
+            return System.Text.Encoding.UTF8.GetBytes(json);
         }
 
         public T FromJson<T>(byte[] json)

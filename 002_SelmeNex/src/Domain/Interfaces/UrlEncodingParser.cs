@@ -32,14 +32,12 @@ namespace SelmeNex.Domain.Interfaces
             var query = ParseQuery(launchLink);
 
             // When a key repeats, the first value wins. A missing key yields null.
-            var link = new ReplayLaunchLink
+            return new ReplayLaunchLink
             {
                 TestUrl = query.GetValues("test")?.FirstOrDefault(),
                 Session = query.GetValues("session")?.FirstOrDefault(),
                 OTC = query.GetValues("otc")?.FirstOrDefault()
             };
-
-            return link;
         }
     }
 

@@ -56,25 +56,25 @@ namespace SelmeNex.Domain.Interface
         /// Returns the path when the folder exists or was just made. On any failure it logs and
         /// returns null instead of throwing, so callers must cope with null.
         /// </summary>
-        protected string CreateIfNotExist(string appDir)
+        protected string CreateIfNotExist(string dir)
         {
             try
             {
-                if (Directory.Exists(appDir))
+                if (Directory.Exists(dir))
                 {
-                    return appDir;
+                    return dir;
                 }
                 // CreateDirectory hands back a DirectoryInfo, and its Exists flag is the only
                 // success check made here.
-                if (!Directory.CreateDirectory(appDir).Exists)
+                if (!Directory.CreateDirectory(dir).Exists)
                 {
-                    throw new Exception($"There was a problem trying to create DIR({appDir})");
+                    throw new Exception($"There was a problem trying to create DIR({dir})");
                 }
-                return appDir;
+                return dir;
             }
             catch (Exception e)
             {
-                Logger.LogError("Could not create dir", appDir, e);
+                Logger.LogError("Could not create dir", dir, e);
                 return null;
             }
         }

@@ -16,9 +16,9 @@ namespace SelmeNex.Domain.Interfaces
         /// The whole URI string is handed to the parser, which drops everything up to the first
         /// '?'.
         /// </summary>
-        public static NameValueCollection ParseQuery(this Uri query)
+        public static NameValueCollection ParseQuery(this Uri uri)
         {
-            return new UrlEncodingParser(query.ToString());
+            return new UrlEncodingParser(uri.ToString());
         }
 
         /// <summary>

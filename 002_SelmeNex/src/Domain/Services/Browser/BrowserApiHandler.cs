@@ -115,10 +115,10 @@ namespace SelmeNex.Domain.Services.Browser
 
 namespace SelmeNex.Domain.Services.Browser.BrowserApiHandlers.Common.MethodHandlers
 {
-    using INeedsBrowser = Domain.Services.Browser.BrowserApiHandlers.Common.BrowserApiHandler.IBrowserApiHandler;
+    using IMethodHandler = Domain.Services.Browser.BrowserApiHandlers.Common.BrowserApiHandler.IBrowserApiHandler;
 
 
-    internal class BrowserApiHandler : INeedsBrowser
+    internal class BrowserApiHandler : IMethodHandler
     {
         /// <summary>
         /// Handlers that produce no value reply with this JSON string literal.

@@ -104,22 +104,22 @@ else {
 		/// fails, it rejects the promise with the error message.
 		/// </summary>
 		public static Func<string, IReplayJsBrowserApi, IBrowserApiHost, IDisposable> Run =
-			(msg, _replayApiHandler, _replayApi) =>
+			(msg, bridge, apiHost) =>
 			{
 				var cmd = msg.FromJson<ApiReq>();
 				// A missing id becomes an empty string, so the reply targets handler '' and is
 				// dropped by the page.
 				var id = (cmd.id ?? string.Empty).ToJS();
 
-				return _replayApiHandler.HandleBrowserRequest(cmd.api, cmd.args)
+				return bridge.HandleBrowserRequest(cmd.api, cmd.args)
 				                        .ToObservable()
 				                        .Select(r => $"window.replayApiResponse('{id}', false,'{r}');")
 				                        .Catch((Exception e) => Observable.Return($"window.replayApiResponse('{id}', true,'{e.GetBaseException().Message.ToJS()}');"))
-				                        .SelectMany(reply => _replayApiHandler
+				                        .SelectMany(reply => bridge
 				                                         .IsAttached
 				                                         .FirstAsync(a => a)
 				                                         .SelectMany(_ =>
-				                                                     _replayApi
+				                                                     apiHost
 					 .ExecuteScript($"try {{ {reply} }} catch(error){{ console.error('Failed to process msg with '+error+': [{id}] was there a page load?'); if(window.replayApiResponse) {{window.replayApiResponse('{id}', true, '' + error);}}}}")))
 				                        .CatchAndLogErrors();
 			};
@@ -272,7 +272,7 @@ console.log('Attached shutdown modal');
 ";
 		}
 
-		private readonly string DisposeReplayApBridge = @"
+		private readonly string DisposeReplayApiBridge = @"
 window.__subs = undefined;
 window.__windowsAppHostObject = undefined;
 window.__jrApiReady = undefined;
@@ -382,7 +382,7 @@ console.log('Attached replay API!!');
 			LogDebug("Detaching Replay Api from window");
 			// Only clears the window globals; pending rapihandlers on the page are left
 			// unresolved.
-			return _browser.ExecuteScript(DisposeReplayApBridge)
+			return _browser.ExecuteScript(DisposeReplayApiBridge)
 			               .Select(_ => Unit.Default);
 		}
 

@@ -78,9 +78,9 @@ namespace SelmeNex.Domain.Services.Browser.BrowserApiHandlers
 
                     return true;
                 }),
-                ["ackRemoteMessage"] = new GenericResBrowserApiHandler<bool>(ackraw =>
+                ["ackRemoteMessage"] = new GenericResBrowserApiHandler<bool>(ackJson =>
                 {
-                    JObject ack = JObject.Parse(ackraw);
+                    JObject ack = JObject.Parse(ackJson);
                     var id = ack["id"]?.ToString();
                     var args = ack["args"]?.ToString();
                     if (ack == null) throw new Exception("Incorrectly formatted acknowledge, should be {id, args[]}");
@@ -99,11 +99,11 @@ namespace SelmeNex.Domain.Services.Browser.BrowserApiHandlers
                     return true;
                 }),
 
-                ["emitRemote"] = new GenericResBrowserApiHandler<object[]>(msgraw =>
+                ["emitRemote"] = new GenericResBrowserApiHandler<object[]>(msgJson =>
                 {
                     try
                     {
-                        var msg = msgraw.FromJson<Msg>();
+                        var msg = msgJson.FromJson<Msg>();
                         if (msg == null)
                             return Task.FromException<object[]>(new Exception("Cant send remote an empty message"));
                         if (_remote.Connection?.Api == null)
@@ -111,7 +111,7 @@ namespace SelmeNex.Domain.Services.Browser.BrowserApiHandlers
 
                         // Waits for the API to report connected, then for the first status in the
                         // allowed set; the send happens only after both.
-                        var statusCheck = _remote.Connection.Api.IsConnected.Where(isTrue => isTrue)
+                        var statusCheck = _remote.Connection.Api.IsConnected.Where(isConnected => isConnected)
                             .SelectMany(_ => _remote.Status.Where(s => _connectedStates.Contains(s)).FirstAsync())
                             .Catch<RemoteConnectionStatus, Exception>(e =>
                             {
@@ -141,10 +141,10 @@ namespace SelmeNex.Domain.Services.Browser.BrowserApiHandlers
                     }
                     catch (Newtonsoft.Json.JsonReaderException)
                     {
-                        return Task.FromException<object[]>(new Exception("Invalid request '" + msgraw + "'"));
+                        return Task.FromException<object[]>(new Exception("Invalid request '" + msgJson + "'"));
                     }
-                }, result => result != null && result.Length == 1 && result[0] is JsonHolder _res
-                    ? _res.Value
+                }, result => result != null && result.Length == 1 && result[0] is JsonHolder holder
+                    ? holder.Value
                     : JsonSerializer.Serialize(result)),
             };
 
@@ -171,12 +171,12 @@ namespace SelmeNex.Domain.Services.Browser.BrowserApiHandlers
                     {
                         try
                         {
-                            var c = _deliveryManager.Track(msg);
-                            var th = JObject.FromObject(c.Data);
+                            var tracked = _deliveryManager.Track(msg);
+                            var payload = JObject.FromObject(tracked.Data);
                             // The tracking ID is written into the payload so the page can
                             // acknowledge it; this assumes the payload has a "data" object.
-                            th["data"]["id"] = c.Id;
-                            this.RaiseEvent(RemoteApiEvents.Testplayer, th["data"]);
+                            payload["data"]["id"] = tracked.Id;
+                            this.RaiseEvent(RemoteApiEvents.Testplayer, payload["data"]);
                         }
                         catch (Exception ex)
                         {

@@ -30,12 +30,12 @@ namespace SelmeNex.Domain.Services.CEF.BrowserApiHandlers
         {
             return new Dictionary<string, IBrowserApiHandler>
             {
-                ["sendToExtractor"] = new GenericResBrowserApiHandler<bool>(exportTask =>
+                ["sendToExtractor"] = new GenericResBrowserApiHandler<bool>(exportJson =>
                 {
                     // The page sends a JSON string, which is turned into an export result here.
-                    var extractData = exportTask.FromJson<ExportTask>();
+                    var exportResult = exportJson.FromJson<ExportTask>();
                     // Can throw when the export id does not match the pending extraction.
-                    _extractManager.DataFound(extractData);
+                    _extractManager.DataFound(exportResult);
                     return true;
                 })
             };

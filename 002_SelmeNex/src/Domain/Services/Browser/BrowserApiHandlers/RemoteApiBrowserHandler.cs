@@ -122,10 +122,7 @@ namespace SelmeNex.Domain.Services.Browser.BrowserApiHandlers
                         // Deferred so the connection is read when the send runs, not when the
                         // pipeline is built.
                         var emitRemote = Observable
-                            .Defer(() => _remote.Connection?.Api.Messages.Ask("testplayer", msg).Do(r =>
-                            {
-                                return;
-                            }));
+                            .Defer(() => _remote.Connection?.Api.Messages.Ask("testplayer", msg));
 
                         // Failures become a single-element "!Error: ..." reply instead of a
                         // faulted task, so the page gets an error value it can read.

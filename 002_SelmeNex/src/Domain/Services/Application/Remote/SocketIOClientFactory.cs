@@ -19,7 +19,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
 		public ISocketIO Create(string url, SocketIOClient.SocketIOOptions options)
 		{
 			// Each client is created with the given options and wrapped per call.
-			return new SocketIOo(new SocketIOClient.SocketIO(url, options));
+			return new SocketIOWrapper(new SocketIOClient.SocketIO(url, options));
 		}
 
 

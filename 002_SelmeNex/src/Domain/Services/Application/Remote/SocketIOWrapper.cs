@@ -63,7 +63,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
     /// Wraps a SocketIO client as reactive streams. Each stream is shared, so the native event
     /// handler is attached only while at least one subscriber is listening.
     /// </summary>
-    public class SocketIOo : ISocketIO
+    public class SocketIOWrapper : ISocketIO
     {
         private readonly SocketIO _socket;
         private readonly ISubject<EventPattern<string>> _errors = new Subject<EventPattern<string>>();
@@ -73,7 +73,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
         public IObservable<EventPattern<string>> OnError { get; }
         public IObservable<EventPattern<int>> OnReconnecting { get; set; }
 
-        public SocketIOo(SocketIO socket)
+        public SocketIOWrapper(SocketIO socket)
         {
             _socket = socket;
             OnConnected

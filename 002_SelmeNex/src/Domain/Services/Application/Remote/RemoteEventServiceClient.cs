@@ -99,9 +99,9 @@ public class RemoteEventServiceClient : IRemoteServiceClient
 
     public IObservable<Unit> PairingRejected()
     {
-        var rejectEvents = _ws.Where(RemoteApiEvents.Unpair);
-        var unpairEvents = _ws.Where(RemoteApiEvents.PairingRejected);
-        return rejectEvents.Merge(unpairEvents)
+        var unpairEvents = _ws.Where(RemoteApiEvents.Unpair);
+        var rejectEvents = _ws.Where(RemoteApiEvents.PairingRejected);
+        return unpairEvents.Merge(rejectEvents)
                  .Select((a) =>
                  {
                      a.Ack("Unpaired");

@@ -54,9 +54,9 @@ namespace SelmeNex.Domain.Services.Application.Remote
             var json = obj.ToJson<T>();
 
 
-            System.Security.Cryptography.HMACSHA256 hmac_md5 = new System.Security.Cryptography.HMACSHA256(Key);
+            System.Security.Cryptography.HMACSHA256 hmac = new System.Security.Cryptography.HMACSHA256(Key);
 
-            return Convert.ToBase64String(hmac_md5.ComputeHash(Encoding.UTF8.GetBytes(json)));
+            return Convert.ToBase64String(hmac.ComputeHash(Encoding.UTF8.GetBytes(json)));
         }
 
         public static string ToJS(this string value, bool addDoubleQuotes = false)

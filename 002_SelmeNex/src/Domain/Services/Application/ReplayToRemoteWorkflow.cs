@@ -34,10 +34,10 @@ namespace SelmeNex.Domain.Services.Application
         public static IObservable<RemoteConnection> SearchAndConnect(
            RemoteConnectionManager mgr,
            IRemoteServiceClientFactory remote, 
-           IRemoteClientConfigManager remotCfgManager,
+           IRemoteClientConfigManager remoteCfgManager,
            IReplayApp replay)
         {
-            var savedCfg = remotCfgManager.Get();
+            var savedCfg = remoteCfgManager.Get();
 
             mgr.OnPaired(c =>
             {

@@ -5,11 +5,11 @@ namespace SelmeNex.Domain.Services.Application.Remote
 {
     public class HttpClientWithProxyFactory : IHttpClientWithProxyFactory
     {
-        private readonly IAppReliabilityManager _relaibility;
+        private readonly IAppReliabilityManager _reliability;
 
-        public HttpClientWithProxyFactory(IAppReliabilityManager relaibility)
+        public HttpClientWithProxyFactory(IAppReliabilityManager reliability)
         {
-            _relaibility = relaibility;
+            _reliability = reliability;
         }
 
         public HttpClient Create()
@@ -23,9 +23,9 @@ namespace SelmeNex.Domain.Services.Application.Remote
 
         HttpClient GetClient()
         {
-            return new HttpClient(_relaibility.HttpHandler)
+            return new HttpClient(_reliability.HttpHandler)
             {
-                Timeout = _relaibility.ConnectionTimeout
+                Timeout = _reliability.ConnectionTimeout
             };
         }
     }

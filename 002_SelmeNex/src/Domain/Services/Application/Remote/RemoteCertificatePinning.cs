@@ -68,10 +68,10 @@ namespace SelmeNex.Domain.Services.Application.Remote
 
             Logger.LogDebug("Build Root Certificate Chain");
 
-            var objEnum = chain.ChainElements.GetEnumerator();
-            while (objEnum.MoveNext())
+            var elements = chain.ChainElements.GetEnumerator();
+            while (elements.MoveNext())
             {
-                var cert = objEnum.Current;
+                var cert = elements.Current;
                 Logger.LogDebug($"SubjectName: {cert.Certificate.SubjectName.Name} - IssuerName: {cert.Certificate.IssuerName.Name}");
 
                 // Only a self-signed element, where subject equals issuer, counts as the root; the

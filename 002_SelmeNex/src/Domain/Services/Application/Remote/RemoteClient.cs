@@ -25,7 +25,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
         private readonly IReplayAppConfigManager _cfgProvider;
         private readonly IRemoteClientConfigManager _clientCfgProvider;
         private readonly IIPAddressProvider _ipProvider;
-        private readonly IAppReliabilityManager _reliably;
+        private readonly IAppReliabilityManager _reliability;
         private MethodBase _methodBase;
 
         public RemoteConnection Connection { get; private set; }
@@ -43,14 +43,14 @@ namespace SelmeNex.Domain.Services.Application.Remote
         private readonly BehaviorSubject<RemoteConnectionStatus> _status = new BehaviorSubject<RemoteConnectionStatus>(RemoteConnectionStatus.Discovery);
         private Task _statusPushed = Task.CompletedTask;
 
-        public RemoteClient(IRemoteServiceClientFactory remote, IRemoteClientConfigManager clientCfgProvider, IReplayApp replay, IReplayAppConfigManager cfgProvider, IIPAddressProvider ipProvider, IAppReliabilityManager reliably)
+        public RemoteClient(IRemoteServiceClientFactory remote, IRemoteClientConfigManager clientCfgProvider, IReplayApp replay, IReplayAppConfigManager cfgProvider, IIPAddressProvider ipProvider, IAppReliabilityManager reliability)
         {
             _remote = remote;
             _replay = replay;
             _cfgProvider = cfgProvider;
             _clientCfgProvider = clientCfgProvider;
             _ipProvider = ipProvider;
-            _reliably = reliably;
+            _reliability = reliability;
         }
 
         public void NextStatus(RemoteConnectionStatus status)
@@ -73,7 +73,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
                 return;
             }
 
-            var connectionManager = new RemoteConnectionManager(_remote, _replay, _clientCfgProvider.Get(), _reliably, _clientCfgProvider, _cfgProvider)
+            var connectionManager = new RemoteConnectionManager(_remote, _replay, _clientCfgProvider.Get(), _reliability, _clientCfgProvider, _cfgProvider)
                 .DisposedBy(_resources);
 
             var statusSub = Disposable.Empty;

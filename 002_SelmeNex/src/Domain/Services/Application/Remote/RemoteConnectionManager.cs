@@ -107,7 +107,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
 
                 // Since this runs under the lock after the ContainsKey check, the update delegate
                 // is not expected to run. If it did, it would keep the existing attempt.
-                _pairAttempts.AddOrUpdate(host, result, (a, b) => b);
+                _pairAttempts.AddOrUpdate(host, result, (key, existing) => existing);
 
                 return result;
             }

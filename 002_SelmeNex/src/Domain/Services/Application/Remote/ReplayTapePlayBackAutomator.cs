@@ -36,29 +36,29 @@ namespace SelmeNex.Domain.Services.Application.Remote
             var tape = _tapeRepo.GetOrCreate(tapeName);
             return Logger.CatchAndLogErrors(tape.Source.Contents.Do(msg =>
             {
-                // Every recorded message must be a ReplayAsk. Any other type makes c null, and the
-                // c.e access below throws.
-                var c = msg.Recorded as ReplayAsk;
+                // Every recorded message must be a ReplayAsk. Any other type makes ask null, and the
+                // ask.e access below throws.
+                var ask = msg.Recorded as ReplayAsk;
                 // When a code was captured, the first oneTimeCodeHashed found at any depth in the
                 // first argument's data is swapped for it.
                 if (!OTCHashed.IsNullOrWhiteSpace())
                 {
-                    var oneTimeCodeHashed = (c.d[0] as Msg)?.data is not JObject root
+                    var oneTimeCodeHashed = (ask.d[0] as Msg)?.data is not JObject root
                         ? null
                         : root.SelectTokens("..oneTimeCodeHashed")
                             .FirstOrDefault();
                     if (oneTimeCodeHashed != null)
                     {
                         (oneTimeCodeHashed.Parent as JProperty).Value = null;
-                        ((c.d[0] as Msg).data as JObject)
+                        ((ask.d[0] as Msg).data as JObject)
                             .SelectTokens("..oneTimeCodeHashed").First().Parent.Replace(new JProperty(
                             "oneTimeCodeHashed",
                             OTCHashed));
                     }
                 }
-                Logger.LogDebug($"Asking: {c.e}", tape.Name);
-                var res = _eventService.Ask(c.e, c.d).WaitR();
-                Logger.LogDebug($"Replay to {c.e} -> {res.ToJson()}", tape.Name);
+                Logger.LogDebug($"Asking: {ask.e}", tape.Name);
+                var res = _eventService.Ask(ask.e, ask.d).WaitR();
+                Logger.LogDebug($"Replay to {ask.e} -> {res.ToJson()}", tape.Name);
             }));
         }
     }

@@ -361,8 +361,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
                     var backup = GetBackupTestPackage();
                     if (backup != null)
                     {
-                        var task = PrepareWith(backup, CancellationToken.None, true).Do(_ => "Restored".LogDebug(this)).Select(_ => Unit.Default);
-                        return task;
+                        return PrepareWith(backup, CancellationToken.None, true).Do(_ => "Restored".LogDebug(this)).Select(_ => Unit.Default);
                     }
                     "No base package found to restore".LogDebug(this);
                     return Unit.Default.ToObservable();
@@ -514,13 +513,13 @@ namespace SelmeNex.Domain.Services.Application.Remote
             Action<ContainerBuilder> inputlocker, string[] args) =>
                 ReplayAppWorkflow.Run(replayfactory, inputlocker, args);
 
-        public static IContainer Create(Action<ContainerBuilder> helper = null)
+        public static IContainer Create(Action<ContainerBuilder> registrations = null)
         {
             var builder = new ContainerBuilder();
             "Creating replay container".LogDebug();
             builder.RegisterModule<ReplayAppModule>();
 
-            helper?.Invoke(builder);
+            registrations?.Invoke(builder);
             return builder.Build();
         }
 

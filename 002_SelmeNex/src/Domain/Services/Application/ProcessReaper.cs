@@ -65,34 +65,34 @@ namespace SelmeNex.Domain.Services.Application
                             return Disposable.Empty;
                         }
 
-                        var procNames = _os.GetAllProcesses(CancellationToken.None)
+                        var prohibitedProcesses = _os.GetAllProcesses(CancellationToken.None)
                             .Where(IsProhibited)
                             .ToArray();
 
                         // No prohibited process found, so startup completes without showing a
                         // dialog.
-                        if (!procNames.AnyItems())
+                        if (!prohibitedProcesses.AnyItems())
                         {
                             o.OnNext(default(Unit));
                             o.OnCompleted();
                             return Disposable.Empty;
                         }
 
-                        var b = new StringBuilder();
-                        b.AppendLine(
+                        var question = new StringBuilder();
+                        question.AppendLine(
                             "Your computer needs to close some programs and background processes in order to run the test securely.");
-                        b.AppendLine("Do you want to close applications listed below?");
-                        b.AppendLine();
+                        question.AppendLine("Do you want to close applications listed below?");
+                        question.AppendLine();
                         // Several instances of one program appear once in the list because names
                         // are de-duplicated.
-                        b.AppendLine(string.Join(", ", procNames.Select(p => p.Name).Distinct()));
+                        question.AppendLine(string.Join(", ", prohibitedProcesses.Select(p => p.Name).Distinct()));
 
                         // On a restart the question is skipped and treated as OK, so the user is
                         // asked at most once per launch.
                         return Logger.CatchAndLogErrors
                             ((_appConsts.args.Contains("--is-restart")
                                 ? AppDialogResult.OK.ToObservable()
-                                : _dialogs.ShowQuestion(b.ToString(), "Prohibited processes detected!"))
+                                : _dialogs.ShowQuestion(question.ToString(), "Prohibited processes detected!"))
                              .Do(r =>
                                 {
                                     if (r == AppDialogResult.OK)
@@ -101,16 +101,16 @@ namespace SelmeNex.Domain.Services.Application
                                         // result is only judged after all attempts finish, because
                                         // ToArray waits for the whole sequence.
                                         Logger.CatchAndLogErrors
-                                            (procNames.ToObservableSequence()
+                                            (prohibitedProcesses.ToObservableSequence()
                                                       .SelectMany(process => CloseProcessAsync(process.Name,
                                                                                                process.ProcessId,
                                                                                                CancellationToken.None, _exclusionsViaCmd, _serviceExclusions)
                                                               .Select(wasClosed => new {process.Name, wasClosed}))
-                                                      .Where(rr => !rr.wasClosed)
+                                                      .Where(attempt => !attempt.wasClosed)
                                                       .ToArray()
-                                                      .Do(faileds =>
+                                                      .Do(notClosed =>
                                                  {
-                                                     if (faileds.AnyItems())
+                                                     if (notClosed.AnyItems())
                                                      {
                                                          // When this feature is on, any process that stays
                                                          // open fails the startup action. When it is off, the
@@ -118,14 +118,14 @@ namespace SelmeNex.Domain.Services.Application
                                                          if (ReplayApp.FEATURE_BlockProhibitedAppFailures)
                                                          {
                                                              o.OnError(new Exception(
-                                                                           $"Could not automatically close prohibited application{(faileds.Count() > 1 ? "s" : "")}:\r\n" +
-                                                                           $"{faileds.Select(f => f.Name).ToStringEach(",")}.\r\n\r\nTerminate {(faileds.Count() > 1 ? "these processes" : "this process")} before restarting SelmeNex"));
+                                                                           $"Could not automatically close prohibited application{(notClosed.Count() > 1 ? "s" : "")}:\r\n" +
+                                                                           $"{notClosed.Select(f => f.Name).ToStringEach(",")}.\r\n\r\nTerminate {(notClosed.Count() > 1 ? "these processes" : "this process")} before restarting SelmeNex"));
                                                          }
                                                          else
                                                          {
                                                              Logger.LogInfo(
-                                                             $"Could not automatically close prohibited application{(faileds.Count() > 1 ? "s" : "")}:\r\n" +
-                                                             $"{faileds.Select(f => f.Name).ToStringEach(",")}.");
+                                                             $"Could not automatically close prohibited application{(notClosed.Count() > 1 ? "s" : "")}:\r\n" +
+                                                             $"{notClosed.Select(f => f.Name).ToStringEach(",")}.");
                                                              o.OnNext(default(Unit));
                                                              o.OnCompleted();
                                                          }
@@ -174,7 +174,7 @@ namespace SelmeNex.Domain.Services.Application
         /// Merges the lists from every IProhibitedProcesses. A null ExclusionsViaCmd or
         /// ServiceExclusions counts as empty, but a null Exclusions is not handled here.
         /// </summary>
-        public ProcessReaper(IProhibitedProcesses[] process,
+        public ProcessReaper(IProhibitedProcesses[] prohibitedProcesses,
                              IOsProcessProvider os,
                              IReplayUIDialogFactory dialogs,
                              IReplayAppConsts appConsts)
@@ -182,13 +182,13 @@ namespace SelmeNex.Domain.Services.Application
             _appConsts = appConsts;
             _os = os;
             _dialogs = dialogs;
-            _exclusionsViaCmd = process.SelectMany(p => p.ExclusionsViaCmd ?? new string[0]).ToArray();
-            _serviceExclusions = process.SelectMany(p => p.ServiceExclusions ?? new string[0]).ToArray();
+            _exclusionsViaCmd = prohibitedProcesses.SelectMany(p => p.ExclusionsViaCmd ?? new string[0]).ToArray();
+            _serviceExclusions = prohibitedProcesses.SelectMany(p => p.ServiceExclusions ?? new string[0]).ToArray();
             // Names are trimmed and have ".mui" and then ".exe" removed, and blanks are dropped.
             // Matching ignores case, so "Foo.exe.mui" is stored as "Foo". The set removes
             // duplicates.
             _prohibitedNames = new HashSet<string>(
-                process.SelectMany(p => p.Exclusions)
+                prohibitedProcesses.SelectMany(p => p.Exclusions)
                        .Select(n => n?.Trim())
                        .Where(n => !string.IsNullOrWhiteSpace(n))
                        .Select(RemoveExt)
@@ -472,8 +472,8 @@ namespace SelmeNex.Domain.Services.Application
         private static string RemoveExt(string str)
         {
             str = str ?? string.Empty;
-            var s1 = str.EndsWith(".mui", StringComparison.OrdinalIgnoreCase) ? str.Substring(0, str.Length - 4) : str;
-            return s1.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? s1.Substring(0, s1.Length - 4) : s1;
+            var withoutMui = str.EndsWith(".mui", StringComparison.OrdinalIgnoreCase) ? str.Substring(0, str.Length - 4) : str;
+            return withoutMui.EndsWith(".exe", StringComparison.OrdinalIgnoreCase) ? withoutMui.Substring(0, withoutMui.Length - 4) : withoutMui;
         }
 
         /// <summary>

@@ -107,9 +107,9 @@ namespace SelmeNex.Domain.Services.Application.App
                     return cfg;
                 }
                 // Replaces the tampered file with a freshly signed default.
-                var d = this._cfgFactory != null ? (T) this._cfgFactory() : new T();
-                Save(d, filename);
-                cfg = d;
+                var defaults = this._cfgFactory != null ? (T) this._cfgFactory() : new T();
+                Save(defaults, filename);
+                cfg = defaults;
             }
             catch (Exception)
             {

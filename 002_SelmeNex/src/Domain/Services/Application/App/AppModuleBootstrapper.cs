@@ -28,16 +28,16 @@ namespace SelmeNex.Domain.Services.Application.App
 
                 // Modules start in array order; the first failure stops the loop and is rethrown
                 // with the module's name.
-                foreach (var cl in modules)
+                foreach (var module in modules)
                     try
                     {
-                        progress(Logger.LogInfo("Loading module: " + cl.Name));
-                        cl.Start(_container,wasRestartedToCompleteOperation, shouldClean,args).UnloadWith(cl.Name).DisposedBy(resources);
+                        progress(Logger.LogInfo("Loading module: " + module.Name));
+                        module.Start(_container,wasRestartedToCompleteOperation, shouldClean,args).UnloadWith(module.Name).DisposedBy(resources);
                     }
                     catch (Exception e)
                     {
                         resources.DisposeAll();
-                        throw new Exception($"Failed to load module {cl.Name} Reason: {e}", e);
+                        throw new Exception($"Failed to load module {module.Name} Reason: {e}", e);
                     }
 
                 return Disposable.Create(() =>

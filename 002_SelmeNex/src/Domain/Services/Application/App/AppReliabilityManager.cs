@@ -113,11 +113,11 @@ namespace SelmeNex.Domain.Services.Application.App
         public void SetCredentials(System.Net.ICredentials credentials)
         {
             // The URI only selects which credential to log.
-            var c = credentials.GetCredential(new Uri("http://localhost/"), "");
-            Logger.LogInfo("Setting proxy authentication credentials to " + c.UserName +"@" + c.Domain);
-            foreach (var x in this._setAuth)
+            var credential = credentials.GetCredential(new Uri("http://localhost/"), "");
+            Logger.LogInfo("Setting proxy authentication credentials to " + credential.UserName +"@" + credential.Domain);
+            foreach (var consumer in this._setAuth)
             {
-                x.SetCredentials(credentials);
+                consumer.SetCredentials(credentials);
             }
         }
 

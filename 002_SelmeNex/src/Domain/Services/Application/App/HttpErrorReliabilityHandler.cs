@@ -23,9 +23,9 @@ namespace SelmeNex.Domain.Services.Application.App
             {
                 // Defers to the global ServicePointManager callback when one is set; otherwise a
                 // certificate passes only with no SSL policy errors.
-                httpClientHandler.ServerCertificateCustomValidationCallback = (message, certificate2, arg3, arg4) =>
-                    ServicePointManager.ServerCertificateValidationCallback?.Invoke(message, certificate2, arg3, arg4)
-                    ?? arg4 == SslPolicyErrors.None;
+                httpClientHandler.ServerCertificateCustomValidationCallback = (message, certificate, chain, errors) =>
+                    ServicePointManager.ServerCertificateValidationCallback?.Invoke(message, certificate, chain, errors)
+                    ?? errors == SslPolicyErrors.None;
             }
         }
 

@@ -32,9 +32,9 @@ namespace SelmeNex.Domain.Services.Application
     public interface IExtractWorkflow
     {
         /// <summary>
-        /// Emits one outcome; the text holds the target location and the token is the session
+        /// Emits one outcome; the path is the target location and the token is the session
         /// token.
         /// </summary>
-        IObservable<ExtractError> StartExtract(string text, string token);
+        IObservable<ExtractError> StartExtract(string path, string token);
     }
 }

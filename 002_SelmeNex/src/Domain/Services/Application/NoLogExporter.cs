@@ -12,7 +12,7 @@ namespace SelmeNex.Domain.Services.Application
 {
     public class NoLogExporter : IReplayLogExporter
     {
-        public IObservable<Unit> Export(bool type)
+        public IObservable<Unit> Export(bool trueDebugLogsFalseTapes)
         {
             return Unit.Default.ToObservable();
         }

@@ -29,9 +29,7 @@ namespace SelmeNex.Domain.Services.Application
             // UriBuilder normalises the index path into an absolute URI string.
             var uriBuilder = new UriBuilder(_replay.IndexHtml);
 
-            var url = uriBuilder.Uri.ToString();
-
-            return url;
+            return uriBuilder.Uri.ToString();
         }
     }
 }

@@ -37,7 +37,7 @@ namespace SelmeNex.Domain.Services.Application.App
         public TGetConfig Get()
         {
             // Loaded on first call and cached; later changes to the file are not re-read.
-            if (_config == null ) _config = (TGetConfig) LoadConfig<TConfig>(Fullname);
+            if (_config == null ) _config = LoadConfig<TConfig>(Fullname);
             return _config;
         }
 
@@ -47,7 +47,7 @@ namespace SelmeNex.Domain.Services.Application.App
             // save below throws.
             var cfg = (TConfig) Get();
             modifier(cfg);
-            lock (_syncObj) _config =(TGetConfig)  Save(cfg, Fullname);
+            lock (_syncObj) _config = Save(cfg, Fullname);
         }
 
         public T Save<T>(T config, string path) where T : ISignedConfig

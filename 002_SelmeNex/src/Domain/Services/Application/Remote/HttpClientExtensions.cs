@@ -58,7 +58,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
                     }
 
                     // Convert absolute progress (bytes downloaded) into relative progress (0% - 100%)
-                    var relativeProgress = new Progress<long>(totalBytes => progress.Report((float) totalBytes/(float) contentLength.Value));
+                    var relativeProgress = new Progress<long>(totalBytes => progress.Report((float) totalBytes/contentLength.Value));
                     // Use extension method to report progress while downloading
                     progress.Report(0.0f);
                     // Cancellation reaches only the body copy; the GetAsync above is not given the

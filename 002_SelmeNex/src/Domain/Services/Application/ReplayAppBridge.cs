@@ -136,10 +136,10 @@ namespace SelmeNex.Domain.Services.Application
                 var startupObservable = RunReplay();
                 // PWA builds start on the calling thread. Other platforms get a thread of their
                 // own.
-                var thread = ReplayApp.Platform == ReplayPlatform.PWA ? (IScheduler) Scheduler.Immediate : NewThreadScheduler.Default;
+                var scheduler = ReplayApp.Platform == ReplayPlatform.PWA ? (IScheduler) Scheduler.Immediate : NewThreadScheduler.Default;
                 
                return startupObservable
-                                                .SubscribeOn(thread)
+                                                .SubscribeOn(scheduler)
                                                 .Catch<Unit, Exception>(ee =>
                                                      {
                                                          Logger.LogError("ReplayApp terminated", ee);

@@ -174,7 +174,7 @@ public class ReliableTransfersPageApi : IStartupAction, IDisposable
         // starts 5000 ms later. Batches retry BATCH_SIZE = 2 elements at a time. A failed batch
         // waits 30000 ms before the next one. Manual retry buttons stay disabled for 10000 ms
         // after they are created. Progress is logged at most once every 10000 ms per element.
-        var actualJs =
+        var retryScript =
             $@"var enableQueueIndicator = {ReplayApp.FEATURE_NetworkMonitorShowRetryQueue.ToString().ToLower()};
 
     if(window.isRefreshSetup) throw 'Skipping, script already run';
@@ -997,7 +997,7 @@ public class ReliableTransfersPageApi : IStartupAction, IDisposable
         // the rest are joined with "\r\n;" so each part starts as a new statement.
         if(_script.IsNullOrWhitespace())
             _script = 
-                (new[] { ReplayApp.FEATURE_NetworkMonitorShowRetry ? actualJs : "", ReplayApp.FEATURE_NetworkMonitorShowRefresh ? showRefreshScript : "" })
+                (new[] { ReplayApp.FEATURE_NetworkMonitorShowRetry ? retryScript : "", ReplayApp.FEATURE_NetworkMonitorShowRefresh ? showRefreshScript : "" })
                 .Where(e => !e.IsNullOrWhitespace()).ToStringEach("\r\n;");
 
         return _script;

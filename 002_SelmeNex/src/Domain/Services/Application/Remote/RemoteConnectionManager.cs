@@ -290,7 +290,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
         /// </summary>
         private IObservable<Unit> WhenConnectionLostTo(RemoteConnection remote)
         {
-            var disco =
+            var disconnected =
                 remote.Api.IsConnected
                     .Where(isconnected => !isconnected)
                     .Select(_ =>
@@ -320,7 +320,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
                         }
                     });
 
-            return disco
+            return disconnected
                     .Merge(rejected)
                     .FirstOrDefaultAsync();
         }

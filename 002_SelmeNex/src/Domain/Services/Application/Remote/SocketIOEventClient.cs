@@ -80,7 +80,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
             {
                 if(_whereCache.ContainsKey(@event)) return _whereCache[@event];
 
-                var resourceClosedSubject = Rxn.DfrCreate<IEvent>(o =>
+                var sharedEvents = Rxn.DfrCreate<IEvent>(o =>
                 {
                     var delivered = Task.CompletedTask;
                     Errors.CatchAndLog($"While creating where subscriber for {@event} [{_whereCache.Count}]", () =>
@@ -115,9 +115,9 @@ namespace SelmeNex.Domain.Services.Application.Remote
                 
                 // Connected at once so the handler is registered before anyone subscribes. Because
                 // Publish keeps no replay, events that arrive with no subscriber are dropped.
-                resourceClosedSubject.Connect();
+                sharedEvents.Connect();
 
-                _whereCache.Add(@event, resourceClosedSubject);
+                _whereCache.Add(@event, sharedEvents);
 
                 return _whereCache[@event];
             }

@@ -115,7 +115,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
                     // a completed unit, so the attempt itself never errors; whether to retry is
                     // decided only in onError.
                     IObservable<Unit> connectionAttempter = Rxn.DfrCreate(
-                        () => Rxn.Create<Unit>(oo =>
+                        () => Rxn.Create<Unit>(attemptObserver =>
                         {
                             try
                             {
@@ -129,12 +129,12 @@ namespace SelmeNex.Domain.Services.Application.Remote
                                                 onError(e.Message);
                                                 return Unit.Default.ToObservable();
                                             })
-                                        .Subscribe(oo);
+                                        .Subscribe(attemptObserver);
                             }
                             catch(Exception e)
                             {
                                 stopConnecting = onError(e.Message);
-                                return Unit.Default.ToObservable().Subscribe(oo);
+                                return Unit.Default.ToObservable().Subscribe(attemptObserver);
                             }
                         }));
 

@@ -11,12 +11,12 @@ namespace SelmeNex.Domain.Services.Application
 {
     public class ExtractFormWorkflow : IExtractWorkflow
     {
-        readonly IReplayUIThread _uiFactory;
+        readonly IReplayUIThread _uiThread;
         readonly IDataExtractorManager _dataExtractorManager;
 
-        public ExtractFormWorkflow(IDataExtractorManager dataExtractorManager, IReplayUIThread uiFactory)
+        public ExtractFormWorkflow(IDataExtractorManager dataExtractorManager, IReplayUIThread uiThread)
         {
-            _uiFactory = uiFactory;
+            _uiThread = uiThread;
             _dataExtractorManager = dataExtractorManager;
         }
 

@@ -106,9 +106,8 @@ namespace SelmeNex.Domain.Services.Application
                 .CatchAndSignal(onError, e => Logger.LogError("ConnectOrSignal: A connection to this remote failed",host,e))
                 .Select(client =>
                 {
-                    var c = new RemoteConnection() { Host = host, Api = client };
                     return
-                        c.UpdateStatus(RemoteConnectionStatus.Handshaking).UpdateCfg(cfg);
+                        new RemoteConnection() { Host = host, Api = client }.UpdateStatus(RemoteConnectionStatus.Handshaking).UpdateCfg(cfg);
                 })
                 .Delay(TimeSpan.FromSeconds(2), Scheduler)
                 .SelectMany(connection => Handshake(connection,replay, onPair, remoteUrlHandler)

@@ -34,10 +34,10 @@ namespace SelmeNex.Domain.Services.Application
         public static IObservable<RemoteConnection> SearchAndConnect(
            RemoteConnectionManager mgr,
            IRemoteServiceClientFactory remote, 
-           IRemoteClientConfigManager remotCfgManager,
+           IRemoteClientConfigManager remoteCfgManager,
            IReplayApp replay)
         {
-            var savedCfg = remotCfgManager.Get();
+            var savedCfg = remoteCfgManager.Get();
 
             mgr.OnPaired(c =>
             {
@@ -106,9 +106,8 @@ namespace SelmeNex.Domain.Services.Application
                 .CatchAndSignal(onError, e => Logger.LogError("ConnectOrSignal: A connection to this remote failed",host,e))
                 .Select(client =>
                 {
-                    var c = new RemoteConnection() { Host = host, Api = client };
                     return
-                        c.UpdateStatus(RemoteConnectionStatus.Handshaking).UpdateCfg(cfg);
+                        new RemoteConnection() { Host = host, Api = client }.UpdateStatus(RemoteConnectionStatus.Handshaking).UpdateCfg(cfg);
                 })
                 .Delay(TimeSpan.FromSeconds(2), Scheduler)
                 .SelectMany(connection => Handshake(connection,replay, onPair, remoteUrlHandler)

@@ -27,7 +27,7 @@ namespace SelmeNex.App
         private static readonly Func<string, bool> HooksHostArgSelector = arg => String.Equals(arg, HookHostArg, StringComparison.InvariantCultureIgnoreCase);
         public const string HookHostArg = "--is-hooks-host";
 
-        public static IObservable<Unit> Run(Func<IContainer> replayFactory, Action<ContainerBuilder> inputLockerConntainerCfg, params string[] args)
+        public static IObservable<Unit> Run(Func<IContainer> replayFactory, Action<ContainerBuilder> inputLockerContainerCfg, params string[] args)
         {
             return Rxn.DfrCreate(() =>
             {
@@ -138,10 +138,10 @@ namespace SelmeNex.App
                                           var cleanCacheManager = container.Resolve<ICleanCacheManager>();
                                           
                                           var appModules = container.Resolve<IAppModule[]>();
-                                          var startupFilters = container.Resolve<IAppPreCleaner[]>();
+                                          var preCleaners = container.Resolve<IAppPreCleaner[]>();
                                           // Duplicate startup actions are removed and the rest run
                                           // from the highest Priority to the lowest.
-                                          var startOpTasks = container.Resolve<IStartupAction[]>().Distinct().OrderByDescending(a => a.Priority).ToArray();
+                                          var startupActions = container.Resolve<IStartupAction[]>().Distinct().OrderByDescending(a => a.Priority).ToArray();
 
                                           var runReplay =
                                               RunReplay(
@@ -150,9 +150,9 @@ namespace SelmeNex.App
                                                       uiFactory: uiFactory,
                                                       cleanCacheManager: cleanCacheManager,
                                                       appConfigManager: appCfgManager,
-                                                      preCleaners: startupFilters,
+                                                      preCleaners: preCleaners,
                                                       resources: resources,
-                                                      startOpTasks,
+                                                      startupActions,
                                                       wasRestarted,
                                                       wasReset,
                                                       args: args,
@@ -610,7 +610,7 @@ namespace SelmeNex.App
                                                   IReplayApp replay,
                                                   IAppPostCleaner[] cleaners,
                                                   IDisposable resources,
-                                                  ILockedDownBrowserService host)
+                                                  ILockedDownBrowserService lockdowns)
         {
             return
                  Rxn.DfrCreate(() =>
@@ -625,7 +625,7 @@ namespace SelmeNex.App
                                                       "Could not unlock gracefully",
                                                       Rxn.Create(() =>
                                                       {
-                                                          host.SetStatus(new LockDownStatus(false));
+                                                          lockdowns.SetStatus(new LockDownStatus(false));
                                                       }))
                                  .Concat(s.ShowDisposeStep("Closing...",
                                                            "Could not shut down gracefully",

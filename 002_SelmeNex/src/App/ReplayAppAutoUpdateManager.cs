@@ -16,25 +16,24 @@ namespace SelmeNex.App
     public class ReplayAppAutoUpdateManager : IAppUpdateManager
     {
         private readonly IAppUpdater _updater;
-        private readonly IReplaySupportServiceClient _appUpdateFactory;
+        private readonly IReplaySupportServiceClient _supportService;
         private readonly List<IDisposable> _resources = new List<IDisposable>();
         private System.Reactive.Subjects.ISubject<ReplayAppConfig> _onUpdate =
             new System.Reactive.Subjects.ReplaySubject<ReplayAppConfig>(1);
 
-        public ReplayAppAutoUpdateManager(IAppUpdater updater, IAppInfoProvider currentInfo, IReplaySupportServiceClient appUpdateFactory, IReplayBrowser browser)
+        public ReplayAppAutoUpdateManager(IAppUpdater updater, IAppInfoProvider currentInfo, IReplaySupportServiceClient supportService, IReplayBrowser browser)
         {
             _updater = updater;
 
-            _appUpdateFactory = appUpdateFactory;
+            _supportService = supportService;
         }
 
         public IObservable<ReplayAppConfig> CheckForUpdates(string address) => Rxn.Create(() =>
         {
             // Check for updates by tenant
-            var url = address;
-            Logger.LogDebug($"Detected Insights config url {url}, checking for updates");
+            Logger.LogDebug($"Detected Insights config url {address}, checking for updates");
 
-            var urlForUpdates = GetUrlForUpdates(url);
+            var urlForUpdates = GetUrlForUpdates(address);
 
             if (urlForUpdates.IsNullOrWhitespace())
             {
@@ -96,7 +95,7 @@ namespace SelmeNex.App
                 Logger.LogDebug("No tenant found in url");
             }
 
-            return _appUpdateFactory.GetCfgForUrl(urlForUpdates)
+            return _supportService.GetCfgForUrl(urlForUpdates)
                     .Do(updateFound =>
                     {
                         // The last config found is replayed to late subscribers of the one-item

@@ -49,12 +49,12 @@ namespace SelmeNex.App
         private Exception LookupLockingProcessAndReturnFriendlyError()
         {
             // Item1 is the process name and Item2 its PID, as used in the message below.
-            var pidAndProcessName = _clipboard.LookupLockingProcess();
+            var processNameAndPid = _clipboard.LookupLockingProcess();
 
             // The message text is logged at debug level and the returned text becomes the
             // exception message.
             return new Exception(Logger.LogDebug(
-                $"Requested Clipboard operation did not succeed.\n\nThe process {pidAndProcessName.Item1} has a lock on the clipboard.\nPlease close Replay, then open Task Manager / Activity Monitor, find {pidAndProcessName.Item1} with PID {pidAndProcessName.Item2} and End Task. Then launch Reply."));
+                $"Requested Clipboard operation did not succeed.\n\nThe process {processNameAndPid.Item1} has a lock on the clipboard.\nPlease close Replay, then open Task Manager / Activity Monitor, find {processNameAndPid.Item1} with PID {processNameAndPid.Item2} and End Task. Then launch Reply."));
 
         }
 

@@ -83,7 +83,7 @@ namespace SelmeNex.App.Helpers
                        currentUrl.FirstOrDefault().ToObservable())
                        .Select(url =>
             {
-                SetSoomLevel(url.Replace("\"", ""));
+                SetZoomLevel(url.Replace("\"", ""));
                 return url.Replace("\"", "");
             });
 
@@ -92,7 +92,7 @@ namespace SelmeNex.App.Helpers
 
        
 
-        private void SetSoomLevel (string url)
+        private void SetZoomLevel (string url)
         {
             // "zoom=Infinity" is treated as no zoom setting.
             if (url.BasicallyContains ("zoom=") && !url.BasicallyContains ("zoom=Infinity"))

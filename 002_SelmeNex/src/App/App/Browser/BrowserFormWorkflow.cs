@@ -17,7 +17,7 @@ namespace SelmeNex.App.App.Browser
 {
     public class BrowserFormWorkflow : IDisposable
     {
-        private readonly IReplayUIThread _uiFactory;
+        private readonly IReplayUIThread _uiThread;
         private readonly IReplayUIFormFactory _uiFormFactory;
         private readonly IReplayUIDialogFactory _dialogFactory;
         private readonly IReplayAppConfigManager _appConfigManager;
@@ -34,11 +34,11 @@ namespace SelmeNex.App.App.Browser
         private readonly ISubject<Unit> _isReady = new ReplaySubject<Unit>(1);
         private readonly ISubject<ExitType> _onClosed = new ReplaySubject<ExitType>();
         private IDisposable _keySub = Disposable.Empty;
-        private IDisposable _diposeToCloseDisconnectionForm;
+        private IDisposable _disposeToCloseDisconnectionForm;
         private IBrowserApiHost _browserApiHost;
         private readonly IBrowserHost _host;
         private readonly Random _dodgyR = new Random();
-        private readonly IReplayLogExporter _expoter;
+        private readonly IReplayLogExporter _exporter;
         private readonly IBrowserSecurityKey _bekGenerator;
 
         private bool _offline = false;
@@ -47,7 +47,7 @@ namespace SelmeNex.App.App.Browser
         private bool _throttling = false;
 
         public BrowserFormWorkflow(
-            IReplayUIThread uiFactory,
+            IReplayUIThread uiThread,
             IReplayUIFormFactory uiFormFactory,
             IReplayUIDialogFactory dialogFactory,
             IReplayAppConfigManager appConfigManager,
@@ -58,12 +58,12 @@ namespace SelmeNex.App.App.Browser
             IKeyCombinationsProvider keyboardProvider,
             IReplayAppConsts appConsts,
             IBrowserHost host,
-            IReplayLogExporter expoter,
+            IReplayLogExporter exporter,
             JSFixZoomHack zoomHack,
             IBrowserSecurityKey bekGenerator
             )
         {
-            _uiFactory = uiFactory;
+            _uiThread = uiThread;
             _uiFormFactory = uiFormFactory;
             _dialogFactory = dialogFactory;
             _appConfigManager = appConfigManager;
@@ -71,8 +71,7 @@ namespace SelmeNex.App.App.Browser
             _jrServiceClient = jrServiceClient;
             _lockedDownBrowserService = lockedDownBrowserService;
             _host = host;
-            _expoter = expoter;
-            _host = host;
+            _exporter = exporter;
             _keyboardProvider = keyboardProvider;
             _appConsts = appConsts;
             _zoomHack = zoomHack;
@@ -197,7 +196,7 @@ namespace SelmeNex.App.App.Browser
         {
             // Hiding the banner is marshalled to the UI thread because the connected event may
             // arrive on another thread.
-            Logger.CatchAndLogErrors(_uiFactory.InvokeOnUiThread("HideDisconnection", HideDisconnectedForm));
+            Logger.CatchAndLogErrors(_uiThread.InvokeOnUiThread("HideDisconnection", HideDisconnectedForm));
         }
 
         void OnJrServiceClientDisconnected(object sender, EventArgs e)
@@ -500,7 +499,7 @@ namespace SelmeNex.App.App.Browser
         {
             // The bool picks the log kind: true for debug logs, false for debug taps. After export
             // the user must confirm an alert, and the session then closes as a Save exit.
-            return Logger.CatchAndLogErrors(_expoter.Export(logType)
+            return Logger.CatchAndLogErrors(_exporter.Export(logType)
             .SelectMany(__ =>
                    _dialogFactory.ShowAlert("After extracting debug logs you must now Safe Exit the application.", "SelmeNex")
                    .Do(_ =>
@@ -609,7 +608,7 @@ namespace SelmeNex.App.App.Browser
         {
             // The banner's OK ends the session as a Normal exit; the handle is kept so a later
             // reconnection can close the banner.
-            _diposeToCloseDisconnectionForm = Logger.CatchAndLogErrors(Rxnx.IIf(_uiFormFactory.ShowDisconnectedBanner(),
+            _disposeToCloseDisconnectionForm = Logger.CatchAndLogErrors(Rxnx.IIf(_uiFormFactory.ShowDisconnectedBanner(),
                 r => r == AppDialogResult.OK,
                 (r) =>
                 {
@@ -620,8 +619,8 @@ namespace SelmeNex.App.App.Browser
 
         void HideDisconnectedForm()
         {
-            _diposeToCloseDisconnectionForm?.Dispose();
-            _diposeToCloseDisconnectionForm = null;
+            _disposeToCloseDisconnectionForm?.Dispose();
+            _disposeToCloseDisconnectionForm = null;
         }
 
         public void Dispose()

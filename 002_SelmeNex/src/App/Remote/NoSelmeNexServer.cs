@@ -24,7 +24,7 @@ namespace SelmeNex.App.Remote
 
         public event EventHandler Disconnected;
 
-        private bool _hasReg = false;
+        private bool _registeredForRestart = false;
         public void Dispose() { }
 
         /// <summary>
@@ -33,9 +33,9 @@ namespace SelmeNex.App.Remote
         /// </summary>
         public Task<bool> HasRegisteredForRestart()
         {
-            var rtn = _hasReg;
-            _hasReg = false;
-            return Task.FromResult(rtn);
+            var registered = _registeredForRestart;
+            _registeredForRestart = false;
+            return Task.FromResult(registered);
             
         }
 
@@ -47,7 +47,7 @@ namespace SelmeNex.App.Remote
 
         public Task RegisterForRestart()
         {
-            _hasReg = true;
+            _registeredForRestart = true;
             return Task.CompletedTask;
         }
 

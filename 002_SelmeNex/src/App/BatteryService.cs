@@ -66,7 +66,7 @@ namespace SelmeNex.App
 
             var updateStatus = Observable.Timer(pollingInterval, pollingInterval, WatchScheduler)
                 .Select(_ => GetStatus())
-                .Where(newStatus => !IsStatusesAreEqual(curStatus, newStatus))
+                .Where(newStatus => !AreStatusesEqual(curStatus, newStatus))
                 .Do(newStatus =>
                 {
                     curStatus = newStatus;
@@ -81,7 +81,7 @@ namespace SelmeNex.App
         /// Equal when both are null, or when charging flag and level both match; one null and one
         /// not counts as different.
         /// </summary>
-        private static bool IsStatusesAreEqual(BatteryStatus a, BatteryStatus b) =>
+        private static bool AreStatusesEqual(BatteryStatus a, BatteryStatus b) =>
             a == null && b == null || a?.IsCharging == b?.IsCharging && a?.Level == b?.Level;
     }
 }

@@ -31,14 +31,14 @@ namespace SelmeNex.App
                 Items = items;
                 // Order-sensitive fold: swapping two combinations gives a different hash, and
                 // unchecked lets the multiply wrap instead of throwing on overflow.
-                _hashCode = items.Aggregate(0, (a, i) =>
+                _hashCode = items.Aggregate(0, (hash, combination) =>
                 {
                     unchecked
                     {
-                        a = a ^ ((a * 397) + i.GetHashCode());
+                        hash = hash ^ ((hash * 397) + combination.GetHashCode());
                     }
 
-                    return a;
+                    return hash;
                 });
             }
 

@@ -11,28 +11,28 @@ namespace SelmeNex.App
 {
     public sealed class LockedDownBrowserService : ILockedDownBrowserService
     {
-        private readonly BehaviorSubject<LockDownStatus> _Status;
+        private readonly BehaviorSubject<LockDownStatus> _status;
 
         public LockedDownBrowserService()
         {
-            _Status = new BehaviorSubject<LockDownStatus>(new LockDownStatus(ReplayApp.DEBUG_EnforceOsLockdowns));
+            _status = new BehaviorSubject<LockDownStatus>(new LockDownStatus(ReplayApp.DEBUG_EnforceOsLockdowns));
         }
 
         /// <summary>
         /// Subscribers get the current status at once, then only changes; repeated equal values are
         /// filtered by LockDownStatus equality.
         /// </summary>
-        public IObservable<LockDownStatus> Status => _Status.DistinctUntilChanged().ObserveOn(Scheduler.Immediate);
+        public IObservable<LockDownStatus> Status => _status.DistinctUntilChanged().ObserveOn(Scheduler.Immediate);
 
         void IDisposable.Dispose()
         {
             // Disposing publishes an unlocked status so listeners drop lockdown.
-            _Status.OnNext(new LockDownStatus(false));
+            _status.OnNext(new LockDownStatus(false));
         }
 
         public LockDownStatus GetStatus()
         {
-            return _Status.Value;
+            return _status.Value;
         }
 
         public void SetStatus(LockDownStatus newStatus)
@@ -41,7 +41,7 @@ namespace SelmeNex.App
 
             // A fresh copy is published so later changes to the caller's object do not alter the
             // stored status.
-            _Status.OnNext(new LockDownStatus(newStatus.IsLocked));
+            _status.OnNext(new LockDownStatus(newStatus.IsLocked));
         }
     }
 }

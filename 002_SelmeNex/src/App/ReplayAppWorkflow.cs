@@ -235,8 +235,8 @@ namespace SelmeNex.App
                              if (IsRequiredToUpdateReplayApp(cfg))
                              {
                                  return updates.DownloadAndInstall(cfg.GetForCurrentPlatform(),
-                                                   h => UpdateProgressHint(h, browser),
-                                                   h => UpdateProgressBar(h, browser))
+                                                   hint => UpdateProgressHint(hint, browser),
+                                                   progress => UpdateProgressBar(progress, browser))
                                                .Select(_ => cfg);
                              }
 

@@ -58,7 +58,7 @@ namespace SelmeNex.Maui
 
 		public bool IsFinalHandler { get; set; } = true;
 
-		public HttpExceptionHandlerCallback OnHttpException { get; set; } = (HttpExceptionHandlerCallback)delegate (IHttpContext context, IHttpException exception)
+		public HttpExceptionHandlerCallback OnHttpException { get; set; } = delegate (IHttpContext context, IHttpException exception)
 		{
 			Logger.LogDebug($"[{context.Request.Url}] {exception.Message}", exception.StatusCode);
 			return Task.CompletedTask;
@@ -351,9 +351,9 @@ namespace SelmeNex.Maui
 						mimeTypeProvider.GetMimeType(fileInfo.Extension));
 				}
 			}
-			catch (Exception who_cares)
+			catch (Exception e)
 			{
-				Logger.LogError("error while looking up files", who_cares);
+				Logger.LogError("error while looking up files", e);
 			}
 
 			return null;

@@ -98,8 +98,7 @@ public class EmbedIOWebServerFactory : IReplayEmbedIOWebApiFactory
                 }
             };
             
-            var result = startWebServer();
-            return result;
+            return startWebServer();
         })
             .Replay(1)
             .AutoConnect();
@@ -108,14 +107,14 @@ public class EmbedIOWebServerFactory : IReplayEmbedIOWebApiFactory
 
     public IObservable<WebServer> Create(string url, params IWebModule[] api)
     {
-        var a = new string[]
+        var zips = new string[]
         {
             Logger.LogDebug(_indexHtmlPath, "INDXEHTML"),
             Logger.LogDebug(System.IO.Path.Combine(_profileManager.GetOrCreateProfileDirectory(), "testpackage.zip"), "TESTPACKGEZIP"),
         };
         var webRoot = Path.Combine(_consts.UserWorkingDirectory, "web");
         LocalDirFileProvider.SetCacheDir(webRoot);
-        var fileProvider = new LocalDirFileProvider(a, webRoot);
+        var fileProvider = new LocalDirFileProvider(zips, webRoot);
         return CreateWith(url, fileProvider);
     }
 

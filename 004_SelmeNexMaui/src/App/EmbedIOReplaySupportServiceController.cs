@@ -54,9 +54,7 @@ public class EmbedIOReplaySupportServiceController : WebApiController
         try
         {
             var url = HttpContext.Request.QueryString["url"];
-            var config = await _client.GetCfgForUrl(url);
-            
-            return config;
+            return await _client.GetCfgForUrl(url);
         }
         catch (Exception e)
         {

@@ -21,7 +21,7 @@ public class WebViewBrowserFactory : IReplayBrowserFactory
     public static EmbedIO.WebServer _webServer;
     private BrowserAndApi _api;
     private IReplayBrowser _browser;
-    private ILifetimeScope _browserFactory => ReplayAppBridge.ReplayContainer;
+    private ILifetimeScope _container => ReplayAppBridge.ReplayContainer;
     private readonly object locker = new object();
 
     public WebViewBrowserFactory(IReplayEmbedIOWebApiFactory webApiFactory)
@@ -43,11 +43,11 @@ public class WebViewBrowserFactory : IReplayBrowserFactory
                     return Disposable.Empty;
                 }
 
-                _browser = _browserFactory.Resolve<IReplayBrowser>();
+                _browser = _container.Resolve<IReplayBrowser>();
                 _api = new BrowserAndApi { Browser = _browser, Api = new ReplayBrowserApiHost(_browser) };
-                return _webApiFactory.Create("http://localhost:8886/", EmbedIOWebServerFactory.HotLoadModules).SelectMany(webApi =>
+                return _webApiFactory.Create("http://localhost:8886/", EmbedIOWebServerFactory.HotLoadModules).SelectMany(webServer =>
                     {
-                        _webServer = webApi;
+                        _webServer = webServer;
                         return !_browser.Address.Value().BasicallyEquals(url) ? _browser.NavigateTo(url).FirstAsync() : Observable.Return(url);
                     })
                     .Select(_ => _api).Subscribe(o);

@@ -38,7 +38,7 @@ public class EmbedIoWebServerModule : AppModule
         cb.RegisterType<ReplaySupportServer>()
             .AsImplementedInterfaces()
             .SingleInstance();
-        cb.Register(a => new FileBasedReplaySupportServer(a.Resolve<IReplayAppConsts>().UserWorkingDirectory)).AsImplementedInterfaces()
+        cb.Register(c => new FileBasedReplaySupportServer(c.Resolve<IReplayAppConsts>().UserWorkingDirectory)).AsImplementedInterfaces()
             .SingleInstance();
     }
 }

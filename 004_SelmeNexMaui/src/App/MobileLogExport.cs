@@ -35,7 +35,7 @@ public class MobileLogExport : IReplayLogExporter
                 {
                     return Disposable.Empty;
                 }
-                var myLogFile = allFiles.FirstOrDefault(a => !string.IsNullOrWhiteSpace(a) && a.Split("/").Last() == ReplayAppConsts.FileName);
+                var myLogFile = allFiles.FirstOrDefault(file => !string.IsNullOrWhiteSpace(file) && file.Split("/").Last() == ReplayAppConsts.FileName);
                 if (myLogFile == null || string.IsNullOrWhiteSpace(myLogFile))
                 {
                     return Disposable.Empty;

@@ -325,7 +325,7 @@ namespace SelmeNex.Maui.App
             // The script is adjusted for WKWebView, then evaluated on the UI thread under the five
             // second limit.
             return ExecuteScriptOverride?.Invoke(script) ??  _uiThread.InvokeOnUiThread("JS", Rxn.DfrCreate(() => _webView
-                .EvaluateJavaScriptAsync(wkwebviewExtesions.FixJSForWKWebView(script)).ToObservable(RxnSchedulers.Immediate)));
+                .EvaluateJavaScriptAsync(WKWebViewExtensions.FixJSForWKWebView(script)).ToObservable(RxnSchedulers.Immediate)));
         }
 
         public void Close(ExitType reason) => _onClosed.OnNext(reason);

@@ -136,7 +136,7 @@ namespace Xamarin.Forms.Platform.iOS
     {
       return Rxn.Create<string>(o =>
       {
-        _webView.InvokeOnMainThread(() => _webView.EvaluateJavaScript(wkwebviewExtesions.FixJSForWKWebView(script), (result, error) =>
+        _webView.InvokeOnMainThread(() => _webView.EvaluateJavaScript(WKWebViewExtensions.FixJSForWKWebView(script), (result, error) =>
         {
           if (error != null)
           {

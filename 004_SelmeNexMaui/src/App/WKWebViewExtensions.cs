@@ -2,7 +2,7 @@ using Newtonsoft.Json;
 
 namespace SelmeNex.Maui.App;
 
-public static class wkwebviewExtesions
+public static class WKWebViewExtensions
 {
     /// <summary>
     /// WKWebView fails a script whose value is an object or function it cannot pass back, so the

@@ -181,9 +181,9 @@ namespace SelmeNex.Maui
 			});
 		}
 
-		private static string GetFolderFromZipName(string asset)
+		private static string GetFolderFromZipName(string zip)
 		{
-			return Path.GetFileNameWithoutExtension(asset);
+			return Path.GetFileNameWithoutExtension(zip);
 		}
 
 		private static bool IsInsideFolder(string folder, string path)

@@ -17,10 +17,10 @@ namespace SelmeNex.AppForms.Eto
 
         private Button btnOk;
         private Button btnExit;
-        private Label label1;
+        private Label lbUsername;
         private TextBox tbUsername;
         private TextBox tbPassword;
-        private Label label2;
+        private Label lbPassword;
         private TextBox tbDomain;
         private Label lbDomain;
         private IReplayUIDialogFactory _dialogs;
@@ -79,10 +79,10 @@ namespace SelmeNex.AppForms.Eto
         {
             this.btnOk = new global::Eto.Forms.Button();
             this.btnExit = new global::Eto.Forms.Button();
-            this.label1 = new global::Eto.Forms.Label();
+            this.lbUsername = new global::Eto.Forms.Label();
             this.tbUsername = new global::Eto.Forms.TextBox();
             this.tbPassword = new global::Eto.Forms.TextBox();
-            this.label2 = new global::Eto.Forms.Label();
+            this.lbPassword = new global::Eto.Forms.Label();
             this.tbDomain = new global::Eto.Forms.TextBox();
             this.lbDomain = new global::Eto.Forms.Label();
             this.SuspendLayout();
@@ -104,12 +104,12 @@ namespace SelmeNex.AppForms.Eto
             this.btnExit.Text = "Exit";
             this.btnExit.Click += new System.EventHandler<EventArgs>(this.btnExit_Click);
             // 
-            // label1
+            // lbUsername
             // 
-            defaultLayout.Add(label1, 12, 52);
-            this.label1.Size = new global::Eto.Drawing.Size(77, 18);
-            this.label1.TabIndex = 2;
-            this.label1.Text = "Username";
+            defaultLayout.Add(lbUsername, 12, 52);
+            this.lbUsername.Size = new global::Eto.Drawing.Size(77, 18);
+            this.lbUsername.TabIndex = 2;
+            this.lbUsername.Text = "Username";
             // 
             // tbUsername
             // 
@@ -123,12 +123,12 @@ namespace SelmeNex.AppForms.Eto
             this.tbPassword.Size = new global::Eto.Drawing.Size(321, 24);
             this.tbPassword.TabIndex = 2;
             // 
-            // label2
+            // lbPassword
             // 
-            defaultLayout.Add(label2, 12, 89);
-            this.label2.Size = new global::Eto.Drawing.Size(75, 18);
-            this.label2.TabIndex = 4;
-            this.label2.Text = "Password";
+            defaultLayout.Add(lbPassword, 12, 89);
+            this.lbPassword.Size = new global::Eto.Drawing.Size(75, 18);
+            this.lbPassword.TabIndex = 4;
+            this.lbPassword.Text = "Password";
             // 
             // tbDomain
             // 

@@ -26,10 +26,10 @@ namespace SelmeNex.AppEto
         private Button ImportBtn;
         private ProgressBar ProgressBar;
         public PasswordBox PasswordTextBox;
-        private Label label2;
+        private Label PasswordLabel;
         private Button PathSelectBtn;
         public TextBox PathTextBox;
-        private Label label1;
+        private Label PathLabel;
 
         public EtoImportForm(IImportWorkflow workflow, IReplayAppConsts consts, IReplayUIDialogFactory dialogs, IReplayUIThread uiThread)
         {
@@ -47,10 +47,10 @@ namespace SelmeNex.AppEto
             this.ImportBtn = new Eto.Forms.Button();
             this.ProgressBar = new Eto.Forms.ProgressBar();
             this.PasswordTextBox = new Eto.Forms.PasswordBox();
-            this.label2 = new Eto.Forms.Label();
+            this.PasswordLabel = new Eto.Forms.Label();
             this.PathSelectBtn = new Eto.Forms.Button();
             this.PathTextBox = new Eto.Forms.TextBox();
-            this.label1 = new Eto.Forms.Label();
+            this.PathLabel = new Eto.Forms.Label();
             this.SuspendLayout();
             // 
             // ImportProfileDialog
@@ -83,12 +83,12 @@ namespace SelmeNex.AppEto
             this.PasswordTextBox.Size = new Eto.Drawing.Size(183, 20);
             this.PasswordTextBox.TabIndex = 13;
             // 
-            // label2
+            // PasswordLabel
             // 
-            pixelLayout1.Add(this.label2,12, 62);
-            this.label2.Size = new Eto.Drawing.Size(53, 13);
-            this.label2.TabIndex = 12;
-            this.label2.Text = "Password";
+            pixelLayout1.Add(this.PasswordLabel,12, 62);
+            this.PasswordLabel.Size = new Eto.Drawing.Size(53, 13);
+            this.PasswordLabel.TabIndex = 12;
+            this.PasswordLabel.Text = "Password";
             // 
             // PathSelectBtn
             // 
@@ -105,12 +105,12 @@ namespace SelmeNex.AppEto
             this.PathTextBox.Size = new Eto.Drawing.Size(332, 20);
             this.PathTextBox.TabIndex = 10;
             // 
-            // label1
+            // PathLabel
             // 
-            pixelLayout1.Add(this.label1, 13, 13);
-            this.label1.Size = new Eto.Drawing.Size(96, 13);
-            this.label1.TabIndex = 9;
-            this.label1.Text = "Select Prepare File";
+            pixelLayout1.Add(this.PathLabel, 13, 13);
+            this.PathLabel.Size = new Eto.Drawing.Size(96, 13);
+            this.PathLabel.TabIndex = 9;
+            this.PathLabel.Text = "Select Prepare File";
           
             this.Closing += ImportProfileDialog_FormClosing;
 

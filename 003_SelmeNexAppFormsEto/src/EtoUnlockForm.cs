@@ -68,19 +68,19 @@ namespace SelmeNex.AppForms.Eto
             okBtn.Text = consts.UnlockOnBtn;
             okBtn.Click += (sender, args) =>
             {
-                    bool result = true;
+                    bool accepted = true;
                     // The extract check runs only when the browser is on the start page and the
                     // typed text is exactly "extract". Elsewhere, or with any other text, the
                     // entered password is accepted without looking for a package.
                     if (browser.Address.Value() == consts.IndexHtml &&
                         passwordTextbox.Text == "extract")
                     {
-                        result = CheckPackageExist();
+                        accepted = CheckPackageExist();
                     }
 
                     // On a failed package check the dialog stays open with the message shown, and
                     // Result and Password are left unchanged.
-                    if (!result)
+                    if (!accepted)
                     {
                         msgError.Text = consts.MsgText_ExtractNotPossible;
                         Logger.LogInfo(consts.MsgText_ExtractNotPossible);

@@ -304,7 +304,7 @@ namespace SelmeNex.AppForms.Eto
                     }
 
                     return httpAuth.ShowModalAsync(EtoApp.MainForm).ToObservable();
-                }).Select(task => new HttpAuthDialogResult
+                }).Select(_ => new HttpAuthDialogResult
                 {
                     ExitCode = httpAuth.DialogResult,
                     Domain = httpAuth.Domain,

@@ -127,7 +127,7 @@ public class MacBrowserHost : Xamarin.Forms.Platform.iOS.WkWebViewReplayBrowser,
     {
         Logger.LogDebug("style change detector");
         // The observer only logs and is disposed with the host.
-        MainWindow.AddObserver("effectiveAppearance", NSKeyValueObservingOptions.New | NSKeyValueObservingOptions.Initial, onStyleCHanged =>
+        MainWindow.AddObserver("effectiveAppearance", NSKeyValueObservingOptions.New | NSKeyValueObservingOptions.Initial, change =>
         {
             Logger.LogInfo("saw style change");
             if (MainWindow.StyleMask.HasFlag(NSWindowStyle.Titled))
@@ -207,9 +207,9 @@ public class MacBrowserHost : Xamarin.Forms.Platform.iOS.WkWebViewReplayBrowser,
         // caller that subscribes after Done still sees completion.
         lock (_blackedOutScreens)
         {
-            var d = new DisaplayTask(isFullScreen:true);
-            _screenModeChanger.OnNext(d);
-            return d.OnComplete;
+            var task = new DisaplayTask(isFullScreen:true);
+            _screenModeChanger.OnNext(task);
+            return task.OnComplete;
         }
         
     }
@@ -329,9 +329,9 @@ public class MacBrowserHost : Xamarin.Forms.Platform.iOS.WkWebViewReplayBrowser,
             // Set before queuing so a focus loss during the exit does not trigger a forced
             // re-entry into fullscreen.
             ReplayLockdownIntegrityManager.TemporaryByPass = true;
-            var d = new DisaplayTask(isFullScreen:false);
-            _screenModeChanger.OnNext(d);
-            return d.OnComplete;
+            var task = new DisaplayTask(isFullScreen:false);
+            _screenModeChanger.OnNext(task);
+            return task.OnComplete;
         }
     }
 
@@ -467,7 +467,7 @@ public class MacBrowserHost : Xamarin.Forms.Platform.iOS.WkWebViewReplayBrowser,
 
     private IDisposable StartWatchingForDisplayChanges()
     {
-        var uiScheduler = new EventLoopScheduler(e => new Thread(e)
+        var displayScheduler = new EventLoopScheduler(e => new Thread(e)
         {
             Name = "DisplayModeChanger"
         });
@@ -476,7 +476,7 @@ public class MacBrowserHost : Xamarin.Forms.Platform.iOS.WkWebViewReplayBrowser,
         // before each change and released only in the FinallyR of that change's sequence, so a
         // queued fullscreen or normal-screen request blocks this thread, not the UI thread, until
         // the previous change ends.
-        return Logger.CatchAndLogErrors(_screenModeChanger.ObserveOn(uiScheduler).Select(cmd =>
+        return Logger.CatchAndLogErrors(_screenModeChanger.ObserveOn(displayScheduler).Select(cmd =>
         {
             displayChangeLock.Wait();
             Logger.LogDebug("Making a change to display settings");
@@ -568,11 +568,11 @@ public class MacBrowserHost : Xamarin.Forms.Platform.iOS.WkWebViewReplayBrowser,
     {
         Logger.LogDebug("Disable touchbar started");
         // Switches the Touch Bar to function keys. The script error is not checked.
-        var mySapplescript =
+        var script =
             new NSAppleScript(
                 "do shell script \"defaults write com.apple.touchbar.agent PresentationModeGlobal -string functionKeys\"");
         NSDictionary error;
-        mySapplescript.ExecuteAndReturnError(out error);
+        script.ExecuteAndReturnError(out error);
         Logger.LogDebug("Disable touchbar ended");
     }
     
@@ -735,9 +735,9 @@ public class MacBrowserHost : Xamarin.Forms.Platform.iOS.WkWebViewReplayBrowser,
     /// </summary>
     private static Point GetCenterOfScreen(float width, float height, Point viewport)
     {
-        var xa = (width - viewport.X) / 2.0f;
-        var ya = (height - viewport.Y) / 2.0f;
-        return new Point((int)xa, (int)ya);
+        var x = (width - viewport.X) / 2.0f;
+        var y = (height - viewport.Y) / 2.0f;
+        return new Point((int)x, (int)y);
     }
     
     /// <summary>
@@ -793,9 +793,9 @@ public class MacBrowserHost : Xamarin.Forms.Platform.iOS.WkWebViewReplayBrowser,
         {
             Logger.LogDebug("Activating app");
             // Finds this app by bundle id. If it is not listed, nothing is activated.
-            var word = NSWorkspace.SharedWorkspace.RunningApplications.FirstOrDefault(w => 
+            var app = NSWorkspace.SharedWorkspace.RunningApplications.FirstOrDefault(w => 
                 w.BundleIdentifier == NSBundle.MainBundle.BundleIdentifier);
-            word?.Activate(NSApplicationActivationOptions.ActivateAllWindows);
+            app?.Activate(NSApplicationActivationOptions.ActivateAllWindows);
         }
         catch (Exception e)
         {

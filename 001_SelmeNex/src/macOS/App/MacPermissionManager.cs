@@ -58,8 +58,8 @@ public class MacPermissionManager : IMacPermissionManager, IStartupAction, IDisp
             Logger.LogDebug($">> MacPermission - New UI: {_useAppleScriptForNewUI} - macOS Version: {NSProcessInfo.ProcessInfo.OperatingSystemVersion}");
 
             return _uiThread.InvokeOnUiThread("MacPermissionsLockdown",
-            EnsureAppInCorrectDir().SelectMany(isInAppFolder => ThrowIfVNCNotDisabled())
-                                    .SelectMany(disableScreenLock =>
+            EnsureAppInCorrectDir().SelectMany(_ => ThrowIfVNCNotDisabled())
+                                    .SelectMany(_ =>
                                     {
                                         if (!ReplayApp.DEBUG_EnforceOsLockdowns)
                                             return Unit.Default.ToObservable();
@@ -164,7 +164,7 @@ if value of UI element 2 of theRow is ""Screen Sharing"" then
             var script = new NSAppleScript(scriptBlock);
 
             NSDictionary errorInfo;
-            var result = script.ExecuteAndReturnError(out errorInfo);
+            script.ExecuteAndReturnError(out errorInfo);
 
             var isExecutionSuccess = true;
 
@@ -215,8 +215,8 @@ if value of UI element 2 of theRow is ""Screen Sharing"" then
         {
             if (ReplayApp.DEBUG_EnforceOsLockdowns)
             {
-                nint pathsHanle = NSSearchPathForDirectoriesInDomains((nuint)(ulong)NSSearchPathDirectory.ApplicationDirectory, (nuint)(ulong)NSSearchPathDomain.All, true);
-                var paths = NSArray.StringArrayFromHandle(pathsHanle);
+                nint pathsHandle = NSSearchPathForDirectoriesInDomains((nuint)NSSearchPathDirectory.ApplicationDirectory, (nuint)NSSearchPathDomain.All, true);
+                var paths = NSArray.StringArrayFromHandle(pathsHandle);
 
                 if (!paths.Any(a => a.Equals(Path.GetDirectoryName(NSBundle.MainBundle.BundlePath))))
                 {
@@ -280,7 +280,7 @@ if value of UI element 2 of theRow is ""Screen Sharing"" then
             TextColor = NSColor.Black,
             Font = NSFont.BoldSystemFontOfSize(14),
         };
-        var textView1 = new NSTextView(new CoreGraphics.CGRect(frame.Width / 4.1, frame.Height - 110, frame.Width, 20))
+        var instructionView = new NSTextView(new CoreGraphics.CGRect(frame.Width / 4.1, frame.Height - 110, frame.Width, 20))
         {
             Value = $"Grant access to this application in System {appName}.",
             TextColor = NSColor.Black,
@@ -333,7 +333,6 @@ if value of UI element 2 of theRow is ""Screen Sharing"" then
         imageview.WantsLayer = true;
         imageview.Shadow = shadow;
 
-        var manifests = System.Reflection.Assembly.GetExecutingAssembly().GetManifestResourceNames();
         var assembly = typeof(MacBrowserHost).GetTypeInfo().Assembly;
 
         System.IO.Stream? stream;
@@ -351,12 +350,12 @@ if value of UI element 2 of theRow is ""Screen Sharing"" then
         scroll.HasVerticalScroller = false;
 
         stackView.AddSubview(textView);
-        stackView.AddSubview(textView1);
+        stackView.AddSubview(instructionView);
         stackView.AddSubview(buttonpreferences);
         stackView.AddSubview(buttonQuit);
         stackView.AddSubview(imageview);
         scroll.DocumentView = stackView;
-        textView.BackgroundColor = textView1.BackgroundColor = NSColor.FromRgb(227, 227, 227);
+        textView.BackgroundColor = instructionView.BackgroundColor = NSColor.FromRgb(227, 227, 227);
         scroll.BackgroundColor = NSColor.FromRgb(227, 227, 227);
         window.ContentView.AddSubview(scroll);
         NSApplication.SharedApplication.RunModalForWindow(window);
@@ -422,7 +421,7 @@ if value of UI element 2 of theRow is ""Screen Sharing"" then
             var script = new NSAppleScript(@"do shell script ""pgrep sshd""");
 
             NSDictionary errorInfo;
-            var result = script.ExecuteAndReturnError(out errorInfo);
+            script.ExecuteAndReturnError(out errorInfo);
 
             if (errorInfo is null)
             {
@@ -446,7 +445,7 @@ if value of UI element 2 of theRow is ""Screen Sharing"" then
             var script = new NSAppleScript(@"do shell script ""defaults write com.apple.loginwindow DisableScreenLockImmediate -bool " + (isDisable ? " YES" : " NO") + "\"");
 
             NSDictionary errorInfo;
-            var result = script.ExecuteAndReturnError(out errorInfo);
+            script.ExecuteAndReturnError(out errorInfo);
 
             if (errorInfo != null)
             {

@@ -115,16 +115,16 @@ namespace SelmeNex.macOS.App
         /// Keeps a dialog visible over the fullscreen lockdown window. Once it loads, its native
         /// window goes to MakeAppWindow; the returned handle is disposed when the dialog closes.
         /// </summary>
-        private T FixFullscreenLockdownHidingModal<T>(T d, IReplayUIThread ui) where T : Dialog
+        private T FixFullscreenLockdownHidingModal<T>(T dialog, IReplayUIThread ui) where T : Dialog
         {
             // Starts empty so closing a dialog that never loaded, or had no EtoWindow, disposes
             // nothing.
             IDisposable stopCapturingFocus = Disposable.Empty;
-            d.LoadComplete += (sender, args) =>
+            dialog.LoadComplete += (sender, args) =>
             {
                 try
                 {
-                    var window = d.ControlObject as Eto.Mac.Forms.EtoWindow;
+                    var window = dialog.ControlObject as Eto.Mac.Forms.EtoWindow;
                     // Other native window types are shown unchanged.
                     if (window == null)
                     {
@@ -141,7 +141,7 @@ namespace SelmeNex.macOS.App
                 }
             };
 
-            d.Closed += (sender, args) =>
+            dialog.Closed += (sender, args) =>
             {
                 try
                 {
@@ -154,7 +154,7 @@ namespace SelmeNex.macOS.App
                 }
             };
 
-            return d;
+            return dialog;
         }
     }
 }

@@ -188,13 +188,13 @@ namespace Xamarin.Forms.Platform.iOS
     /// Creates the page API host once; the page's script messages then reach it through the web
     /// view's api bridge. Later calls only navigate.
     /// </summary>
-    IObservable<IBrowserApiHost> Create(string url, IBrowserApiHostFactory host)
+    IObservable<IBrowserApiHost> Create(string url, IBrowserApiHostFactory hostFactory)
     {
       if (_browserApiHost != null)
         return _browserApiHost.NavigateTo(url).Select(_ => _browserApiHost);
 
       Logger.LogInfo("Starting browser at " + url);
-      return host.Create(url)
+      return hostFactory.Create(url)
         .SelectMany(apiHost =>
         {
           _browserApiHost = apiHost;

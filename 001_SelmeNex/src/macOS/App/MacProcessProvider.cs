@@ -13,10 +13,10 @@ public class MacProcessProvider : IOsProcessProvider
     public static readonly NSWorkspace _workspace = NSWorkspace.SharedWorkspace;
 
     private static readonly IObservable<RunningProcess> _allProcesses =
-        Rxn.Create<RunningProcess>(o => _workspace.AddObserver("runningApplications", NSKeyValueObservingOptions.New | NSKeyValueObservingOptions.Initial, c =>
+        Rxn.Create<RunningProcess>(o => _workspace.AddObserver("runningApplications", NSKeyValueObservingOptions.New | NSKeyValueObservingOptions.Initial, change =>
         {
             // The initial value lists every running app, a later change the apps launched.
-            var apps = c?.NewValue as NSArray;
+            var apps = change?.NewValue as NSArray;
             for (nuint i = 0; i < (apps?.Count ?? 0); i++)
             {
                 var app = apps.GetItem<NSRunningApplication>(i);

@@ -672,7 +672,7 @@ public class MacBrowserHost : Xamarin.Forms.Platform.iOS.WkWebViewReplayBrowser,
             var browserMonitor = MainWindow.Screen;
             // Covers every screen except the one holding the main window. With a single monitor,
             // no window is created.
-            foreach (var toBlankOut in NSScreen.Screens.Where(o=>!o.Equals(browserMonitor)))
+            foreach (var toBlankOut in NSScreen.Screens.Where(screen=>!screen.Equals(browserMonitor)))
             {
                 var window = Blackout(toBlankOut);
                 _blackedOutScreens.Add(window);
@@ -704,7 +704,7 @@ public class MacBrowserHost : Xamarin.Forms.Platform.iOS.WkWebViewReplayBrowser,
         window.Level = level;
         window.ToggleFullScreen( NSObject.FromObject(this) );
         window.BackgroundColor = NSColor.Black;
-        var v = new NSView(window.Frame)
+        var view = new NSView(window.Frame)
         {
             WantsLayer = true,
             Layer = new CoreAnimation.CALayer
@@ -712,7 +712,7 @@ public class MacBrowserHost : Xamarin.Forms.Platform.iOS.WkWebViewReplayBrowser,
                 BackgroundColor = NSColor.Black.CGColor
             }
         };
-        window.ContentView = v;
+        window.ContentView = view;
         // The frame is reapplied after the fullscreen toggle so the black window covers the whole
         // screen.
         window.SetFrame(toBlankOut.Frame, true);

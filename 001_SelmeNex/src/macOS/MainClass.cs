@@ -63,10 +63,10 @@ namespace SelmeNex.macOS
           Logger.LogDebug("Saw proc: " + p.Name);
           
           // Each reported process is looked up by id and killed if it is still running.
-          var sys = Process.GetProcessById(p.ProcessId);
+          var process = Process.GetProcessById(p.ProcessId);
           
-          if (!sys.HasExited)
-            sys.Kill();
+          if (!process.HasExited)
+            process.Kill();
           
         }), e => Logger.LogError("running apps watcher failed", e)));
 

@@ -34,7 +34,7 @@ public class MacBrowserHost : Xamarin.Forms.Platform.iOS.WkWebViewReplayBrowser,
     public static NSWindow MainWindow;
     
     private readonly IReplayUIThread _ui;
-    private readonly IReplayUIFormFactory _ff;
+    private readonly IReplayUIFormFactory _formFactory;
     private readonly IReplayUIDialogFactory _dialogs;
     private readonly List<NSWindow> _blackedOutScreens = new();
     private readonly CompositeDisposable _resources = new CompositeDisposable();
@@ -76,14 +76,14 @@ public class MacBrowserHost : Xamarin.Forms.Platform.iOS.WkWebViewReplayBrowser,
     public MacBrowserHost(
         ReplayWebView webView, 
         IReplayAppConsts replayConsts,
-        IReplayUIFormFactory ff,
+        IReplayUIFormFactory formFactory,
         IReplayUIDialogFactory dialogs,
         IReplayUIThread ui,
         IProcessReaper reaper) : base(webView, replayConsts, dialogs)
     {
         _replayConsts = replayConsts;
         _ui = ui;
-        _ff = ff;
+        _formFactory = formFactory;
         _dialogs = dialogs;
         _reaper = reaper;
         Logger.CatchAndLogErrors(DiscoverMainWindowAndStyle());
@@ -117,7 +117,7 @@ public class MacBrowserHost : Xamarin.Forms.Platform.iOS.WkWebViewReplayBrowser,
             Logger.LogDebug($"Viewport ({MainWindow.Frame.X},{MainWindow.Frame.Y}, {MainWindow.Frame.Width}x{MainWindow.Frame.Height}))");
             SetMainWindowPropertiesToAllowLockdownsToFunction();
             StartWatchingForDisplayChanges().DisposedBy(_resources);
-            _ff.SetMainWindow(MainWindow);
+            _formFactory.SetMainWindow(MainWindow);
             _dialogs.SetMainWindow(MainWindow);
             return MainWindow;
         });

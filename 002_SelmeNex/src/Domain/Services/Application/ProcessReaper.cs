@@ -90,7 +90,7 @@ namespace SelmeNex.Domain.Services.Application
                         // On a restart the question is skipped and treated as OK, so the user is
                         // asked at most once per launch.
                         return Logger.CatchAndLogErrors
-                            ((_appConsts.args.Contains("--is-restart")
+                            ((_appConsts.args.Contains(SelmeNex.App.ReplayAppWorkflow.IsRestartArg)
                                 ? AppDialogResult.OK.ToObservable()
                                 : _dialogs.ShowQuestion(question.ToString(), "Prohibited processes detected!"))
                              .Do(r =>

@@ -599,7 +599,7 @@ namespace SelmeNex.Domain.Services.Application.Remote
             info.Arguments = string.Join(" ", _osServices.GetCurrentProcessCommandLineArgs()
 	            .Skip(1)
                 .Where(p=> !p.StartsWith("--is-"))
-	            .Concat(reset ? new[] {"--is-reset"} :new[] { "--is-restart"} )
+	            .Concat(reset ? new[] {ReplayAppWorkflow.IsResetArg} :new[] { ReplayAppWorkflow.IsRestartArg} )
 	            );
            "Scheduled restart".LogDebug();
 

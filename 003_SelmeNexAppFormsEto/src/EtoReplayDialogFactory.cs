@@ -169,6 +169,19 @@ namespace SelmeNex.AppForms.Eto
             // The slot is taken asynchronously, so the calling background thread is not blocked.
             return _oneModalAtATime.WaitAsync().ToObservable().SelectMany(e =>
             {
+                // The slot is released once: when the password arrives, before the admin action it
+                // starts opens its own dialog, or when the dialog fails or its subscriber leaves
+                // before that.
+                var held = 1;
+                void Release()
+                {
+                    if (Interlocked.Exchange(ref held, 0) == 1)
+                    {
+                        OnClosed?.Invoke();
+                        _oneModalAtATime.Release();
+                    }
+                }
+
                 return _ui.InvokeOnUiThread("ShowAdminAction", Rxn.DfrCreate(() =>
                     {
                         var unlock = _formResolver.Resolve<EtoUnlockForm>();
@@ -184,13 +197,8 @@ namespace SelmeNex.AppForms.Eto
 
                         // we are probably a mobile application, and should call Modal async instead.
                         return unlock.ShowModalAsync(EtoApp.MainForm).ToObservable().Select(p => unlock.Password);
-                    }).FinallyR(() =>
-                    {
-                        // Release happens once the password has arrived, or when the dialog fails
-                        // or its subscriber leaves before that.
-                        OnClosed?.Invoke();
-                        _oneModalAtATime.Release();
-                    })
+                    }).Do(_ => Release())
+                    .FinallyR(() => Release())
                     .Select((string password) => 
                         new AdminActionDialogResult { Password = password, ExitCode = AppDialogResult.OK }
                     )).FinallyR(() => IsInForeground = false);

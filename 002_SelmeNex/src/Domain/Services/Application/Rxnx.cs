@@ -73,24 +73,10 @@ namespace SelmeNex.Domain.Services.Application
         
         public static IObservable<Unit> Run(this SynchronizationContext sc, Action toRun)
         {
-            return Rxn.DfrCreate<Unit>(o =>
+            return sc.Run(() =>
             {
-                sc.Post(_ =>
-                {
-                    try
-                    {
-                        toRun();
-                    }
-                    catch (Exception e)
-                    {
-                        o.OnError(e);
-                        return;
-                    }
-                    o.OnNext(Unit.Default);
-                    o.OnCompleted();
-                }, null);
-
-                return Disposable.Empty;
+                toRun();
+                return Unit.Default;
             });
         }
 
